@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace DeckBuildingGame
+{
+    public class PoisonStrike :  Card
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace DeckBuildingGame
+{
+    public class CommonEditor : MonoBehaviour
+    {
+        private void Awake()
+        {
+
+        }
+
+    }
+}

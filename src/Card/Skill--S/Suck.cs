@@ -1,0 +1,7 @@
+namespace DeckBuildingGame
+{
+    public class Suck : Card
+    {
+        
+    }
+}

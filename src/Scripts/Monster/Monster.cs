@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace DeckBuildingGame
+{
+    public class Monster : MonoBehaviour
+    {
+        public Codex_ config;
+    }
+}

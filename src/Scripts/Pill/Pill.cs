@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace DeckBuildingGame
+{
+    public class Pill : MonoBehaviour
+    {
+        public Talent_ config;
+    }
+}
