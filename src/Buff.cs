@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DeckBuildingGame;
 using DG.Tweening;
-using FreakyLib;
 using UnityEngine;
 using UnityEngine.UI;
 namespace DeckBuildingGame
@@ -22,6 +21,8 @@ namespace DeckBuildingGame
         public int Counter;
         public int StackCapForCounter;
         public Boolean IsFirstTurnVul;
+        public bool IsValidTrigger(string trigger) => StringHelper.IsValidTrigger(this, trigger);
+        public bool IsValidTrigger(string trigger, bool flag) => StringHelper.IsValidTrigger(this, trigger, flag);
         public async Task Born(string id, int stack, int counter, Unit unit)
         {
             Id = id;

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataEvent;
-using PrefabKeys;
-using UI;
 using UnityEngine.UI;
 
 namespace DeckBuildingGame

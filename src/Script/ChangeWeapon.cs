@@ -7,7 +7,6 @@ using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using DeckBuildingGame.Managers;
 
 namespace DeckBuildingGame
 {

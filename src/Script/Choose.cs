@@ -6,7 +6,7 @@ using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using DeckBuildingGame.Managers;
+using Managers;
 
 namespace DeckBuildingGame
 {

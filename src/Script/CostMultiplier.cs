@@ -5,7 +5,6 @@ using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using DeckBuildingGame.Managers;
 
 namespace DeckBuildingGame
 {

@@ -1,5 +1,4 @@
 using DeckBuildingGame;
-using Facepunch.Steamworks;
 using UnityEngine;
 
 namespace DeckBuildingGame {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DeckBuildingGame.UI_renew;
-using DeckBuildingGame.Unit_;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using GamepadInput;
 using UnityEngine;
 using Sirenix.Utilities;
 using Spine.Unity;

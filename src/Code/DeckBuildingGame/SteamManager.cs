@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
+using Language = DeckBuildingGame.GameManager.Language;
 
 
 namespace DeckBuildingGame

@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
-using DeckBuildingGame.Managers;
+using Managers;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
 

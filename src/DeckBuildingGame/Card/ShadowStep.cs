@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using DeckBuildingGame.Managers;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DeckBuildingGame.Managers;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using DeckBuildingGame.Managers;
 
 namespace DeckBuildingGame
 {

@@ -7,7 +7,6 @@ using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using DeckBuildingGame.Mod;
 
 namespace DeckBuildingGame
 {

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using Facepunch.Steamworks;
 using System.Collections.Concurrent;
 using UnityEngine.SceneManagement;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.UI;
-using Facepunch.Steamworks;
 using System.Collections.Concurrent;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using Facepunch.Steamworks;
 using System.Collections.Concurrent;
 using Cysharp.Threading.Tasks;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using DG.Tweening;
-using LC.GamedataForBlockly;
-using Data;
 using Cysharp.Threading.Tasks;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using Newtonsoft.Json;

@@ -137,6 +137,7 @@ public class Buff_
     public string KeepingEffect;
     public string Effect;
     public string[] ModData;
+    public bool IsValidTrigger(string trigger) => StringHelper.IsValidTrigger(this, trigger);
 }
 
 [Serializable]

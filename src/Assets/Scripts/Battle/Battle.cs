@@ -20,7 +20,9 @@ namespace DeckBuildingGame
 {
     public enum BattleState
     {
-        DrawCard, Normal, Action, Prep, End
+        DrawCard, Normal, Action, Prep, End,
+        Drag, Select, View, Insert, BladeEnd,
+        Draw = DrawCard, Main = Normal, PlayerControl = Normal, WaitForOperation = Normal
     }
     public partial class Battle : MonoBehaviour
     {

@@ -42,7 +42,8 @@ namespace DeckBuildingGame
             trainState,
             summaryState,
             summonReleaseState,
-            FinishState
+            FinishState,
+            none = cardState, normal = cardState
         }
 
         public GameManager.ControllerState controllerState;
@@ -56,7 +57,8 @@ namespace DeckBuildingGame
             俄语,
             德语,
             法语,
-            西班牙语
+            西班牙语,
+            简体中文 = 中文, CN = 中文
         }
         public GameObject LoadingScreen;
         public TextMeshPro LoadingText;
@@ -70,6 +72,7 @@ namespace DeckBuildingGame
         }
 
         public PreloadMode PreloadTrigger;
+        public static class ApplySetting { public const PreloadMode apply_no = PreloadMode.无预加载; }
         public Language CurLanguage;
         public Collider LastHit;
         public bool inputEnabled;

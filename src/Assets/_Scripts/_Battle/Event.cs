@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DG.Tweening;
-using TalentScavenger;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

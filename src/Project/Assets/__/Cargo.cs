@@ -1,4 +1,3 @@
-using Battles;
 using DG.Tweening;
 using Managers;
 using Newtonsoft.Json;

@@ -12,6 +12,7 @@ namespace DeckBuildingGame
 {
     public class Card
     {
+        public static class CardState { public const CardView.CardRefreshState None = CardView.CardRefreshState.Normal; }
         // 视图对象引用
         public CardView CardView;
         

@@ -4,16 +4,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using DeckBuildingGame;
 using DG.Tweening;
-using GameCore;
 using TMPro;
 using Managers;
 using UnityEngine;
-using static BattleController;
 using static RelicManager;
-using GameCore.UI;
 using UnityEngine.InputSystem;
 using Spine.Unity;
-using GameCore.Audio;
 
 namespace DeckBuildingGame
 {

@@ -1,0 +1,138 @@
+// The stand-in Unity player (the host's part, no game logic): loads the first scene (Main), runs frames in real
+// time (60 a second; PLAYER_FAST=1 runs them without waiting), reads one command a line from standard input and
+// prints Debug.Log lines and what the screen holds.
+//   show            every active object that holds text or a sprite: its path and text
+//   find TEXT       paths of active objects whose text holds TEXT
+//   click PATH      pointer over PATH, Mouse0 down one frame, up the next
+//   hover PATH      pointer over PATH
+//   key KEYCODE     the key down one frame, up the next (a UnityEngine.KeyCode name)
+//   pad BUTTON      plugs in a gamepad and presses BUTTON (buttonSouth, dpad/up, leftStick/left, start, ...)
+//   wait SECONDS    runs frames for that long
+//   quit
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+static class Program
+{
+    static readonly bool fast = Environment.GetEnvironmentVariable("PLAYER_FAST") == "1";
+    static readonly Stopwatch clock = Stopwatch.StartNew();
+    static long frames;
+
+    static int Main()
+    {
+        Console.OutputEncoding = System.Text.Encoding.UTF8;
+        var lines = new BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string l;
+            while ((l = Console.ReadLine()) != null) lines.Add(l);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+
+        EngineLoop.Boot("Main");
+        while (!Application.quitRequested)
+        {
+            if (lines.TryTake(out string line))
+            {
+                if (!Run(line.Trim())) break;
+            }
+            else if (lines.IsCompleted) break;
+            else RunFrames(1);
+        }
+        return 0;
+    }
+
+    static void RunFrames(int n)
+    {
+        for (int i = 0; i < n && !Application.quitRequested; i++)
+        {
+            EngineLoop.Frame();
+            frames++;
+            if (!fast)
+            {
+                long due = (long)(frames * 1000 / 60.0) - clock.ElapsedMilliseconds;
+                if (due > 0) Thread.Sleep((int)due);
+            }
+        }
+    }
+
+    static bool Run(string line)
+    {
+        if (line == "" || line.StartsWith("#")) return true;
+        int sp = line.IndexOf(' ');
+        string cmd = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+        Console.WriteLine("> " + line);
+        switch (cmd)
+        {
+            case "quit": return false;
+            case "show": foreach (var (path, text) in ScreenItems()) Console.WriteLine($"{path}: {text}"); break;
+            case "find": foreach (var (path, text) in ScreenItems().Where(x => x.text.Contains(arg))) Console.WriteLine(path); break;
+            case "wait": RunFrames((int)Math.Round(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) * 60)); break;
+            case "hover":
+            case "click":
+                var go = FindPath(arg);
+                if (go == null) { Console.WriteLine($"no active object at '{arg}'"); break; }
+                UnityEngine.Input.SetPointer(go);
+                RunFrames(1);
+                if (cmd == "click") Tap(KeyCode.Mouse0);
+                break;
+            case "key":
+                if (Enum.TryParse(arg, true, out KeyCode k)) Tap(k); else Console.WriteLine($"no key '{arg}'");
+                break;
+            case "pad":
+                var pad = Gamepad.current ?? Gamepad.PlugIn();
+                pad.Press(arg); RunFrames(1);
+                pad.Release(arg); RunFrames(1);
+                break;
+            default: Console.WriteLine($"unknown command '{cmd}' (show, find, click, hover, key, pad, wait, quit)"); break;
+        }
+        return true;
+    }
+
+    static void Tap(KeyCode k)
+    {
+        UnityEngine.Input.PressKey(k); RunFrames(1);
+        UnityEngine.Input.ReleaseKey(k); RunFrames(1);
+    }
+
+    static IEnumerable<GameObject> Walk(GameObject g)
+    {
+        if (!g.activeInHierarchy) yield break;
+        yield return g;
+        foreach (Transform c in g.transform) foreach (var x in Walk(c.gameObject)) yield return x;
+    }
+
+    static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+
+    /// <summary>What the screen holds: active objects with text (TextMesh Pro, UI text) or a sprite.</summary>
+    static List<(string path, string text)> ScreenItems()
+    {
+        var list = new List<(string, string)>();
+        foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects())
+            foreach (var g in Walk(root))
+            {
+                var tmp = g.GetComponents<TMPro.TMP_Text>().FirstOrDefault(t => t.enabled);
+                var ui = g.GetComponents<UnityEngine.UI.Text>().FirstOrDefault(t => t.enabled);
+                var sr = g.GetComponents<SpriteRenderer>().FirstOrDefault(s => s.enabled && s.sprite != null);
+                if (tmp != null && !string.IsNullOrWhiteSpace(tmp.text)) list.Add((PathOf(g.transform), $"\"{tmp.text}\""));
+                else if (ui != null && !string.IsNullOrWhiteSpace(ui.text)) list.Add((PathOf(g.transform), $"\"{ui.text}\""));
+                else if (sr != null) list.Add((PathOf(g.transform), $"[{sr.sprite.name}]"));
+            }
+        return list;
+    }
+
+    static GameObject FindPath(string path)
+    {
+        foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects())
+            foreach (var g in Walk(root))
+                if (PathOf(g.transform) == path) return g;
+        return null;
+    }
+}
