@@ -13,6 +13,7 @@ namespace DG.Tweening
         public static void Kill(this Tween t, bool complete = false) { if (t != null) t.Kill(complete); }
         public static bool IsActive(this Tween t) => t != null && t.Active;
         public static bool IsPlaying(this Tween t) => t != null && t.Active;
+        public static bool IsComplete(this Tween t) => t != null && t.state == Core.Enums.TweenState.Completed;
     }
 
     public static class TweenSettingsExtensions
@@ -40,6 +41,9 @@ namespace DG.Tweening
             => V3(target, () => target.localScale, x => target.localScale = x, endValue, duration);
         public static Tweener DOScale(this Transform target, float endValue, float duration)
             => DOScale(target, new Vector3(endValue, endValue, endValue), duration);
+
+        public static Tweener DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
+            => V3(target, () => target.position, x => target.position = Snap(x, snapping), endValue, duration);
 
         public static Tweener DOLocalMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => V3(target, () => target.localPosition, x => target.localPosition = Snap(x, snapping), endValue, duration);

@@ -102,7 +102,7 @@ namespace DG.Tweening
             : base(target, duration) { this.getter = getter; this.setter = setter; this.end = end; this.lerp = lerp; }
 
         internal override void Begin() { if (!fromSet) start = getter(); }
-        internal override void Apply(float p) { setter(p >= 1 ? end : lerp(start, end, p)); }
+        internal override void Apply(float p) { setter(p == 1f ? end : lerp(start, end, p)); }
 
         // From(): jump to the given value now and tween back to the current one.
         internal override void MakeFrom()

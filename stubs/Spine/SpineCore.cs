@@ -24,8 +24,7 @@ namespace Spine
     public class Event
     {
         public EventData Data { get; }
-        public float Time { get; }
-        public Event(float time, EventData data) { Time = time; Data = data; }
+        public Event(EventData data) { Data = data; }
         public override string ToString() => Data?.Name;
     }
 
@@ -45,18 +44,18 @@ namespace Spine
     {
         private readonly Dictionary<(string, string), float> mixes = new Dictionary<(string, string), float>();
         public SkeletonData SkeletonData { get; }
-        public float DefaultMix { get; set; }
         public AnimationStateData(SkeletonData skeletonData) { SkeletonData = skeletonData; }
         public void SetMix(string fromName, string toName, float duration) => mixes[(fromName, toName)] = duration;
         public float GetMix(Animation from, Animation to) =>
-            from != null && to != null && mixes.TryGetValue((from.Name, to.Name), out var d) ? d : DefaultMix;
+            from != null && to != null && mixes.TryGetValue((from.Name, to.Name), out var d) ? d : 0;
     }
 
     public class Skeleton
     {
         public SkeletonData Data { get; }
         public float R = 1, G = 1, B = 1, A = 1;
-        public float ScaleX = 1, ScaleY = 1;
+        public float ScaleX = 1;
+        internal object Owner;
         public Skeleton(SkeletonData data) { Data = data; }
     }
 
@@ -72,6 +71,8 @@ namespace Spine
         public float AnimationStart { get; set; }
         public float AnimationEnd { get; set; }
         public TrackEntry Next { get; internal set; }
+        /// <summary>True once the animation has played through at least once (as Spine: trackTime past the animation's length).</summary>
+        public bool IsComplete => completions > 0;
         public float AnimationTime
         {
             get

@@ -12,17 +12,15 @@ namespace Spine.Unity
         public float timeScale = 1;
         public bool loop;
         [System.NonSerialized] private Skeleton skeleton;
-        [System.NonSerialized] private SkeletonAnimation builtFor; // an Instantiate copy carries the original's: it then builds its own
 
         private void Awake() => Initialize();
 
         /// <summary>Builds the (empty) skeleton and its animation state once per component, and joins the frame loop.</summary>
         private void Initialize()
         {
-            if (ReferenceEquals(builtFor, this)) return;
-            builtFor = this;
+            if (skeleton != null && skeleton.Owner == this) return; // an Instantiate copy carries the original's skeleton: it builds its own
             var data = new SkeletonData();
-            skeleton = new Skeleton(data);
+            skeleton = new Skeleton(data) { Owner = this };
             state = new Spine.AnimationState(new AnimationStateData(data));
             SpineLoop.Add(this);
         }

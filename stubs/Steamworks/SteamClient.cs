@@ -50,7 +50,11 @@ namespace Steamworks
         {
             if (!valid) return;
             int n = callbacks.Count; // the ones queued by now; those the handlers queue wait for the next run
-            for (int i = 0; i < n && callbacks.TryDequeue(out Action a); i++) a();
+            for (int i = 0; i < n && callbacks.TryDequeue(out Action a); i++)
+            {
+                try { a(); }
+                catch (Exception e) { UnityEngine.Debug.LogException(e); } // as Steam's dispatch does, a failing handler doesn't stop the rest
+            }
         }
 
         /// <summary>

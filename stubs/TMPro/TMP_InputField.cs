@@ -13,8 +13,10 @@ namespace TMPro
             get => m_Text;
             set { m_Text = value ?? ""; if (m_TextComponent != null) m_TextComponent.text = m_Text; }
         }
-        public bool isFocused { get; private set; }
+        bool isFocused;
+        // Focus: whether typing would go into the field.
         public override void Select() { isFocused = true; }
+        public void ActivateInputField() { isFocused = true; }
         public void DeactivateInputField() { isFocused = false; }
     }
 }

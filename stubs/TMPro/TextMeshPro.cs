@@ -6,7 +6,8 @@ namespace TMPro
     public class TextMeshPro : TMP_Text
     {
         protected override float emScale => 0.1f;
-        // The sorting of the mesh renderer that would draw it.
+        protected override Vector2 defaultSize => new Vector2(20, 5);
+        // The sorting of the renderer that would draw it.
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
     }
@@ -14,5 +15,6 @@ namespace TMPro
     public class TextMeshProUGUI : TMP_Text
     {
         protected override float emScale => 1f;
+        protected override Vector2 defaultSize => new Vector2(200, 50);
     }
 }

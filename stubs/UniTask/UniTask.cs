@@ -82,7 +82,7 @@ namespace Cysharp.Threading.Tasks
                 if (t.Done.Task.IsCompleted) { timers.Remove(t); continue; }
                 if (t.Token.IsCancellationRequested) { timers.Remove(t); t.Done.TrySetCanceled(t.Token); continue; }
                 t.Left -= t.Unscaled ? UnityEngine.Time.unscaledDeltaTime : UnityEngine.Time.deltaTime;
-                if (t.Left <= 0) { timers.Remove(t); t.Done.TrySetResult(true); }
+                if (t.Left <= 1e-5f) { timers.Remove(t); t.Done.TrySetResult(true); }
             }
         }
     }

@@ -239,6 +239,7 @@ namespace UnityEngine
             Time.timeScale = 1;
             context.Clear();
             Input.Reset();
+            InputSystem.Gamepad.Unplug();
         }
 
         sealed class FrameContext : SynchronizationContext
@@ -272,6 +273,10 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => true;
         public bool IsValid() => !string.IsNullOrEmpty(name);
         public GameObject[] GetRootGameObjects() => EngineLoop.Roots().ToArray();
+        public static bool operator ==(Scene a, Scene b) => a.name == b.name;
+        public static bool operator !=(Scene a, Scene b) => a.name != b.name;
+        public override bool Equals(object o) => o is Scene s && s == this;
+        public override int GetHashCode() => name?.GetHashCode() ?? 0;
     }
 
     public static class SceneManager

@@ -106,7 +106,7 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public GameObject gameObject => this;
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
+        public SceneManagement.Scene scene => transform.root.gameObject.persistent ? new SceneManagement.Scene { name = "DontDestroyOnLoad" } : SceneManagement.SceneManager.GetActiveScene();
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -420,6 +420,8 @@ namespace UnityEngine
             StandIn.Default(typeof(Collider), typeof(BoxCollider));
             StandIn.Default(typeof(Renderer), typeof(SpriteRenderer));
             StandIn.Default(typeof(Collider2D), typeof(BoxCollider2D));
+            StandIn.Default(typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshPro));
+            StandIn.Default(typeof(UI.Graphic), typeof(UI.Image));
         }
     }
 
@@ -507,6 +509,7 @@ namespace UnityEngine
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
                 case string _: return v;
+                case Events.UnityEventBase _: return Activator.CreateInstance(v.GetType());
                 case Array a:
                     var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (int i = 0; i < a.Length; i++) na.SetValue(CloneValue(a.GetValue(i), map, depth + 1), i);

@@ -22,6 +22,7 @@ namespace UnityEngine
         public Texture2D() { }
         public Texture2D(int w, int h) { width = w; height = h; pixels = new Color[Math.Max(1, w * h)]; }
         public Texture2D(int w, int h, TextureFormat f, bool mip) : this(w, h) { }
+        public Texture2D(int w, int h, TextureFormat f, bool mip, bool linear) : this(w, h) { }
         public static Texture2D whiteTexture => new Texture2D(1, 1) { pixels = new[] { Color.white } };
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
@@ -74,6 +75,7 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public void SetVector(string n, Vector4 v) => props[n] = v;
+        public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 x ? x : default;
         public bool HasProperty(string n) => true;
         public void EnableKeyword(string k) => props["#" + k] = true;
         public void DisableKeyword(string k) => props.Remove("#" + k);
@@ -95,6 +97,34 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        MaterialPropertyBlock block;
+        public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
+        public void SetPropertyBlock(MaterialPropertyBlock b) { block = new MaterialPropertyBlock(); block.CopyFrom(b); }
+    }
+
+    /// <summary>Per-renderer material values; kept, nothing drawn.</summary>
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> props = new Dictionary<string, object>();
+        internal void CopyFrom(MaterialPropertyBlock o) { props.Clear(); if (o != null) foreach (var kv in o.props) props[kv.Key] = kv.Value; }
+        public void SetTexture(string n, Texture t) => props[n] = t;
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public void SetFloat(string n, float f) => props[n] = f;
+        public void SetColor(string n, Color c) => props[n] = c;
+    }
+
+    public static class SortingLayer
+    {
+        public static int NameToID(string name) => name.GetHashCode();
+    }
+
+    /// <summary>The one display: the size of the screen.</summary>
+    public class Display
+    {
+        public static Display main { get; } = new Display();
+        public static Display[] displays => new[] { main };
+        public int systemWidth => 1920;
+        public int systemHeight => 1080;
     }
 
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
@@ -137,11 +167,13 @@ namespace UnityEngine
     {
         bool playing;
         public bool isPlaying => playing;
+        float playStart;
+        public float time { get => playing ? Time.time - playStart : 0; set => playStart = Time.time - value; }
         public bool isStopped => !playing;
         public bool isEmitting => playing;
         public int particleCount { get; private set; }
         public void Play() => Play(true);
-        public void Play(bool withChildren) { playing = true; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.playing = true; }
+        public void Play(bool withChildren) { if (!playing) playStart = Time.time; playing = true; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.playing = true; }
         public void Stop() => Stop(true);
         public void Stop(bool withChildren) { playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.playing = false; }
         public void Pause() { playing = false; }
@@ -150,7 +182,7 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         internal Color startColorValue = Color.white;
-        internal float duration = 1, startLifetime = 1, startSize = 1, simulationSpeed = 1, rate = 10;
+        internal float duration = 1, startLifetime = 1, startSize = 1, simulationSpeed = 1, rate = 10, rotationZ, sizeX = 1;
         internal bool loop = true, emissionEnabled = true;
         public struct MainModule
         {
@@ -162,6 +194,8 @@ namespace UnityEngine
             public MinMaxCurve startLifetime { get => p.startLifetime; set => p.startLifetime = value.constant; }
             public MinMaxCurve startSize { get => p.startSize; set => p.startSize = value.constant; }
             public float simulationSpeed { get => p.simulationSpeed; set => p.simulationSpeed = value; }
+            public MinMaxCurve startRotationZ { get => p.rotationZ; set => p.rotationZ = value.constant; }
+            public float startSizeXMultiplier { get => p.sizeX; set => p.sizeX = value; }
         }
         public struct EmissionModule
         {

@@ -17,7 +17,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public GameObject pointerPress { get; set; }
-        public Vector2 position { get; set; }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
@@ -39,7 +38,7 @@ namespace UnityEngine.EventSystems
             var target = pressed;
             pressed = null;
             if (target == null || target != ClickTarget(Input.PointerObject)) return;
-            var data = new PointerEventData(this) { pointerPress = target, position = Input.mousePosition };
+            var data = new PointerEventData(this) { pointerPress = target };
             foreach (var h in target.GetComponents<IPointerClickHandler>())
                 if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerClick(data);
         }

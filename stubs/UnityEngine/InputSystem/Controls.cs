@@ -5,15 +5,12 @@ namespace UnityEngine.InputSystem.Controls
 {
     public abstract class InputControl
     {
-        public string name { get; }
-        internal InputControl(string name) { this.name = name; }
         // A child control by name ("up" of a d-pad); the host presses buttons by path through it.
         internal virtual InputControl Child(string childName) => null;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        internal InputControl(string name) : base(name) { }
         public abstract TValue ReadValue();
     }
 
@@ -21,7 +18,7 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal float value;
         readonly Func<float> reader;
-        internal AxisControl(string name, Func<float> reader = null) : base(name) { this.reader = reader; }
+        internal AxisControl(Func<float> reader = null) { this.reader = reader; }
         public override float ReadValue() { Gamepad.Sync(); return reader != null ? reader() : value; }
     }
 
@@ -29,7 +26,7 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : AxisControl
     {
         int pressFrame = -1, releaseFrame = -1;
-        internal ButtonControl(string name, Func<float> reader = null) : base(name, reader) { }
+        internal ButtonControl(Func<float> reader = null) : base(reader) { }
         public virtual bool isPressed => ReadValue() >= 0.5f;
         public virtual bool wasPressedThisFrame { get { Gamepad.Sync(); return pressFrame == Time.frameCount; } }
         public virtual bool wasReleasedThisFrame { get { Gamepad.Sync(); return releaseFrame == Time.frameCount; } }
@@ -46,7 +43,7 @@ namespace UnityEngine.InputSystem.Controls
     internal sealed class KeyButtonControl : ButtonControl
     {
         readonly KeyCode key;
-        internal KeyButtonControl(string name, KeyCode key) : base(name, () => Input.GetKey(key) ? 1 : 0) { this.key = key; }
+        internal KeyButtonControl(KeyCode key) : base(() => Input.GetKey(key) ? 1 : 0) { this.key = key; }
         public override bool isPressed => Input.GetKey(key);
         public override bool wasPressedThisFrame => Input.GetKeyDown(key);
         public override bool wasReleasedThisFrame => Input.GetKeyUp(key);
@@ -56,10 +53,10 @@ namespace UnityEngine.InputSystem.Controls
     {
         public AxisControl x { get; }
         public AxisControl y { get; }
-        internal Vector2Control(string name) : base(name)
+        internal Vector2Control()
         {
-            x = new AxisControl("x", () => ReadValue().x);
-            y = new AxisControl("y", () => ReadValue().y);
+            x = new AxisControl(() => ReadValue().x);
+            y = new AxisControl(() => ReadValue().y);
         }
         public override Vector2 ReadValue() => Vector2.zero;
     }
@@ -67,11 +64,10 @@ namespace UnityEngine.InputSystem.Controls
     // Four direction buttons; the value is (right - left, up - down), kept inside the unit circle.
     public class DpadControl : Vector2Control
     {
-        public ButtonControl up { get; } = new ButtonControl("up");
-        public ButtonControl down { get; } = new ButtonControl("down");
-        public ButtonControl left { get; } = new ButtonControl("left");
-        public ButtonControl right { get; } = new ButtonControl("right");
-        internal DpadControl(string name) : base(name) { }
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
         public override Vector2 ReadValue()
         {
             var v = new Vector2(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue());
@@ -81,8 +77,5 @@ namespace UnityEngine.InputSystem.Controls
     }
 
     // A stick, pushed fully in a direction by its direction buttons.
-    public class StickControl : DpadControl
-    {
-        internal StickControl(string name) : base(name) { }
-    }
+    public class StickControl : DpadControl { }
 }

@@ -5,11 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public abstract class InputDevice
-    {
-        public string name { get; }
-        protected InputDevice(string name) { this.name = name; }
-    }
+    public abstract class InputDevice { }
 
     public static class InputSystem
     {
@@ -22,28 +18,26 @@ namespace UnityEngine.InputSystem
         // Null until the host plugs one in.
         public static Gamepad current { get; private set; }
 
-        public ButtonControl buttonSouth { get; } = new ButtonControl("buttonSouth");
-        public ButtonControl buttonEast { get; } = new ButtonControl("buttonEast");
-        public ButtonControl buttonWest { get; } = new ButtonControl("buttonWest");
-        public ButtonControl buttonNorth { get; } = new ButtonControl("buttonNorth");
-        public ButtonControl leftShoulder { get; } = new ButtonControl("leftShoulder");
-        public ButtonControl rightShoulder { get; } = new ButtonControl("rightShoulder");
-        public ButtonControl leftTrigger { get; } = new ButtonControl("leftTrigger");
-        public ButtonControl rightTrigger { get; } = new ButtonControl("rightTrigger");
-        public ButtonControl startButton { get; } = new ButtonControl("start");
-        public ButtonControl selectButton { get; } = new ButtonControl("select");
-        public ButtonControl leftStickButton { get; } = new ButtonControl("leftStickPress");
-        public ButtonControl rightStickButton { get; } = new ButtonControl("rightStickPress");
-        public DpadControl dpad { get; } = new DpadControl("dpad");
-        public StickControl leftStick { get; } = new StickControl("leftStick");
-        public StickControl rightStick { get; } = new StickControl("rightStick");
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
+        public ButtonControl buttonEast { get; } = new ButtonControl();
+        public ButtonControl buttonWest { get; } = new ButtonControl();
+        public ButtonControl buttonNorth { get; } = new ButtonControl();
+        public ButtonControl leftShoulder { get; } = new ButtonControl();
+        public ButtonControl rightShoulder { get; } = new ButtonControl();
+        public ButtonControl leftTrigger { get; } = new ButtonControl();
+        public ButtonControl rightTrigger { get; } = new ButtonControl();
+        public ButtonControl startButton { get; } = new ButtonControl();
+        public ButtonControl selectButton { get; } = new ButtonControl();
+        public ButtonControl leftStickButton { get; } = new ButtonControl();
+        public ButtonControl rightStickButton { get; } = new ButtonControl();
+        public DpadControl dpad { get; } = new DpadControl();
+        public StickControl leftStick { get; } = new StickControl();
+        public StickControl rightStick { get; } = new StickControl();
 
         // Rumble: the motor speeds asked for and whether haptics are paused (nothing shakes here).
         public float lowFrequencyMotorSpeed { get; private set; }
         public float highFrequencyMotorSpeed { get; private set; }
         public bool hapticsPaused { get; private set; }
-
-        Gamepad() : base("Gamepad") { }
 
         public void SetMotorSpeeds(float lowFrequency, float highFrequency) { lowFrequencyMotorSpeed = lowFrequency; highFrequencyMotorSpeed = highFrequency; }
         public void PauseHaptics() => hapticsPaused = true;
@@ -88,7 +82,7 @@ namespace UnityEngine.InputSystem
                 "dpad" => dpad, "leftStick" => leftStick, "rightStick" => rightStick, _ => null
             };
             for (int i = 1; i < parts.Length && c != null; i++) c = c.Child(parts[i]);
-            return c as ButtonControl ?? throw new System.ArgumentException($"The gamepad has no button '{path}'");
+            return c as ButtonControl ?? throw new System.ArgumentException($"A gamepad has no button '{path}'");
         }
 
         // Brings queued presses and releases in at the first look in a frame (or at its end): one change a button a frame,
@@ -112,7 +106,6 @@ namespace UnityEngine.InputSystem
     public class Mouse : InputDevice
     {
         public static Mouse current { get; } = new Mouse();
-        public ButtonControl leftButton { get; } = new KeyButtonControl("leftButton", KeyCode.Mouse0);
-        Mouse() : base("Mouse") { }
+        public ButtonControl leftButton { get; } = new KeyButtonControl(KeyCode.Mouse0);
     }
 }

@@ -7,7 +7,6 @@ using DG.Tweening;
 using TMPro;
 using Managers;
 using UnityEngine;
-using static RelicManager;
 using UnityEngine.InputSystem;
 using Spine.Unity;
 
