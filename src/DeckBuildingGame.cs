@@ -373,7 +373,7 @@ namespace DeckBuildingGame
 			}
 		}
 
-		public async Task FadeTo(float alpha, float speed)
+		public async Task FadeTo(float alpha, float speed = 1f)
 		{
 			List<Task> list = new List<Task>();
 			SpriteRenderer[] componentsInChildren = base.GetComponentsInChildren<SpriteRenderer>();

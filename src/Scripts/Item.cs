@@ -67,7 +67,7 @@ namespace DeckBuildingGame
                     RunManager.Instance.Shot += tmpL;
                     if (RunManager.Instance.Player.UnitView != null)
                     {
-                        RunManager.Instance.Player.UnitView.AddShotCap(tmpL);
+                        RunManager.Instance.Player.UnitView.AddShotCap(tmpL, true);
                         await Battle.Instance.SetShot(0, true, true);
                         for (int i = 0; i < RunManager.Instance.InitialShot; i++)
                         {
@@ -274,13 +274,13 @@ namespace DeckBuildingGame
                 {
                     for (int i = 0; i < Mathf.RoundToInt(lalalaData); i++)
                     {
-                        int idx = RunManager.Instance.StageCnt * 2 + (RunManager.Instance.Map.CurrentFloor < 7 ? -1 : 0);
-                        Debug.Log("index of talent is: " + idx);
-                        var hexTmp = RelicManager.Instance.hexConfigs.Where(h => h.Tier == 1 && h.Min <= idx && idx <= h.Max && RunManager.Instance.Items.All(it => it.Id != h.Talent) && string.IsNullOrEmpty(DataManager.Instance.Get<Talent_>(h.Talent).SkillID)).ToList();
+                        int idx2 = RunManager.Instance.StageCnt * 2 + (RunManager.Instance.Map.CurrentFloor < 7 ? -1 : 0);
+                        Debug.Log("index of talent is: " + idx2);
+                        var hexTmp = RelicManager.Instance.hexConfigs.Where(h => h.Tier == 1 && h.Min <= idx2 && idx2 <= h.Max && RunManager.Instance.Items.All(it => it.Id != h.Talent) && string.IsNullOrEmpty(DataManager.Instance.Get<Talent_>(h.Talent).SkillID)).ToList();
                         if (i == 0 && hexTmp.Count < 2)
                         {
                             RelicManager.Instance.Init(RunManager.Instance.HeroColor);
-                            hexTmp = RelicManager.Instance.hexConfigs.Where(h => h.Tier == 1 && h.Min <= idx && idx <= h.Max && RunManager.Instance.Items.All(it => it.Id != h.Talent) && string.IsNullOrEmpty(DataManager.Instance.Get<Talent_>(h.Talent).SkillID)).ToList();
+                            hexTmp = RelicManager.Instance.hexConfigs.Where(h => h.Tier == 1 && h.Min <= idx2 && idx2 <= h.Max && RunManager.Instance.Items.All(it => it.Id != h.Talent) && string.IsNullOrEmpty(DataManager.Instance.Get<Talent_>(h.Talent).SkillID)).ToList();
                         }
                         if (hexTmp.Count == 0) break;
                         int tmp = new PseudoRandomHelper(hexTmp.Select(h => h.Weight).ToList()).GetRandom(RunManager.Instance.随机卡牌奖励种子);

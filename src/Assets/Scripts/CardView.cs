@@ -1757,7 +1757,7 @@ namespace DeckBuildingGame
             await TaskHelper.Wait(currentMovement);
         }
 
-        public void ScaleTo(float scale, float delay)
+        public void ScaleTo(float scale, float delay = 0f)
         {
             ScaleClear();
             Vector3 startSca = transform.localScale;
@@ -1923,37 +1923,37 @@ namespace DeckBuildingGame
                 height -= (off.y + 0.07f);
             }
 
-            foreach (GameObject story in StoryList)
+            foreach (GameObject story2 in StoryList)
             {
-                Vector3 off = story.transform.Find("Quad").GetComponent<SpriteRenderer>().bounds.size;
-                story.transform.position = transform.position +
+                Vector3 off = story2.transform.Find("Quad").GetComponent<SpriteRenderer>().bounds.size;
+                story2.transform.position = transform.position +
                                            new Vector3(
                                                GetComponent<BoxCollider>().size.x * this.transform.lossyScale.x / 2 +
                                                off.x / 1.8f, height - off.y / 2,
                                                -15);
                 if (forCardInfo)
                 {
-                    story.transform.position = transform.position +
+                    story2.transform.position = transform.position +
                                                new Vector3(
                                                    GetComponent<BoxCollider>().size.x * this.transform.lossyScale.x / 2 +
                                                    off.x / 1.8f, height - off.y / 2,
                                                    -15);
                 }
-                else if (story.transform.position.x + off.x / 2 >=
+                else if (story2.transform.position.x + off.x / 2 >=
                          Camera.main.ViewportToWorldPoint(new Vector3(1, 0.5f)).x)
                 {
-                    story.transform.position = transform.position +
+                    story2.transform.position = transform.position +
                                                new Vector3(
                                                    -(GetComponent<BoxCollider>().size.x *
                                                      this.transform.lossyScale.x / 2 + off.x / 1.8f),
                                                    height - off.y / 2, -15);
                     if (AttachedCards != null && AttachedCards.Count > 0)
                     {
-                        story.transform.position += new Vector3(0, -3, 0);
+                        story2.transform.position += new Vector3(0, -3, 0);
                     }
                 }
 
-                if (StoryList.IndexOf(story) < StoryList.Count - 1)
+                if (StoryList.IndexOf(story2) < StoryList.Count - 1)
                 {
                     height -= (off.y + 0.07f);
                 }
@@ -1984,9 +1984,9 @@ namespace DeckBuildingGame
                     info.transform.position += new Vector3(0, requireOffset, 0);
                 }
 
-                foreach (GameObject story in StoryList)
+                foreach (GameObject story2 in StoryList)
                 {
-                    story.transform.position += new Vector3(0, requireOffset, 0);
+                    story2.transform.position += new Vector3(0, requireOffset, 0);
                 }
             }
         }

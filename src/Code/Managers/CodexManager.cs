@@ -1019,7 +1019,7 @@ namespace DeckBuildingGame
                 playerCharaSelectMenus[idx].SetActive(false);
                 MainMenuManager.Instance.lastTask = (playerCharaSelectMenus[idx].transform,
                     MainMenuManager.Instance.FadeOutAndMove(playerCharaSelectMenus[idx].transform, "right",
-                        duration: 0.2f, delay: 0.5f));
+                        false, 0.2f, 0.5f));
                 await MainMenuManager.Instance.lastTask.Item2;
             }
             else
@@ -1049,8 +1049,8 @@ namespace DeckBuildingGame
 
                 categoryMenu.SetActive(false);
                 MainMenuManager.Instance.lastTask = (categoryMenu.transform,
-                    MainMenuManager.Instance.FadeOutAndMove(categoryMenu.transform, "right", duration: 0.2f,
-                        delay: 0.5f));
+                    MainMenuManager.Instance.FadeOutAndMove(categoryMenu.transform, "right", false, 0.2f,
+                        0.5f));
                 await MainMenuManager.Instance.lastTask.Item2;
                 if (MainMenuManager.Instance.selectedState != MainMenuManager.SelectedState.CardSelected &&
                     MainMenuManager.Instance.selectedState != MainMenuManager.SelectedState.PillSelected &&

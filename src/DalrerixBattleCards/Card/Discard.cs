@@ -147,7 +147,7 @@ namespace DeckBuildingGame
 
 		public override async Task AreaHit(Unit source, Unit target)
 		{
-			await Hit(source, source, 0f, false);
+			await Hit(source, source);
 			bool isEnded = Battle.Instance.PlayerState == BattleState.End;
 			if (!isEnded)
 			{

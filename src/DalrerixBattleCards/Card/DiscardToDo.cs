@@ -52,7 +52,7 @@ namespace DeckBuildingGame
                     {
                         await Anim;
                     }
-                    await Battle.Instance.UseFromHand(targets[i]);
+                    await Battle.Instance.UseFromHand(targets[i], null, false);
                 }
                 else
                 {

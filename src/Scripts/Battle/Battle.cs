@@ -532,7 +532,7 @@ namespace DeckBuildingGame {
 
                     switch (enemy.Config.Landing) {
                         case "普通":
-                            await enemy.Spawn(pos);
+                            await enemy.Spawn(pos, false);
 
                             Vector3 pos1 = enemy.UnitView.OldPosition;
                             
@@ -541,13 +541,13 @@ namespace DeckBuildingGame {
                             break;
                         
                         case "不动":
-                            await enemy.Spawn(pos);
+                            await enemy.Spawn(pos, false);
                             enemy.UnitView.SetAnim("zhanli", 1, false);
                             break;
                         
                         case "隐藏":
                         case "幽灵隐藏":
-                            await enemy.Spawn(pos);
+                            await enemy.Spawn(pos, false);
                             enemy.UnitView.gameObject.SetActive(false);
                             break;
                     }

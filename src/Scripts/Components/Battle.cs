@@ -150,7 +150,7 @@ namespace DeckBuildingGame
                 {
                     if (summon.UnitView != null)
                     {
-                        await summon.Die(false, showFx:false);
+                        await summon.Die(false, skipAction: true);
                         i--;
                         continue;
                     }
@@ -253,16 +253,16 @@ namespace DeckBuildingGame
                         switch (rand)
                         {
                             case 0:
-                                await SwitchEnemy(Enemies[1], Enemies[2], isLeft: isLeft);
+                                await SwitchEnemy(Enemies[1], Enemies[2], 0.3f, isClockWise: isLeft);
                                 break;
                             case 1:
-                                await SwitchEnemy(Enemies[0], Enemies[2], isLeft: isLeft);
+                                await SwitchEnemy(Enemies[0], Enemies[2], 0.3f, isClockWise: isLeft);
                                 break;
                             case 2:
-                                await SwitchEnemy(Enemies[0], Enemies[1], isLeft: isLeft);
+                                await SwitchEnemy(Enemies[0], Enemies[1], 0.3f, isClockWise: isLeft);
                                 break;
                             default:
-                                await CircleEnemy(isLeft: isLeft);
+                                await CircleEnemy(0.3f, isClockWise: isLeft);
                                 break;
                         }
                     }

@@ -171,7 +171,7 @@ public class WorkShopDesUIController : MonoBehaviour
 
 	public Vector3 GetLeftPos(GameObject obj)
 	{
-		Vector3 vector = GetComponent<BoxCollider>().bounds.center + new Vector3(-(GetComponent<BoxCollider>().size.x * base.transform.lossyScale.x + GetQuadSize(obj).x) / 2f - xGap);
+		Vector3 vector = GetComponent<BoxCollider>().bounds.center + new Vector3(-(GetComponent<BoxCollider>().size.x * base.transform.lossyScale.x + GetQuadSize(obj).x) / 2f - xGap, 0f);
 		vector.z = -79f;
 		return vector;
 	}

@@ -52,7 +52,7 @@ public class Unit
 		IsDead = false;
 		DialogueCnt = 0;
 		HeroConfig = DataManager.Instance.Get<Hero_>(id);
-		Config = DataManager.Instance.Get<Unit_>(HeroConfig.Unit, log: true);
+		Config = DataManager.Instance.Get<Unit_>(HeroConfig.Unit, showDebugs: true);
 		Cost = Mathf.Max(HeroConfig.Cost, GameManager.Instance.每回合行动力回复);
 		MaxHp = HeroConfig.Hp;
 		CurHp = ((curHp != -1) ? curHp : MaxHp);
@@ -81,14 +81,14 @@ public class Unit
 	public async Task BattleEnd()
 	{
 		await Battle.Instance.SetBlood(0);
-		await Battle.Instance.SetShot(0, isBattleEnd: true);
-		Battle.Instance.SetCharm(0, isBattleEnd: true);
+		await Battle.Instance.SetShot(0, outOfBattle: true);
+		Battle.Instance.SetCharm(0, outOfBattle: true);
 		if (RunManager.Instance.HeroColor == "龙妹" && this == RunManager.Instance.Player && GetBuff("龙") != null)
 		{
 			UnitView.ShapeShiftPrefix = UnitView.ShapeShiftPrefix.Replace("long_", "");
 			UnitView.SetAnim("zhanli");
 		}
-		await Battle.Instance.SetSan(RunManager.Instance.San, isBattleEnd: true);
+		await Battle.Instance.SetSan(RunManager.Instance.San, outOfBattle: true);
 		if (RunManager.Instance.HeroColor == "盗贼")
 		{
 			Battle.Instance.CurWeaponShots[Battle.Instance.CurWeaponIndex] = Battle.Instance.WeaponShotCaps[Battle.Instance.CurWeaponIndex];
@@ -108,7 +108,7 @@ public class Unit
 			Debug.Log("战斗外弹药上限为：" + RunManager.Instance.Shot + "，记录弹药名字的数组长度：" + Battle.Instance.Ammos.Count + "，场景里弹药个数：" + RunManager.Instance.Player.UnitView.transform.Find("ShotPos").childCount);
 			if (Battle.Instance.ShotCap < RunManager.Instance.Shot)
 			{
-				UnitView.AddShotCap(RunManager.Instance.Shot - Battle.Instance.ShotCap);
+				UnitView.AddShotCap(RunManager.Instance.Shot - Battle.Instance.ShotCap, outOfBattle: true);
 			}
 			for (int j = 0; j < RunManager.Instance.InitialShot; j++)
 			{
@@ -444,7 +444,7 @@ public class Unit
 		}
 		if (isMinion)
 		{
-			UnitView.SetAnim("beizhaohuan", 1f, loop: true);
+			UnitView.SetAnim("beizhaohuan", 1f, isEndedWithStand: true);
 		}
 		else
 		{
@@ -1076,7 +1076,7 @@ public class Unit
 				Battle.Instance.浴火计数 += Mathf.FloorToInt(healAmount);
 				AchievementManager.Instance.OnHealSelf(Battle.Instance.浴火计数);
 			}
-			source.UnitView.AnimOnPoint("莫三治疗", source.UnitView.GetPoint("Hit"), substitude: true);
+			source.UnitView.AnimOnPoint("莫三治疗", source.UnitView.GetPoint("Hit"), isAttached: true);
 		}
 		if (card != null && source != null && source.Alive() && source.GetBuff("大口吃肉") != null)
 		{
@@ -1357,7 +1357,7 @@ public class Unit
 			GameObject.Find("Game/TopBar").GetComponent<Anim_FadeOut>().FadeOut();
 			if (Battle.Instance.Player.Id == "龙妹" && Battle.Instance.Player.GetBuff("龙") != null)
 			{
-				await Battle.Instance.Player.GetBuff("龙").UseMore(null, isForDragon: true);
+				await Battle.Instance.Player.GetBuff("龙").UseMore(null, anyTime: true);
 			}
 			for (int i = Battle.Instance.Player.Buffs.Count - 1; i >= 0; i--)
 			{
@@ -1378,7 +1378,7 @@ public class Unit
 					tail.UnitView.gameObject.SetActive(value: false);
 				}
 			}
-			UnitView.AnimationOnPoint("剑魔死亡", UnitView.GetPoint("Hit"), substitude: true);
+			UnitView.AnimationOnPoint("剑魔死亡", UnitView.GetPoint("Hit"), isAttached: true);
 			await Task.Delay(2000);
 			Battle.Instance.Player.RemoveBuff(Battle.Instance.Player.GetBuff("剑魔核心特效"));
 			await Task.Delay(1000);
@@ -1394,7 +1394,7 @@ public class Unit
 				{
 					await Battle.Instance.Player.RemoveBuff(Battle.Instance.Player.GetBuff("弩箭机关"));
 				}
-				await Battle.Instance.ChangeWeapon("", isForce: true);
+				await Battle.Instance.ChangeWeapon("", isTurnStart: true);
 				break;
 			case "巫女":
 				for (int k = Battle.Instance.Summons.Count - 1; k >= 0; k--)
@@ -1441,7 +1441,7 @@ public class Unit
 		{
 			if (Id == "龙妹" && GetBuff("龙") != null)
 			{
-				await GetBuff("龙").UseMore(null, isForDragon: true);
+				await GetBuff("龙").UseMore(null, anyTime: true);
 			}
 			UnitView.SwitchTo("si");
 		}
@@ -1521,11 +1521,11 @@ public class Unit
 		{
 			if (RunManager.Instance.HeroColor == "道士")
 			{
-				await Battle.Instance.SetShot(0, isBattleEnd: true);
+				await Battle.Instance.SetShot(0, outOfBattle: true);
 			}
 			else if (RunManager.Instance.HeroColor == "龙妹")
 			{
-				await Battle.Instance.SetSan(RunManager.Instance.San, isBattleEnd: true);
+				await Battle.Instance.SetSan(RunManager.Instance.San, outOfBattle: true);
 			}
 		}
 		if (!isFalseDead && !isFollower && !isSummon && Battle.Instance?.Config != null && Id != "狼王的肚子" && Id != "剑魔" && (Battle.Instance.Enemies.Count == 0 || GetBuff("领袖") != null || GetBuff("多头怪") != null) && !string.IsNullOrEmpty(Battle.Instance.Config.Type) && Battle.Instance.Config.Type != "精锐")
@@ -1599,7 +1599,7 @@ public class Unit
 		}
 		if (this != Battle.Instance.Player && !skipAction)
 		{
-			UnitView.GetComponent<Anim_FadeOut>().FadeOut(destroyAfter: false);
+			UnitView.GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: false);
 			if (UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>() != null)
 			{
 				Material[] sharedMaterials = UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>()
@@ -1623,7 +1623,7 @@ public class Unit
 			{
 				foreach (Enemy dragonTail in Battle.Instance.DragonTails)
 				{
-					dragonTail.UnitView.GetComponent<Anim_FadeOut>().FadeOut(destroyAfter: false);
+					dragonTail.UnitView.GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: false);
 					if (dragonTail.UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>() != null)
 					{
 						Material[] sharedMaterials = dragonTail.UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>()
@@ -1670,13 +1670,13 @@ public class Unit
 			Vector3 oldPosition = Battle.Instance.Player.UnitView.OldPosition;
 			Battle.Instance.Player.UnitView.transform.position = new Vector3(50f, 0f, 0f);
 			RunManager.Instance.BlackCurtain.GetComponent<AlphaController>().FadeTo(0f);
-			await TaskHelper.WaitEvent(Battle.Instance.Enemies[0].UnitView.SetAnim("tuchu", 1f, loop: true), "hit");
+			await TaskHelper.WaitEvent(Battle.Instance.Enemies[0].UnitView.SetAnim("tuchu", 1f, isEndedWithStand: true), "hit");
 			Battle.Instance.Player.UnitView.transform.position = oldPosition + (point - oldPosition) * 1.15f;
 			Battle.Instance.Player.UnitView.SetAnim("si");
 			Battle.Instance.Player.UnitView.transform.DOBlendableScaleBy(new Vector3(0.45f, 0.45f, 0f), 0.18f);
 			await Battle.Instance.Player.UnitView.MoveTo(oldPosition, 0.18f);
 			await TaskHelper.Wait(0.7f);
-			Battle.Instance.Player.UnitView.SetAnim("silezaizhanqilai", 1f, loop: true);
+			Battle.Instance.Player.UnitView.SetAnim("silezaizhanqilai", 1f, isEndedWithStand: true);
 		}
 		else if (Id == "国王飞升")
 		{
@@ -1714,7 +1714,7 @@ public class Unit
 			{
 				particle.Stop();
 			}
-			ghost.UnitView.GetComponent<Anim_FadeOut>().FadeOut(destroyAfter: false);
+			ghost.UnitView.GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: false);
 			if (ghost.UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>() != null)
 			{
 				Material[] sharedMaterials = ghost.UnitView.transform.Find("Avatar").Find("Spine").GetComponent<MeshRenderer>()
@@ -1880,14 +1880,14 @@ public class Unit
 			GameObject summaryPanel = GameObject.Find("SummaryPanel");
 			if (summaryPanel != null)
 			{
-				summaryPanel.GetComponent<SummaryController>().Show(showWinner: false, true, RunManager.Instance.StageCnt == 4 && isTopAscension, title);
+				summaryPanel.GetComponent<SummaryController>().Show(isVictory: false, true, RunManager.Instance.StageCnt == 4 && isTopAscension, title);
 			}
 			RunManager.Instance.result = ((Battle.Instance.PlayerState == BattleState.End) ? RunResult.End : RunResult.Lose);
 			SaveHelper.AbandonRun();
 		}
 	}
 
-	public async Task AddBuff(string id, int cnt, int counter = 0, bool isForBowl = false, bool skipProtection = false)
+	public async Task AddBuff(string id, int cnt = 1, int counter = 0, bool isForBowl = false, bool skipProtection = false)
 	{
 		if (this == RunManager.Instance.Player && Battle.Instance.PlayerState == BattleState.End)
 		{
@@ -1901,7 +1901,7 @@ public class Unit
 			}
 			return;
 		}
-		Buff_ buffConfig = DataManager.Instance.Get<Buff_>(id, log: true);
+		Buff_ buffConfig = DataManager.Instance.Get<Buff_>(id, showDebugs: true);
 		if (id == "潜行的说明")
 		{
 			if (Config.Name == DataManager.GetTextForCurLangById("敖雨"))
@@ -2146,7 +2146,7 @@ public class Unit
 					card.CardView.ReleaseCard();
 					continue;
 				}
-				Card_ clawConfig = DataManager.Instance.Get<Card_>("爪击", log: true);
+				Card_ clawConfig = DataManager.Instance.Get<Card_>("爪击", showDebugs: true);
 				Card clawCard = Battle.InitCardType(clawConfig.Type);
 				clawCard.Id = clawConfig.id;
 				clawCard.OldCard = card;
@@ -2165,7 +2165,7 @@ public class Unit
 				if (Buffs.Contains(item) && item.IsValidTrigger("变龙后"))
 				{
 					Debug.Log(item.Id + "is causing dragon form");
-					await item.UseMore(null, isForDragon: true);
+					await item.UseMore(null, anyTime: true);
 				}
 			}
 		}

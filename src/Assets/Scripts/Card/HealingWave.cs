@@ -21,7 +21,7 @@ namespace DeckBuildingGame
                 return;
             }
             PlayFireAnim(source);
-            if (!string.IsNullOrEmpty(EfxConfig.HitPosition) && IsHitPositionNeedTarget(EfxConfig.HitPosition))
+            if (!string.IsNullOrEmpty(EfxConfig.HitPosition) && IsHitPositionNeedTarget(EfxConfig.HitPosition, false))
             {
                 if (HitIdx == 0 || !EfxConfig.SingleShot)
                 {

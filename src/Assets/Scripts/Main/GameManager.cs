@@ -614,7 +614,7 @@ namespace DeckBuildingGame
                     if (Battle.Instance != null && Battle.Instance.Hand != null)
                     {
                         Battle.Instance.HoverHand = null;
-                        Battle.Instance.RefreshHand(animDur: 0.4f, aline: false);
+                        Battle.Instance.RefreshHand(delay: 0.4f, isDrawing: false);
                         foreach (var skillbtn in Battle.Instance.SkillBtns)
                         {
                             skillbtn.transform.localScale = Vector3.one;
@@ -634,7 +634,7 @@ namespace DeckBuildingGame
                             Battle.Instance.HoverHand = Battle.Instance.Hand[0];
                         }
                     }
-                    Battle.Instance.RefreshHand(animDur: 0.4f, aline: false);
+                    Battle.Instance.RefreshHand(delay: 0.4f, isDrawing: false);
                 }
             }
 

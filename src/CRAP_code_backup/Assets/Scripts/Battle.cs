@@ -705,7 +705,7 @@ namespace DeckBuildingGame
                 }
                 
                 var conductCard = cardInfoTuple.Item1;
-                await StretchHand(conductCard);
+                await StretchHand(conductCard, false);
                 await TaskHelper.Wait(0.12f);
                 var conductUseTask =
                     cardInfoTuple.Item1.Use(Player, cardInfoTuple.Item2, true);
@@ -785,8 +785,8 @@ namespace DeckBuildingGame
                         {
                             count += newList.Count(p => i >= p);
                         }
-                        tasks.Add(Hand[i].CardView.MoveTo(GetHandPosition(i, Hand.Count, count, isShadowMode:true, newList.Count) + RunManager.Instance.BottomUI.transform.Find("Mid").transform.position - new Vector3(-7.5f, -4.5f, 0.35f),
-                        GetHandRotation(i, Hand.Count, count,isShadowMode:true, newList.Count), cardDelay, Ease.OutExpo));
+                        tasks.Add(Hand[i].CardView.MoveTo(GetHandPosition(i, Hand.Count, count, change:true, newList.Count) + RunManager.Instance.BottomUI.transform.Find("Mid").transform.position - new Vector3(-7.5f, -4.5f, 0.35f),
+                        GetHandRotation(i, Hand.Count, count,change:true, newList.Count), cardDelay, Ease.OutExpo));
                     }
                     else
                     {

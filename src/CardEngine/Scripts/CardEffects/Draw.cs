@@ -24,7 +24,7 @@ namespace DeckBuildingGame
             }
             for (var i = 0; i < drawCnt; i++)
             {
-                await Battle.Instance.DrawHand(exceptId: Config.Data2);
+                await Battle.Instance.DrawHand(drawData: Config.Data2);
             }
             var targets = GetTargets(source, target);
             foreach (var v in targets)

@@ -13,7 +13,7 @@ namespace DeckBuildingGame
             }
             for (var i = 0; i < drawCnt; i++)
             {
-                await Battle.Instance.DrawHand(updateOnly: true);
+                await Battle.Instance.DrawHand(isUpdate: true);
             }
             var targets = GetTargets(source, target);
             foreach (var v in targets)

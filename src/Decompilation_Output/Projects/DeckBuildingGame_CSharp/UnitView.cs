@@ -2339,8 +2339,8 @@ namespace DeckBuildingGame
             return transform.Find("Avatar").Find("Spine").Find("SkeletonUtility-SkeletonRoot").Find("root").Find("fashedian").position;
         }
 
-        public async Task MoveTo(Vector3 position, float delay, Ease ease = Ease.Linear,
-            bool autoScaleChange = true)
+        public async Task MoveTo(Vector3 position, float delay = 0.2f, Ease ease = Ease.Linear,
+            bool autoScaleChange = true, bool switchIdle = false)
         {
             if (CurrentAnim != null)
             {
@@ -2371,10 +2371,11 @@ namespace DeckBuildingGame
                 delay).SetEase(ease);
             await TaskHelper.Wait(CurrentAnim);
             CurrentAnim = null;
+            if (switchIdle) SwitchTo("Idle");
         }
 
         public async Task JumpTo(Vector3 position, float height, float delay, Ease ease = Ease.Linear,
-            bool autoScaleChange = true)
+            bool autoScaleChange = true, bool switchIdle = true)
         {
             if (CurrentAnim != null)
             {
@@ -2405,11 +2406,11 @@ namespace DeckBuildingGame
                     , delay)
                 .SetEase(ease);
             await TaskHelper.Wait(CurrentAnim);
-            SwitchTo("Idle");
+            if (switchIdle) SwitchTo("Idle");
         }
 
         public async Task CircleTo(Vector3 position, float delay, bool isClockWise,
-            bool autoScaleChange = true)
+            bool autoScaleChange = true, bool oldPos = true)
         {
             if (CurrentAnim != null)
             {
@@ -2448,7 +2449,7 @@ namespace DeckBuildingGame
                 .SetEase(Ease.Linear);
             await TaskHelper.Wait(CurrentAnim);
             transform.position = position;
-            OldPosition = position;
+            if (oldPos) OldPosition = position;
             CurrentAnim = null;
         }
 
@@ -3034,7 +3035,7 @@ namespace DeckBuildingGame
             await Task.WhenAll(AnimIcons);
         }
 
-        public void AddShotCap(int shot, bool outOfBattle)
+        public void AddShotCap(int shot, bool outOfBattle = false)
         {
             Transform shotPos = transform.Find("ShotPos");
             for (var i = 0; i < shot; i++)

@@ -219,10 +219,10 @@ public class BonfireManager : MonoBehaviour
             break;
         }
         case "洞窟":
-            RunManager.Instance.InitCardRewards(upgrade: true);
+            RunManager.Instance.InitCardRewards(isInCave: true);
             RunManager.Instance.PlayerAnim("领悟");
             RunManager.Instance.DrawTcs = new TaskCompletionSource<bool>();
-            RunManager.Instance.ShowCardRewards(onlyUpgrade: false);
+            RunManager.Instance.ShowCardRewards(不能放弃: false);
             await RunManager.Instance.DrawTcs.Task;
             RunManager.Instance.DrawTcs = null;
             break;
@@ -255,10 +255,10 @@ public class BonfireManager : MonoBehaviour
         }
         case "渡口":
             RunManager.Instance.ExtraDrawCnt = (RunManager.Instance.NerfBonFire ? 2 : 3);
-            RunManager.Instance.InitCardRewards(upgrade: false);
+            RunManager.Instance.InitCardRewards(isInCave: false);
             RunManager.Instance.PlayerAnim("领悟");
             RunManager.Instance.DrawTcs = new TaskCompletionSource<bool>();
-            RunManager.Instance.ShowCardRewards(onlyUpgrade: false);
+            RunManager.Instance.ShowCardRewards(不能放弃: false);
             await RunManager.Instance.DrawTcs.Task;
             RunManager.Instance.DrawTcs = null;
             break;
@@ -447,7 +447,7 @@ public class BonfireManager : MonoBehaviour
             RunManager.Instance.score += int.Parse(GameManager.GetSystemData("其他地点"));
             if (GameManager.Instance.联机模式)
             {
-                SteamManager.Instance.广播分数(RunManager.Instance.score, GameManager.Instance.联机index, bFirst: false);
+                SteamManager.Instance.广播分数(RunManager.Instance.score, GameManager.Instance.联机index, 更新所有人: false);
             }
             RunManager.Instance.Map.NextFloor();
             RunManager.Instance.Map.RoadPicking = true;
@@ -551,7 +551,7 @@ public class BonfireManager : MonoBehaviour
         {
             RunManager.Instance.InitCardRewards();
             RunManager.Instance.DrawTcs = new TaskCompletionSource<bool>();
-            RunManager.Instance.ShowCardRewards(onlyUpgrade: false);
+            RunManager.Instance.ShowCardRewards(不能放弃: false);
             await RunManager.Instance.DrawTcs.Task;
             RunManager.Instance.DrawTcs = null;
         }
@@ -581,15 +581,15 @@ public class BonfireManager : MonoBehaviour
         IsShowed = false;
         if (Id != "Buddhist")
         {
-            base.transform.Find("Root").GetComponent<Anim_FadeOut>().FadeOut(destroy: true);
+            base.transform.Find("Root").GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: true);
         }
         else
         {
-            base.transform.Find("Root1").GetComponent<Anim_FadeOut>().FadeOut(destroy: true);
-            base.transform.Find("Root2").GetComponent<Anim_FadeOut>().FadeOut(destroy: true);
-            base.transform.Find("Root3").GetComponent<Anim_FadeOut>().FadeOut(destroy: true);
+            base.transform.Find("Root1").GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: true);
+            base.transform.Find("Root2").GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: true);
+            base.transform.Find("Root3").GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: true);
         }
-        RunManager.Instance.Map.transform.Find("Background").GetComponent<Anim_FadeOut>().FadeOut(destroy: true);
+        RunManager.Instance.Map.transform.Find("Background").GetComponent<Anim_FadeOut>().FadeOut(falseAfterComplete: true);
         return Task.CompletedTask;
     }
 }

@@ -37,7 +37,7 @@ namespace DeckBuildingGame
 
         public async Task SummonBackToPos(Unit summon)
         {
-            summon.UnitView.SetAnim("yidong", on : false);
+            summon.UnitView.SetAnim("yidong", isEndedWithStand: false);
             await summon.UnitView.MoveTo(summon.UnitView.OldPosition);
             summon.UnitView.SetAnim("zhanli");
         }

@@ -23,7 +23,7 @@ namespace DeckBuildingGame
             CurrentShake = null;
         }
 
-        public async Task CameraShake(float duration, float strength, int vibrato)
+        public async Task CameraShake(float duration, float strength, int vibrato = 10)
         {
             if(!GameManager.Instance.IsScreenShake)
             {

@@ -319,8 +319,8 @@ namespace DeckBuildingGame
             if(GameManager.Instance.联机模式)
             {
                 SteamManager.Instance.currentLobby.Value.SendChatString(",RunStartFinished");
-                SteamManager.Instance.广播血量(Player.CurHp,GameManager.Instance.联机index,extraSkill:true);
-                SteamManager.Instance.广播分数(Instance.score,GameManager.Instance.联机index,extraSkill:true);
+                SteamManager.Instance.广播血量(Player.CurHp,GameManager.Instance.联机index,更新所有人:true);
+                SteamManager.Instance.广播分数(Instance.score,GameManager.Instance.联机index,更新所有人:true);
             }
             种子文本.text = GameManager.Instance.显示的随机数种子;
             foreach(var item in 自定义特效){
@@ -965,11 +965,11 @@ namespace DeckBuildingGame
         {
             if (Player.UnitView == null)
             {
-                if (HeroColor == "侍卫")await Player.Spawn(Camera.main.ViewportToWorldPoint(new Vector3(-0.12f,1.2f,0)));
-                else if (HeroColor == "道士")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position + new Vector3(-6, 0, 0));
-                else if (HeroColor == "巫女")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position + new Vector3(0,0,30+Camera.main.WorldToViewportPoint(new Vector3(0,GameObject.Find("PlayerPosition").transform.position.y,0)).y));
-                else if (HeroColor == "龙妹")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position);
-                else await Player.Spawn(GameObject.Find("PlayerPosition").transform.position);
+                if (HeroColor == "侍卫")await Player.Spawn(Camera.main.ViewportToWorldPoint(new Vector3(-0.12f,1.2f,0)), true);
+                else if (HeroColor == "道士")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position + new Vector3(-6, 0, 0), true);
+                else if (HeroColor == "巫女")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position + new Vector3(0,0,30+Camera.main.WorldToViewportPoint(new Vector3(0,GameObject.Find("PlayerPosition").transform.position.y,0)).y), true);
+                else if (HeroColor == "龙妹")await Player.Spawn(GameObject.Find("PlayerPosition").transform.position, true);
+                else await Player.Spawn(GameObject.Find("PlayerPosition").transform.position, true);
                 Player.UnitView.OldPosition=GameObject.Find("PlayerPosition").transform.position+ new Vector3(0,0,30+Camera.main.WorldToViewportPoint(new Vector3(0,GameObject.Find("PlayerPosition").transform.position.y,0)).y);
                 Player.UnitView.UpdateScale();
                 if (HeroColor == "道士")
@@ -1101,7 +1101,7 @@ namespace DeckBuildingGame
             }
             else
             {
-                if (Player.UnitView != null)await Player.Die(leaveQuietly: true);
+                if (Player.UnitView != null)await Player.Die(isFalseDead: true);
                 if (Map.CurrentFloor >= 3 && MusicPartCnt < 1)MusicPartCnt = 1;
                 if (Map.CurrentFloor >= 8 && MusicPartCnt < 2)MusicPartCnt = 2;
                 SettingManager.Instance.SetInnerVolumnRatio(bonfireMusicRatio);
@@ -2271,7 +2271,7 @@ namespace DeckBuildingGame
             foreach (var item in Effects)await item.Obtained();
         }
 
-        public async void SetCrystal(int deltaCrystal,Vector3 startPos, bool isInitial = false)
+        public async void SetCrystal(int deltaCrystal,Vector3 startPos = default, bool isInitial = false)
         {
             if(deltaCrystal>0&&!isInitial)SfxManager.Instance.PlaySfx("捡起钱");
             Debug.Log("碎银变动：" + deltaCrystal);

@@ -12,7 +12,7 @@ namespace DeckBuildingGame
             List<string> allCardNames = new List<string>();
             while (allCardNames.Count < int.Parse(Config.Data))
             {
-                string cardInfo = RunManager.Instance.ObtainCard("掉落", allCardNames,"先祖牌",cantDup:false, noSpark:true);
+                string cardInfo = RunManager.Instance.ObtainCard("掉落", allCardNames,"先祖牌",isBonus:false, forceNotUpdated:true, forceAncestor:true);
                 if (Config.Data3 == "+")
                 {
                     cardInfo += "+";
@@ -26,7 +26,7 @@ namespace DeckBuildingGame
             Debug.Log(Config.Data2+", "+showText);
             DisplayManager.Instance.TitleText.text = showText;
             RunManager.Instance.IsTopUILocked = true;
-            DisplayManager.Instance.CreateAndShow(allCardNames.Select(cardName=>new CardInfo(cardName)).ToList(),cantDup: true,predictCnt: int.Parse(Config.Data));
+            DisplayManager.Instance.CreateAndShow(allCardNames.Select(cardName=>new CardInfo(cardName)).ToList(),1, false, int.Parse(Config.Data), false, false, true);
             List<Card> pickResult = await DisplayManager.Instance.PickComplete();
             RunManager.Instance.IsTopUILocked = false;
             Card pickCard = Battle.CreateCard(pickResult[0].Id);

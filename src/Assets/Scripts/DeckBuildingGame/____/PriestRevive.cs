@@ -32,7 +32,7 @@ namespace DeckBuildingGame
                 aliveEnemy.UnitView.transform.Find("Avatar").Find("Spine").GetComponent<OrbController>()
                     .ScaleUp();
                 aliveEnemy.ShowIntent();
-                aliveEnemy.UnitView.SwitchTo();
+                aliveEnemy.UnitView.SwitchTo("Idle");
                 Battle.Instance.Ghosts.Remove(aliveEnemy);
                 Battle.Instance.Enemies.Add(aliveEnemy);
                 Battle.Instance.Enemies.Sort((em1, em2) =>

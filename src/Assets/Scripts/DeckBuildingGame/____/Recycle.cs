@@ -25,7 +25,7 @@ namespace DeckBuildingGame
                         cardPos.z = 10f;
                         card.Spawn(cardPos);
                         Battle.Instance.AddHand(card);
-                        Battle.Instance.RefreshHand(refreshInterval: 0.15f, usePile: true);
+                        Battle.Instance.RefreshHand(delay: 0.15f, isDrawing: true);
                         await TaskHelper.Wait(0.15f);
                     }
                 }

@@ -77,7 +77,7 @@ namespace DeckBuildingGame
                         RunManager.Instance.Shot += add;
                         if (RunManager.Instance.Player.UnitView != null)
                         {
-                            RunManager.Instance.Player.UnitView.AddShotCap(add);
+                            RunManager.Instance.Player.UnitView.AddShotCap(add, true);
                             await Battle.Instance.SetShot(0, true, true);
                             for (int j = 0; j < RunManager.Instance.InitialShot; j++)
                             {

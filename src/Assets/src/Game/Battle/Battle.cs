@@ -271,14 +271,14 @@ namespace DeckBuildingGame
             Player.UnitView.RefreshShot();
         }
 
-        public async Task FireShot()
+        public async Task FireShot(float delay = 0f)
         {
             Debug.Log("Is firing a shot and ammo count is: " + Ammos.Count);
             if (Ammos.Count == 0)
             {
                 return;
             }
-            await Player.UnitView.FireShot();
+            await Player.UnitView.FireShot(delay);
             if (Player.GetBuff(Ammos[0]) != null)
             {
                 Debug.Log("ammo buff before is: " + Player.GetBuff(Ammos[0]).Id);

@@ -1554,7 +1554,7 @@ namespace DeckBuildingGame
             return list;
         }
         
-        public virtual List<Unit> GetTargets(Unit source, Unit target)
+        public virtual List<Unit> GetTargets(Unit source, Unit target = null)
         {
             string targetType = Config.Target;
             

@@ -344,7 +344,7 @@ namespace DeckBuildingGame
 			this.DrawCntInc = 0;
 			while (this.ReturnPile.Count > 0)
 			{
-				Card item2 = this.CreateCard(this.ReturnPile[0], true);
+				Card item2 = Battle.CreateCard(this.ReturnPile[0], true);
 				this.ReturnPile.RemoveAt(0);
 				item2.Born(null);
 				item2.Spawn(this.GetHandPosition(this.Hand.Count, this.Hand.Count + 1, 0, false, 0), null);
@@ -424,7 +424,7 @@ namespace DeckBuildingGame
 					if (flag35)
 					{
 						ItemManager.Instance.TriggerGlow(item3.Id);
-						Card card2 = this.CreateCard(item3.Config.MegaBattleCry, false);
+						Card card2 = Battle.CreateCard(item3.Config.MegaBattleCry, false);
 						card2.Born(null);
 						card2.IsAncestor = true;
 						await card2.Use(this.Player, null, false);
@@ -435,7 +435,7 @@ namespace DeckBuildingGame
 				if (flag36)
 				{
 					ItemManager.Instance.TriggerGlow(item4.Id);
-					Card card3 = this.CreateCard(item4.Config.MegaBattleCry, false);
+					Card card3 = Battle.CreateCard(item4.Config.MegaBattleCry, false);
 					card3.Born(null);
 					card3.IsAncestor = true;
 					await card3.Use(this.Player, null, false);
@@ -446,7 +446,7 @@ namespace DeckBuildingGame
 					if (flag37)
 					{
 						ItemManager.Instance.TriggerGlow(item5.Id);
-						Card card4 = this.CreateCard(item5.Config.BattleCry, false);
+						Card card4 = Battle.CreateCard(item5.Config.BattleCry, false);
 						card4.Born(null);
 						card4.IsAncestor = true;
 						await card4.Use(this.Player, null, false);
@@ -525,7 +525,7 @@ namespace DeckBuildingGame
 					bool flag35 = !string.IsNullOrEmpty(eff.Config.BattleCry);
 					if (flag35)
 					{
-						Card card5 = this.CreateCard(eff.Config.BattleCry, false);
+						Card card5 = Battle.CreateCard(eff.Config.BattleCry, false);
 						card5.Born(null);
 						card5.IsAncestor = true;
 						await card5.Use(this.Player, null, false);
@@ -730,7 +730,7 @@ namespace DeckBuildingGame
 			{
 				if (Utils.检查HeroIdx<int>(GameManager.Instance.TutorialSteps, 0))
 				{
-					List<int> tutorialSteps = GameManager.Instance.TutorialSteps;
+					int[] tutorialSteps = GameManager.Instance.TutorialSteps;
 					int num10 = GameManager.Instance.HeroIdx();
 					int num11 = tutorialSteps[num10];
 					tutorialSteps[num10] = num11 + 1;

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>Starts the game as the stand-in player does, in a fresh data folder, and runs frames faster than real time.</summary>
+    public sealed class GameHost : IDisposable
+    {
+        public readonly string DataDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+
+        public GameHost(string scene = "Main", string dataDir = null)
+        {
+            if (dataDir != null) DataDir = dataDir;
+            Directory.CreateDirectory(DataDir);
+            Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
+            UnityEngine.Debug.LogTarget = _ => { };
+            EngineLoop.Reset();
+            EngineLoop.Boot(scene);
+        }
+
+        /// <summary>Runs frames until the condition holds; fails after the given game seconds.</summary>
+        public void RunUntil(Func<bool> condition, float seconds = 30, string what = "condition")
+        {
+            for (int i = 0; i < seconds * 60; i++)
+            {
+                if (condition()) return;
+                EngineLoop.Frame();
+            }
+            Assert.True(condition(), $"timed out waiting for {what}; exceptions: {string.Join("\n", EngineLoop.Exceptions)}");
+        }
+
+        public void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) EngineLoop.Frame(); }
+
+        public static GameObject Find(string path) => GameObject.Find(path);
+
+        /// <summary>Pointer over the object, Mouse0 down one frame and up the next, as the player's click.</summary>
+        public void Click(GameObject go)
+        {
+            UnityEngine.Input.SetPointer(go);
+            EngineLoop.Frame();
+            UnityEngine.Input.PressKey(KeyCode.Mouse0); EngineLoop.Frame();
+            UnityEngine.Input.ReleaseKey(KeyCode.Mouse0); EngineLoop.Frame();
+        }
+
+        public void Key(KeyCode k)
+        {
+            UnityEngine.Input.PressKey(k); EngineLoop.Frame();
+            UnityEngine.Input.ReleaseKey(k); EngineLoop.Frame();
+        }
+
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
