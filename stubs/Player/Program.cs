@@ -111,7 +111,7 @@ static class Program
 
     static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
-    /// <summary>What the screen holds: active objects with text (TextMesh Pro, UI text) or a sprite.</summary>
+    /// <summary>What the screen holds: active objects with text (TextMesh Pro) or a sprite.</summary>
     static List<(string path, string text)> ScreenItems()
     {
         var list = new List<(string, string)>();
@@ -119,10 +119,8 @@ static class Program
             foreach (var g in Walk(root))
             {
                 var tmp = g.GetComponents<TMPro.TMP_Text>().FirstOrDefault(t => t.enabled);
-                var ui = g.GetComponents<UnityEngine.UI.Text>().FirstOrDefault(t => t.enabled);
                 var sr = g.GetComponents<SpriteRenderer>().FirstOrDefault(s => s.enabled && s.sprite != null);
                 if (tmp != null && !string.IsNullOrWhiteSpace(tmp.text)) list.Add((PathOf(g.transform), $"\"{tmp.text}\""));
-                else if (ui != null && !string.IsNullOrWhiteSpace(ui.text)) list.Add((PathOf(g.transform), $"\"{ui.text}\""));
                 else if (sr != null) list.Add((PathOf(g.transform), $"[{sr.sprite.name}]"));
             }
         return list;

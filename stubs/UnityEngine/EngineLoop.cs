@@ -287,6 +287,13 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string name, LoadSceneMode mode) => EngineLoop.RequestScene(name);
         public static AsyncOperation LoadSceneAsync(string name) => EngineLoop.RequestScene(name);
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => EngineLoop.RequestScene(name);
-        internal static void RaiseLoaded(string name) => sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Single);
+        internal static void RaiseLoaded(string name)
+        {
+            foreach (Action<Scene, LoadSceneMode> h in sceneLoaded?.GetInvocationList() ?? new Delegate[0])
+            {
+                try { h(new Scene { name = name }, LoadSceneMode.Single); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
     }
 }
