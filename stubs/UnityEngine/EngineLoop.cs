@@ -230,16 +230,20 @@ namespace UnityEngine
             foreach (var (m, a) in inits) if (a.loadType == RuntimeInitializeLoadType.AfterSceneLoad) m.Invoke(null, null);
         }
 
-        /// <summary>Destroys every object (the persistent ones too) and clears pending work: a fresh start for a test.</summary>
+        /// <summary>Destroys every object of the scenes (the persistent ones too) and clears pending work: a fresh start
+        /// for a test. Persistent objects the game's code made itself (singletons made in static constructors, which run
+        /// once a process) stay, as the statics that hold them do.</summary>
         public static void Reset()
         {
-            foreach (var r in roots.ToList()) DestroyNow(r);
-            roots.Clear(); coroutines.Clear(); destroyQueue.Clear(); timedDestroys.Clear();
+            foreach (var r in roots.ToList()) if (!r.persistent || r.fromFile) DestroyNow(r);
+            roots.RemoveAll(r => r.destroyed); coroutines.Clear(); destroyQueue.Clear(); timedDestroys.Clear();
             pendingScene = null; pendingOp = null; Exceptions.Clear();
             Time.timeScale = 1;
             context.Clear();
             Input.Reset();
             InputSystem.Gamepad.Unplug();
+            foreach (var t in DG.Tweening.TweenManager.Snapshot()) t.Kill(false);
+            if (Steamworks.SteamClient.IsValid) Steamworks.SteamClient.Shutdown();
         }
 
         sealed class FrameContext : SynchronizationContext

@@ -209,7 +209,7 @@ namespace UnityEngine
         public static Color operator *(Color c, Color d) => new Color(c.r * d.r, c.g * d.g, c.b * d.b, c.a * d.a);
         public static Color operator +(Color c, Color d) => new Color(c.r + d.r, c.g + d.g, c.b + d.b, c.a + d.a);
         public static Color operator -(Color c, Color d) => new Color(c.r - d.r, c.g - d.g, c.b - d.b, c.a - d.a);
-        public static bool operator ==(Color c, Color d) => c.Equals(d);
+        public static bool operator ==(Color c, Color d) { float r = c.r - d.r, g = c.g - d.g, b = c.b - d.b, a = c.a - d.a; return r * r + g * g + b * b + a * a < 9.99999944E-11f; }
         public static bool operator !=(Color c, Color d) => !c.Equals(d);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;

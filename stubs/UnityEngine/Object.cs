@@ -101,6 +101,7 @@ namespace UnityEngine
         internal bool isAsset;
         internal bool placeholder;
         internal bool persistent;
+        internal bool fromFile;
         internal bool released;
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
@@ -432,7 +433,7 @@ namespace UnityEngine
 
         public static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, placeholder = src.placeholder };
+            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, placeholder = src.placeholder, fromFile = src.fromFile };
             go.activeSelfFlag = src.activeSelfFlag;
             map[src] = go;
             map[src.transform] = go.transform;

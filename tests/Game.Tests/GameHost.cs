@@ -12,9 +12,12 @@ namespace Game.Tests
     public sealed class GameHost : IDisposable
     {
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+        readonly bool ownsDataDir;
 
+        /// <summary>A given data folder is the caller's (kept on Dispose, e.g. for a second start on it); a fresh one is deleted.</summary>
         public GameHost(string scene = "Main", string dataDir = null)
         {
+            ownsDataDir = dataDir == null;
             if (dataDir != null) DataDir = dataDir;
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
@@ -56,7 +59,7 @@ namespace Game.Tests
         public void Dispose()
         {
             EngineLoop.Reset();
-            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+            if (ownsDataDir) try { Directory.Delete(DataDir, true); } catch (IOException) { }
         }
     }
 }
