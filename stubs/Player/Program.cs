@@ -118,9 +118,9 @@ static class Program
         foreach (var root in SceneManager.GetActiveScene().GetRootGameObjects())
             foreach (var g in Walk(root))
             {
-                var tmp = g.GetComponents<TMPro.TMP_Text>().FirstOrDefault(t => t.enabled);
-                var sr = g.GetComponents<SpriteRenderer>().FirstOrDefault(s => s.enabled && s.sprite != null);
-                if (tmp != null && !string.IsNullOrWhiteSpace(tmp.text)) list.Add((PathOf(g.transform), $"\"{tmp.text}\""));
+                var tmp = g.GetComponents<TMPro.TMP_Text>().FirstOrDefault(t => t.enabled && t.color.a > 0.01f);
+                var sr = g.GetComponents<SpriteRenderer>().FirstOrDefault(s => s.enabled && s.sprite != null && s.color.a > 0.01f);
+                if (tmp != null && !string.IsNullOrWhiteSpace(tmp.text)) list.Add((PathOf(g.transform), $"\"{tmp.text}\"" + (tmp.color == Color.gray ? " (grey)" : "")));
                 else if (sr != null) list.Add((PathOf(g.transform), $"[{sr.sprite.name}]"));
             }
         return list;
