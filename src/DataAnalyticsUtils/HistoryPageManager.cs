@@ -331,7 +331,7 @@ namespace DeckBuildingGame
             foreach (var achievement in DataManager.Instance.GetAll<Achievement_>())
             {
                 var achieved = GameManager.Instance.接入Steam 
-                    && SteamUserStats.GetStatInt("stat_" + achievement.id) > 0;
+                    && SteamUserStats.GetStatInt("Stat_" + achievement.id) > 0;
 
                 var cur = Instantiate(prefabAchievementItem, rootAchievementList.transform);
                 var pos = new Vector3(index % achievementListColCount * spacingAchievementCol,

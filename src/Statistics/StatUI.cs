@@ -14,7 +14,7 @@ public class StatUIAchievementManager : MonoBehaviour
     {
         textTooltip.text = achievement.Name + '\n' + achievement.Description;
         spriteAchievement.sprite = Resources.Load<Sprite>("UI/Achivement/" + achievement.TextureAchieved);
-        spriteAchievementLocked.sprite = Resources.Load<Sprite>("UI/Achivement" + achievement.TextureLocked);
+        spriteAchievementLocked.sprite = Resources.Load<Sprite>("UI/Achivement/" + achievement.TextureLocked);
         spriteAchievement.gameObject.SetActive(unlocked);
         spriteAchievementLocked.gameObject.SetActive(!unlocked);
         objTooltip.SetActive(false);

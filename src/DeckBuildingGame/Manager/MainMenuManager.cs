@@ -624,6 +624,11 @@ namespace DeckBuildingGame
             {
                 CodexManager.Instance.ToggleCategorySelectMenu();
             }
+            else if (itemSelected == btnRunStat)
+            {
+                HistoryPageManager.Instance.Init();
+                HistoryPageManager.Instance.ShowAllMetric();
+            }
             else if (itemSelected == SettingBtn)
             {
                 SettingManager.Instance.Show();

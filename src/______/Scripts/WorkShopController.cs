@@ -75,11 +75,11 @@ public class WorkShopController : MonoBehaviour
 			{
 				string title = "";
 				string des = "";
-				if (!File.Exists(directoryInfo3.FullName + "\\mod.bin"))
+				if (!File.Exists(directoryInfo3.FullName + "/mod.bin"))
 				{
 					continue;
 				}
-				modUploader.WorkShopItem workShopItem = JsonConvert.DeserializeObject<modUploader.WorkShopItem>(File.ReadAllText(directoryInfo3.FullName + "\\mod.bin"));
+				modUploader.WorkShopItem workShopItem = JsonConvert.DeserializeObject<modUploader.WorkShopItem>(File.ReadAllText(directoryInfo3.FullName + "/mod.bin"));
 				if (workShopItem != null)
 				{
 					modUploader.WorkShopItem workShopItem2 = workShopItem;
@@ -115,11 +115,7 @@ public class WorkShopController : MonoBehaviour
 
 	public void 打开网页()
 	{
-		Process.Start(new ProcessStartInfo("https://steamcommunity.com/login/home/?goto=workshop%2Fbrowse%3Fappid%3D" + "STEAM_APP_ID")
-		{
-			UseShellExecute = true,
-			Verb = "open"
-		});
+		Application.OpenURL("https://steamcommunity.com/login/home/?goto=workshop%2Fbrowse%3Fappid%3D" + "STEAM_APP_ID");
 	}
 
 	public void OnEnable()
