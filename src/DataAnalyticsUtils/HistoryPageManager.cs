@@ -100,7 +100,7 @@ namespace DeckBuildingGame
 
             if (isShowingAll)
             {
-                var rightStickY = Gamepad.current.rightStick.ReadValue().y;
+                var rightStickY = Gamepad.current == null ? 0 : Gamepad.current.rightStick.ReadValue().y;
                 if (Mathf.Abs(rightStickY) > 0.3f)
                     rootAllStat.transform.position += new Vector3(0, rightStickY * 0.05f, 0);
                 rootAllStat.transform.position += new Vector3(0, -Input.mouseScrollDelta.y * scrollSpeed, 0);

@@ -1,71 +1,178 @@
-using System;
 using System.Linq;
 using DeckBuildingGame;
+using Steamworks;
+using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
+    /// <summary>Jobs 2-4: choose a hero and start a run, answer an event, move on the map (clicks through the stand-in input).</summary>
     public class RunStartTests
     {
-        readonly ITestOutputHelper o;
-        public RunStartTests(ITestOutputHelper o) { this.o = o; }
+        static MainMenuManager Menu => MainMenuManager.Instance;
+        static RunManager Run => RunManager.Instance;
+        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
 
-        void Dump()
+        static GameHost HeroPage()
         {
-            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
-                Walk(root, root.name);
+            var h = new GameHost();
+            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
+            h.Click(Menu.NewGameBtn);
+            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
+            return h;
         }
-        void Walk(GameObject g, string path)
+
+        static void ClickHero(GameHost h, string heroId)
         {
-            if (!g.activeInHierarchy) return;
-            var t = g.GetComponent<TMPro.TMP_Text>();
-            if (t != null && !string.IsNullOrWhiteSpace(t.text)) o.WriteLine("SHOW " + path + ": " + t.text);
-            foreach (Transform c in g.transform) Walk(c.gameObject, path + "/" + c.name);
+            h.Click(Menu.HeroBtns.First(b => b.name == heroId));
+            h.RunUntil(() => GameManager.Instance.HeroId == heroId && !Menu.IsBtnClicked, 5, heroId);
+        }
+
+        /// <summary>RockBtn, then frames until the opening event shows its options.</summary>
+        static void Rock(GameHost h)
+        {
+            h.Click(Menu.RockBtn);
+            h.RunUntil(() => Ev != null && Ev.Id == Run.Player.HeroConfig.DefaultEvent[0] && Ev.Results?.Count > 0, 30, "the opening event");
+        }
+
+        static void ClickOption(GameHost h, int i, string next)
+        {
+            h.Click(Ev.Results[i]);
+            h.RunUntil(() => Ev.Id == next && Ev.Results.Count > 0 && Ev.Results.All(r => r != null), 10, next);
+        }
+
+        static void EndEvent(GameHost h, int i)
+        {
+            h.Click(Ev.Results[i]);
+            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
+            h.Run(0.3f); // OpenMap's click delay
         }
 
         [Fact]
-        public void ScratchStartRun()
+        public void ChoosingAHeroStartsARunWithItsDeckHpItemsAndOpeningEvent()
         {
-            using var h = new GameHost();
-            var log = new System.Collections.Generic.List<string>();
-            UnityEngine.Debug.LogTarget = s => { lock (log) log.Add(s); };
-            h.RunUntil(() => MainMenuManager.Instance != null && MainMenuManager.Instance.InitFinished, 30, "menu");
-            GameManager.Instance.HeroId = "侍卫"; GameManager.Instance.TutorialSteps[0] = 1;
-            _ = GameManager.Instance.StartRun();
-            DeckBuildingGame.Event ev() => RunManager.Instance?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
+            using var h = HeroPage();
+            Assert.Equal("侍卫", GameManager.Instance.HeroId);
+            Assert.True(Menu.HeroRight.activeSelf); // six heroes, five shown
+            Assert.False(Menu.HeroLeft.activeSelf);
+
+            h.Click(Menu.HeroRight); // scrolls the list and picks the first hero left in view
+            h.RunUntil(() => GameManager.Instance.HeroId == "道士" && !Menu.IsBtnClicked, 5, "the scroll");
+            var hero = DataManager.Instance.Get<Hero_>("道士");
+            Assert.True(Menu.HeroLeft.activeSelf);
+            Assert.Equal("72", Menu.HeroHp.text);
+            Assert.Equal(hero.Description, Menu.HeroDescription.GetComponent<TextMeshPro>().text);
+            Assert.Equal("竹火剑", Menu.DefaultTalent1.transform.Find("DefaultTalentName").GetComponent<TextMeshPro>().text);
+            Assert.True(Menu.RockBtn.activeSelf);
+
+            Rock(h);
+            Assert.Equal("Run", SceneManager.GetActiveScene().name);
+            Assert.Equal(hero.InitialDeck.Append("重整行囊"), Run.Deck.Select(c => c.Id));
+            Assert.Equal((hero.Hp, hero.Hp), (Run.Player.CurHp, Run.Player.MaxHp));
+            Assert.Equal("72/72", Run.HpText.GetComponent<TextMeshPro>().text);
+            Assert.Equal(int.Parse(GameManager.GetSystemData("初始灵石")), Run.Crystal);
+            Assert.Contains(Run.Items, it => it.Id == "竹火剑");
+            Assert.Equal(new[] { "伤药" }, PotionManager.Instance.PotionBtns.Select(b => b.name));
+            Assert.Equal("道士开场", Ev.Id);
+            Assert.Equal(3, Ev.Results.Count);
+            Assert.Equal("大BOSS", DataManager.Instance.Get<Troop_>(Run.Map.BossId).Type);
+            Assert.Equal("BOSS", DataManager.Instance.Get<Troop_>(Run.Map.LevelId[4, 0]).Type);
+        }
+
+        [Fact]
+        public void AnEventOptionAppliesItsRowARefusedOneDoesNothingAndTheEndOpensTheMap()
+        {
+            using var h = HeroPage();
+            Rock(h);
+            int hp = Run.Player.CurHp, crystal = Run.Crystal;
+
+            h.Click(Ev.Results[1]); // 花费150碎银: more than the hero has
+            h.Run(0.5f);
+            Assert.Equal(("侍卫开场", crystal), (Ev.Id, Run.Crystal));
+            Assert.True(-DataManager.Instance.Get<InEvent_>("侍卫开场3").Money > crystal);
+
+            ClickOption(h, 0, "侍卫开场2");
+            var row = DataManager.Instance.Get<InEvent_>("侍卫开场2");
+            h.RunUntil(() => Run.Crystal == crystal + row.Money, 5, "the crystals");
+            Assert.Equal(hp + int.Parse(row.Hp), Run.Player.CurHp);
+            Assert.Equal($"{Run.Player.CurHp}/{Run.Player.MaxHp}", Run.HpText.GetComponent<TextMeshPro>().text);
+
+            EndEvent(h, 0); // 上路 → 结束
+            var map = Run.Map;
+            Assert.Equal(0, map.CurrentFloor);
+            Assert.Equal(map.RoadCnt[0], map.Roads.Count);
+            Assert.True(map.CanClick);
+            Assert.Equal("选择路线", map.transform.Find("Title/Text").GetComponent<TextMeshPro>().text);
+            Assert.False(Ev.transform.Find("Title").gameObject.activeSelf);
+        }
+
+        /// <summary>The game's own level pick (RoadMap.选关id) puts a node of each kind on the first road of floor 1.</summary>
+        [Theory]
+        [InlineData("山贼")]
+        [InlineData("书生1")]
+        [InlineData("Shop")]
+        [InlineData("Temple")]
+        public void ARoadClickLoadsTheNodeOfThatRoadsType(string node)
+        {
+            using var h = HeroPage();
+            GameManager.Instance.TutorialSteps[0] = 1; // the first-battle tutorial was seen
+            Rock(h);
+            Run.Map.选关id = node;
+            EndEvent(h, 2); // 直接上路
+            var road = Run.Map.Roads[0];
+            Assert.Equal(node, Run.Map.LevelId[0, 0]);
+            Assert.Equal(DataManager.GetTextForCurLangById(Run.Map.NameViaId(node)), road.transform.Find("Name").GetComponent<TextMeshPro>().text);
+
+            h.Click(road);
+            if (DataManager.Instance.Get<Troop_>(node, false) is Troop_ troop)
+            {
+                var b = Battle.Instance;
+                h.RunUntil(() => b.LevelId == node && b.PlayerState == BattleState.Normal && b.Hand?.Count > 0, 30, "the battle's first turn");
+                int placed = Resources.Load<GameObject>("Troops/" + troop.Monster1).transform.childCount;
+                Assert.Equal(placed, b.Enemies.Count);
+                Assert.All(b.Enemies, e => Assert.False(string.IsNullOrEmpty(e.GetCurSkill())));
+                Assert.Equal((0, 5), (b.TurnCnt, b.CurCost));
+            }
+            else if (DataManager.Instance.Get<InEvent_>(node, false) != null)
+                h.RunUntil(() => Ev != null && Ev.Id == node && Ev.Results?.Count > 0, 20, "the event");
+            else if (node == "Shop")
+                h.RunUntil(() => Run.UnknownMapNode?.GetComponent<Shop>()?.ShopKeeper.activeSelf == true, 20, "the shop");
+            else
+            {
+                h.RunUntil(() => BonfireManager.Instance.IsShowed && BonfireManager.Instance.Id == node, 20, "the rest place");
+                Assert.Equal(GameManager.GetSystemData("破庙按钮上说明"), BonfireManager.Instance.Title.text);
+            }
+            Assert.False(Run.Map.RoadPicking);
+            Assert.Equal("1/15", Run.Map.LevelCnt.text);
+        }
+
+        [Fact]
+        public void TheDlcHeroCannotBeStartedWhileItsDlcIsNotInstalled()
+        {
+            using var h = HeroPage();
+            ClickHero(h, "巫女"); // locked until a first chapter is cleared
+            Assert.Equal("使用任意角色通关第一章解锁", Menu.LockedText.GetComponent<TextMeshPro>().text);
+
+            ClickHero(h, "盗贼");
+            Assert.False(Menu.RockBtn.activeSelf);
+            Assert.True(Menu.LockedText.activeSelf);
+            Assert.Equal("领取免费DLC解锁", Menu.LockedText.GetComponent<TextMeshPro>().text);
+            h.Click(Menu.RockBtn);
+            h.Run(1);
+            Assert.Equal("Main", SceneManager.GetActiveScene().name);
+            Assert.Null(RunManager.Instance);
+
             try
             {
-                h.RunUntil(() => ev()?.Results?.Count > 0, 20, "event");
-                h.Run(1);
-                Dump();
-                o.WriteLine($"HP {RunManager.Instance.Player.CurHp}/{RunManager.Instance.Player.MaxHp} crystal {RunManager.Instance.Crystal} deck {string.Join(",", RunManager.Instance.Deck.Select(c => c.Id))}");
-                h.Click(ev().Results[1]); h.Run(1);
-                o.WriteLine($"after refused: id {ev().Id}");
-                h.Click(ev().Results[0]);
-                h.RunUntil(() => ev().Id == "侍卫开场2" && ev().Results?.Count == 1, 10, "child");
-                h.Run(1);
-                o.WriteLine($"HP {RunManager.Instance.Player.CurHp}/{RunManager.Instance.Player.MaxHp} crystal {RunManager.Instance.Crystal}");
-                h.Click(ev().Results[0]);
-                h.RunUntil(() => RunManager.Instance.Map.RoadPicking && RunManager.Instance.Map.Roads.Count > 0 && RunManager.Instance.Map.Roads[0].activeInHierarchy, 10, "map");
-                h.Run(1);
-                Dump();
-                var map = RunManager.Instance.Map;
-                o.WriteLine("floor " + map.CurrentFloor + " roads " + string.Join(",", Enumerable.Range(0, map.Roads.Count).Select(i => map.LevelId[map.CurrentFloor, i])));
-                int bi = Enumerable.Range(0, map.Roads.Count).FirstOrDefault(i => DataManager.Instance.Get<Troop_>(map.LevelId[map.CurrentFloor, i].TrimEnd('+'), false) != null);
-                o.WriteLine("floor click " + bi);
-                h.Click(map.Roads[bi]);
-                h.Run(5);
-                Dump();
-                var b = Battle.Instance;
-                o.WriteLine($"floor battle {b.LevelId} state {b.PlayerState} turn {b.TurnCnt} enemies {b.Enemies?.Count} hand {b.Hand?.Count} cost {b.CurCost} intents {string.Join(",", b.Enemies.Select(e => e.GetCurSkill()))}");
+                SteamApps.SetDlcInstalledForTest(3654180, true);
+                ClickHero(h, "侍卫");
+                ClickHero(h, "盗贼");
+                Assert.True(Menu.RockBtn.activeSelf);
+                Assert.False(Menu.LockedText.activeSelf);
             }
-            finally
-            {
-                foreach (var e in EngineLoop.Exceptions.Distinct().Take(8)) o.WriteLine("EXC " + e);
-                foreach (var l in log.TakeLast(30)) o.WriteLine("LOG " + l);
-            }
+            finally { SteamApps.SetDlcInstalledForTest(3654180, false); }
         }
     }
 }

@@ -168,7 +168,7 @@ namespace DeckBuildingGame
             playTime[heroIdx] += runRec.duration;
             if (runRec.gameType == GameType.DailyChallenge)
             {
-                LeaderBoardManager.UpdateLeaderBoardScore(runRec.Time.Date.ToString("MM/dd/yyyy"), runRec.score, runRec.duration);
+                LeaderBoardManager.UpdateLeaderBoardScore(TimeZoneInfo.ConvertTime(runRec.Time, TimeZoneInfo.FindSystemTimeZoneById("China Standard Time")).Date.ToString("MM/dd/yyyy"), runRec.score, runRec.duration);
             }
         }
 

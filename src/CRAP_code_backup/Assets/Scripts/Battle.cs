@@ -554,7 +554,7 @@ namespace DeckBuildingGame
                 ((!CanEndTurn && !使用乱舞)) ||
                 (hasCost && !card.CanAfford()) ||
                 (
-                    !card.IsPotion && !SkillCards.Contains(card) && (!Hand.Contains(card) || card.CardView.RefreshState == CardView.CardRefreshState.Used)
+                    !card.IsPotion && !SkillCards.Contains(card) && (!Hand.Contains(card) || card.CardView.RefreshState != CardView.CardRefreshState.Used)
                 ) ||
                 (target != null && (target.UnitView == null ||
                  target.UnitView.transform.Find("Avatar") != null && !target.Alive()) /* 实际上象征已经消失与死亡无异 */
