@@ -7,7 +7,9 @@
 //   hover PATH      pointer over PATH
 //   key KEYCODE     the key down one frame, up the next (a UnityEngine.KeyCode name)
 //   pad BUTTON      plugs in a gamepad and presses BUTTON (buttonSouth, dpad/up, leftStick/left, start, ...)
+//   scroll AMOUNT   turns the mouse wheel (positive: up) for one frame
 //   wait SECONDS    runs frames for that long
+// Among siblings of the same name, the second is NAME[1], the third NAME[2], ...
 //   quit
 using System;
 using System.Collections.Concurrent;
@@ -74,6 +76,7 @@ static class Program
             case "quit": return false;
             case "show": foreach (var (path, text) in ScreenItems()) Console.WriteLine($"{path}: {text}"); break;
             case "find": foreach (var (path, text) in ScreenItems().Where(x => x.text.Contains(arg))) Console.WriteLine(path); break;
+            case "scroll": UnityEngine.Input.Scroll(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); RunFrames(1); break;
             case "wait": RunFrames((int)Math.Round(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) * 60)); break;
             case "hover":
             case "click":
@@ -91,7 +94,7 @@ static class Program
                 pad.Press(arg); RunFrames(1);
                 pad.Release(arg); RunFrames(1);
                 break;
-            default: Console.WriteLine($"unknown command '{cmd}' (show, find, click, hover, key, pad, wait, quit)"); break;
+            default: Console.WriteLine($"unknown command '{cmd}' (show, find, click, hover, key, pad, scroll, wait, quit)"); break;
         }
         return true;
     }
@@ -109,7 +112,13 @@ static class Program
         foreach (Transform c in g.transform) foreach (var x in Walk(c.gameObject)) yield return x;
     }
 
-    static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+    static string PathOf(Transform t)
+    {
+        int k = 0;
+        if (t.parent != null) for (int i = 0; i < t.GetSiblingIndex(); i++) if (t.parent.GetChild(i).name == t.name) k++;
+        string name = k > 0 ? $"{t.name}[{k}]" : t.name;
+        return t.parent == null ? name : PathOf(t.parent) + "/" + name;
+    }
 
     /// <summary>What the screen holds: active objects with text (TextMesh Pro) or a sprite.</summary>
     static List<(string path, string text)> ScreenItems()

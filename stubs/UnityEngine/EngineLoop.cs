@@ -33,6 +33,9 @@ namespace UnityEngine
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
         internal static readonly List<GameObject> roots = new List<GameObject>();
+        static readonly List<GameObject> all = new List<GameObject>();
+        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static void AddBehaviour(Component c) { if (c is MonoBehaviour mb) behaviours.Add(mb); }
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly List<(Object obj, float at)> timedDestroys = new List<(Object, float)>();
@@ -49,19 +52,14 @@ namespace UnityEngine
         internal static void Register(GameObject go)
         {
             roots.Add(go);
+            all.Add(go);
             if (building == 0) go.released = true;
         }
         internal static void Root(GameObject go) { if (!go.isAsset && !roots.Contains(go)) roots.Add(go); }
         internal static void Unroot(GameObject go) => roots.Remove(go);
         internal static int RootIndex(GameObject go) => roots.IndexOf(go);
         internal static IEnumerable<GameObject> Roots() => roots.Where(r => !r.destroyed).ToList();
-        internal static IEnumerable<GameObject> AllObjects()
-        {
-            var list = new List<GameObject>();
-            void Walk(GameObject g) { list.Add(g); foreach (var c in g.transform.children) Walk(c.gameObject); }
-            foreach (var r in Roots()) Walk(r);
-            return list;
-        }
+        internal static IEnumerable<GameObject> AllObjects() => all.Where(g => !g.destroyed && !g.isAsset).ToList();
         static IEnumerable<GameObject> Subtree(GameObject g)
         {
             yield return g;
@@ -151,15 +149,17 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Input.BeginFrame();
 
-            var behaviours = AllObjects().Where(g => g.activeInHierarchy && g.released).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
-            foreach (var mb in behaviours)
+            all.RemoveAll(g => g.destroyed);
+            behaviours.RemoveAll(b => b.destroyed);
+            var live = behaviours.Where(b => b.onEnabled).ToList();
+            foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && !mb.started) { mb.started = true; Messages.Call(mb, "Start"); }
-            foreach (var mb in behaviours)
+            foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "Update");
             StepCoroutines(false);
             context.Pump();
             FrameUpdate?.Invoke();
-            foreach (var mb in behaviours)
+            foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "LateUpdate");
             StepCoroutines(true);
 

@@ -196,7 +196,16 @@ namespace UnityEngine
     /// <summary>A camera whose screen is the world plane: screen point (x, y) is world point (x, y).</summary>
     public class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsOfType<Camera>().OrderBy(c => c.CompareTag("MainCamera") ? 0 : 1).FirstOrDefault();
+        static readonly List<Camera> cameras = new List<Camera>();
+        public Camera() { cameras.Add(this); }
+        public static Camera main
+        {
+            get
+            {
+                cameras.RemoveAll(c => c.destroyed);
+                return cameras.Where(c => c.isActiveAndEnabled).OrderBy(c => c.CompareTag("MainCamera") ? 0 : 1).FirstOrDefault();
+            }
+        }
         public float orthographicSize { get; set; } = 5;
         public bool orthographic { get; set; } = true;
         public float fieldOfView { get; set; } = 60;

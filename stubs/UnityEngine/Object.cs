@@ -141,6 +141,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(t, true);
             c.Attach(this);
             components.Add(c);
+            EngineLoop.AddBehaviour(c);
             if (released) EngineLoop.ComponentAdded(c);
             return c;
         }
@@ -446,6 +447,7 @@ namespace UnityEngine
                 var n = (Component)Activator.CreateInstance(c.GetType(), true);
                 n.Attach(go);
                 go.components.Add(n);
+                EngineLoop.AddBehaviour(n);
                 map[c] = n;
             }
             foreach (var ch in src.transform.children)

@@ -59,7 +59,8 @@ namespace Game.Tests
             Assert.False(Menu.HeroLeft.activeSelf);
 
             h.Click(Menu.HeroRight); // scrolls the list and picks the first hero left in view
-            h.RunUntil(() => GameManager.Instance.HeroId == "道士" && !Menu.IsBtnClicked, 5, "the scroll");
+            h.RunUntil(() => { System.Threading.Thread.Sleep(2); return !Menu.IsBtnClicked; }, 5, "the scroll"); // it ends on a real-time Task.Delay(200)
+            Assert.Equal("道士", GameManager.Instance.HeroId);
             var hero = DataManager.Instance.Get<Hero_>("道士");
             Assert.True(Menu.HeroLeft.activeSelf);
             Assert.Equal("72", Menu.HeroHp.text);
@@ -79,6 +80,7 @@ namespace Game.Tests
             Assert.Equal(3, Ev.Results.Count);
             Assert.Equal("大BOSS", DataManager.Instance.Get<Troop_>(Run.Map.BossId).Type);
             Assert.Equal("BOSS", DataManager.Instance.Get<Troop_>(Run.Map.LevelId[4, 0]).Type);
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -106,6 +108,7 @@ namespace Game.Tests
             Assert.True(map.CanClick);
             Assert.Equal("选择路线", map.transform.Find("Title/Text").GetComponent<TextMeshPro>().text);
             Assert.False(Ev.transform.Find("Title").gameObject.activeSelf);
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         /// <summary>The game's own level pick (RoadMap.选关id) puts a node of each kind on the first road of floor 1.</summary>
@@ -146,6 +149,7 @@ namespace Game.Tests
             }
             Assert.False(Run.Map.RoadPicking);
             Assert.Equal("1/15", Run.Map.LevelCnt.text);
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -162,7 +166,7 @@ namespace Game.Tests
             h.Click(Menu.RockBtn);
             h.Run(1);
             Assert.Equal("Main", SceneManager.GetActiveScene().name);
-            Assert.Null(RunManager.Instance);
+            Assert.True(RunManager.Instance == null);
 
             try
             {
@@ -173,6 +177,7 @@ namespace Game.Tests
                 Assert.False(Menu.LockedText.activeSelf);
             }
             finally { SteamApps.SetDlcInstalledForTest(3654180, false); }
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }
