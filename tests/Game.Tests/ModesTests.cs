@@ -206,6 +206,42 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Ascension_HeroPageArrowsStayWithinTheUnlockedSteps_TheRunGetsThatLevelsRules()
+        {
+            using var h = StartMain();
+            const string A = "MainMenuManager/HeroPage/AscensionCtrl/Root/";
+            var gm = GameManager.Instance;
+            gm.AscensionSteps[0] = 13; // 侍卫 has unlocked 13 steps and last played 12 (as a loaded profile says)
+            gm.AscensionLevels[0] = 12;
+            h.Click(Menu.NewGameBtn);
+            Assert.Equal("侍卫", gm.HeroId);
+            Assert.Equal("妖气值：12", G(A + "Level").GetComponent<TextMeshPro>().text);
+            h.Click(Menu.HeroBtns[1]); // 道士: no steps unlocked, no ascension control
+            Assert.False(Menu.AscensionCtrl.transform.Find("Root").gameObject.activeSelf);
+            h.Click(Menu.HeroBtns[0]);
+
+            h.Click(G(A + "RightBtn"));
+            Assert.Equal(13, gm.AscensionLevels[0]);
+            Assert.Equal(DataManager.Instance.Get<Ascension_>("13").Description, G(A + "Tooltip").GetComponent<TextMeshPro>().text);
+            Assert.False(G(A + "RightBtn").transform.Find("Glow").gameObject.activeSelf);
+            h.Click(G(A + "RightBtn")); // past the unlocked steps: no change
+            Assert.Equal("妖气值：13", G(A + "Level").GetComponent<TextMeshPro>().text);
+            h.Click(G(A + "LeftBtn"));
+            Assert.Equal(12, gm.AscensionLevels[0]);
+            h.Click(G(A + "RightBtn"));
+
+            h.Click(Menu.RockBtn);
+            RunUntilRunStarted(h);
+            var rm = RunManager.Instance;
+            Assert.Equal(13, rm.AscensionLevel);
+            Assert.Equal("13", G("TopBar/Ascension").GetComponent<TextMeshPro>().text);
+            Assert.Contains("胆怯", rm.Deck.Select(c => c.Id)); // from 13
+            Assert.Contains("重整架势-", rm.Deck.Select(c => c.Id)); // from 1
+            Assert.DoesNotContain(rm.Items, i => i.Id == "伤药"); // below 6 only
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        [Fact]
         public void Workshop_ListsTheModFolders_SaveWritesTheUntickedOnes_StoreOpensThePage()
         {
             var data = new DirectoryInfo(Application.dataPath); // where the code looks, as in the game
