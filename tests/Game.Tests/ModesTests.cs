@@ -272,10 +272,11 @@ namespace Game.Tests
                 Assert.Equal(new[] { "3100002" }, File.ReadAllLines(dontLoad));
                 Assert.False(screen.activeSelf);
 
-                Challenge(h, "WorkShopBtn"); // opened again: the list file read back
+                File.WriteAllLines(dontLoad, new[] { "3100001" }); // changed outside the game: read back on opening
+                Challenge(h, "WorkShopBtn");
                 Assert.True(screen.activeSelf);
-                Assert.False(rows.Find("3100002/钩/Ticked").gameObject.activeSelf);
-                Assert.True(rows.Find("3100001/钩/Ticked").gameObject.activeSelf);
+                Assert.False(rows.Find("3100001/钩/Ticked").gameObject.activeSelf);
+                Assert.True(rows.Find("3100002/钩/Ticked").gameObject.activeSelf);
                 h.Click(G("创意工坊界面/打开商店按钮"));
                 Assert.Contains(log, l => l.Contains("steamcommunity.com") && l.Contains("workshop"));
                 Assert.Empty(EngineLoop.Exceptions);

@@ -341,7 +341,7 @@ namespace DeckBuildingGame
             float initialRate = (float)GameManager.Instance.GetExp(GameManager.Instance.HeroId) / (float)GameManager.Instance.ExpCaps[GameManager.Instance.GetLevel(GameManager.Instance.HeroId) - 1];
             while (GameManager.Instance.GetLevel(GameManager.Instance.HeroId) < 8 && GameManager.Instance.GetExp(GameManager.Instance.HeroId) + score >= GameManager.Instance.ExpCaps[GameManager.Instance.GetLevel(GameManager.Instance.HeroId) - 1])
             {
-                score = score - GameManager.Instance.ExpCaps[GameManager.Instance.GetLevel(GameManager.Instance.HeroId) - 1];
+                score = score - (GameManager.Instance.ExpCaps[GameManager.Instance.GetLevel(GameManager.Instance.HeroId) - 1] - GameManager.Instance.GetExp(GameManager.Instance.HeroId));
                 GameManager.Instance.SetLevel(GameManager.Instance.HeroId, GameManager.Instance.GetLevel(GameManager.Instance.HeroId) + 1);
                 levelIncreased += 1;
                 GameManager.Instance.SetExp(GameManager.Instance.HeroId, 0);
