@@ -116,6 +116,7 @@ static class Program
     {
         int k = 0;
         if (t.parent != null) for (int i = 0; i < t.GetSiblingIndex(); i++) if (t.parent.GetChild(i).name == t.name) k++;
+        if (t.parent == null) foreach (var r in SceneManager.GetActiveScene().GetRootGameObjects()) { if (r.transform == t) break; if (r.name == t.name) k++; }
         string name = k > 0 ? $"{t.name}[{k}]" : t.name;
         return t.parent == null ? name : PathOf(t.parent) + "/" + name;
     }

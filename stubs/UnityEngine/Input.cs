@@ -104,7 +104,9 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
         public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
-        public static Vector3 mousePosition => pointerTarget != null && pointerTarget.activeInHierarchy ? pointerTarget.transform.position : pointer;
+        /// <summary>Screen pixels: over an object, the camera's projection of its position.</summary>
+        public static Vector3 mousePosition => pointerTarget != null && pointerTarget.activeInHierarchy
+            ? (Camera.main is Camera cam ? cam.WorldToScreenPoint(pointerTarget.transform.position) : pointerTarget.transform.position) : pointer;
         public static Vector2 mouseScrollDelta => scroll;
         public static string inputString => string.Concat(down.Where(k => k >= KeyCode.A && k <= KeyCode.Z || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k == KeyCode.Space)
             .Select(k => k == KeyCode.Space ? ' ' : k <= KeyCode.Alpha9 ? (char)('0' + (k - KeyCode.Alpha0)) : (char)('a' + (k - KeyCode.A))));
@@ -154,23 +156,23 @@ namespace UnityEngine
     /// <summary>Raycasts hit the collider of the object under the pointer (the stand-in has no geometry).</summary>
     public static class Physics
     {
-        static bool Hit(Ray ray, out RaycastHit hit)
+        static bool Hit(Ray ray, out RaycastHit hit, int layerMask = -1)
         {
             hit = default;
             var target = ray.target != null && ray.target.activeInHierarchy ? ray.target : null;
-            if (target == null || target != Input.HitObject()) return false;
+            if (target == null || target != Input.HitObject() || (layerMask & (1 << target.layer)) == 0) return false;
             hit = new RaycastHit { collider = target.GetComponent<Collider>(), point = target.transform.position, distance = 10 };
             return true;
         }
         public static bool Raycast(Ray ray) => Hit(ray, out _);
         public static bool Raycast(Ray ray, float maxDistance) => Hit(ray, out _);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Hit(ray, out _);
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Hit(ray, out _, layerMask);
         public static bool Raycast(Ray ray, out RaycastHit hit) => Hit(ray, out hit);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Hit(ray, out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Hit(ray, out hit);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Hit(ray, out hit, layerMask);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-            => Hit(new Ray(origin, direction) { target = Input.HitObject() }, out hit);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -1) => Hit(ray, out var h) ? new[] { h } : new RaycastHit[0];
+            => Hit(new Ray(origin, direction) { target = Input.HitObject() }, out hit, layerMask);
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -1) => Hit(ray, out var h, layerMask) ? new[] { h } : new RaycastHit[0];
         public static bool queriesHitTriggers { get; set; } = true;
     }
 
@@ -187,8 +189,10 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        public static int GetMask(params string[] names) => -1;
-        public static int NameToLayer(string name) => 0;
+        // Unity's built-in layers, then each other name a number of its own (8 on) as it is first asked for
+        static readonly List<string> layers = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
+        public static int GetMask(params string[] names) => names.Aggregate(0, (m, n) => m | 1 << NameToLayer(n));
+        public static int NameToLayer(string name) { int i = layers.IndexOf(name); if (i < 0) { layers.Add(name); i = layers.Count - 1; } return i; }
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -219,13 +223,14 @@ namespace UnityEngine
         public float aspect => (float)Screen.width / Screen.height;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public Ray ScreenPointToRay(Vector3 p) => new Ray(new Vector3(p.x, p.y, transform.position.z), Vector3.forward) { target = Input.PointerObject };
-        public Vector3 ScreenToWorldPoint(Vector3 p) => new Vector3(p.x, p.y, p.z + transform.position.z);
-        public Vector3 WorldToScreenPoint(Vector3 p) => new Vector3(p.x, p.y, p.z - transform.position.z);
-        public Vector3 WorldToViewportPoint(Vector3 p) => new Vector3(p.x / Screen.width, p.y / Screen.height, p.z);
-        public Vector3 ViewportToWorldPoint(Vector3 p) => new Vector3(p.x * Screen.width, p.y * Screen.height, p.z);
-        public Vector3 ScreenToViewportPoint(Vector3 p) => WorldToViewportPoint(p);
-        public Vector3 ViewportToScreenPoint(Vector3 p) => ViewportToWorldPoint(p);
+        // orthographic projection: the view is 2*orthographicSize world units high, centred on the camera
+        public Ray ScreenPointToRay(Vector3 p) { var w = ScreenToWorldPoint(p); return new Ray(new Vector3(w.x, w.y, transform.position.z), Vector3.forward) { target = Input.PointerObject }; }
+        public Vector3 ScreenToWorldPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(c.x + (p.x / Screen.width * 2 - 1) * h * aspect, c.y + (p.y / Screen.height * 2 - 1) * h, p.z + c.z); }
+        public Vector3 WorldToScreenPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(((p.x - c.x) / (h * aspect) + 1) / 2 * Screen.width, ((p.y - c.y) / h + 1) / 2 * Screen.height, p.z - c.z); }
+        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
+        public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * Screen.width, p.y * Screen.height, p.z));
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Screen.width, p.y / Screen.height, p.z);
+        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * Screen.width, p.y * Screen.height, p.z);
         public void Render() { }
     }
 

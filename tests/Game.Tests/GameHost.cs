@@ -23,6 +23,7 @@ namespace Game.Tests
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", DataDir);
             UnityEngine.Debug.LogTarget = _ => { };
             EngineLoop.Reset();
+            DeckBuildingGame.TaskHelper.TimeScale = 1; // a game static, fresh in a new process
             EngineLoop.Boot(scene);
         }
 

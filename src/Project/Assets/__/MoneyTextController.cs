@@ -14,7 +14,7 @@ namespace DeckBuildingGame
         /// </summary>
         public bool IsCost;
         /// <summary>
-        /// 打折商品：半价
+        /// 打折商品（价格在 Cargo.PriceWithError 里已减半，这里只作标记）
         /// </summary>
         public bool IsDiscount;
 
@@ -36,7 +36,7 @@ namespace DeckBuildingGame
         public int GetMoney(bool free)
         {
             if (free) return 0;
-            return IsDiscount ? Mathf.RoundToInt(Money * 0.5f) : Money;
+            return Money;
         }
 
         private void RefreshText()

@@ -25,7 +25,7 @@ namespace DeckBuildingGame
 
                 DisplayManager.Instance.IsPredicting = true;
                 Debug.Log("Current time is: " + Time.time);
-                DisplayManager.Instance.CreateAndShow(randomPile);
+                DisplayManager.Instance.CreateAndShow(randomPile, 1, false, 3, false, false, true);
                 Battle.Instance.PlayerState = BattleState.View;
                 Debug.Log("Current time is: " + Time.time);
                 var pickedCards = await DisplayManager.Instance.PickComplete();
