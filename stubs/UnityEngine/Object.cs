@@ -446,6 +446,7 @@ namespace UnityEngine
                 if (c is Transform || c.destroyed) continue;
                 var n = (Component)Activator.CreateInstance(c.GetType(), true);
                 n.Attach(go);
+                if (c is Behaviour b) ((Behaviour)n).enabled = b.enabled; // a disabled component stays disabled in the copy
                 go.components.Add(n);
                 EngineLoop.AddBehaviour(n);
                 map[c] = n;
