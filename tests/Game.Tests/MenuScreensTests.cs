@@ -29,7 +29,7 @@ namespace Game.Tests
             h.Click(Go("CodexManager/CategoryMenu/牌组")); h.Run(0.5f);
             var locked = StringHelper.GetInvalidCardList(0);
             var rows = DataManager.Instance.GetAll<Card_>().Where(c => c.CardColor == "侍卫" && !c.id.Contains("+") && c.Rarity >= 0).OrderBy(c => c.Rarity).Select(c => c.id).ToList();
-            Assert.Contains("灵魂收割", locked); // HeroLevel_ 侍卫2, above a new profile's level 1
+            Assert.Contains("灵魂收割", locked); // HeroLevel_ 侍卫3, above a new profile's level 1
             Assert.Equal(rows.Select(id => locked.Contains(id) ? "侍卫未解锁" : id), ShownCards());
             Assert.Equal("侍卫 卡牌表", Text(Go("CodexManager/TooltipCard")));
 
