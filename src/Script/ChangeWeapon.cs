@@ -75,6 +75,7 @@ namespace DeckBuildingGame
 				}).ToArray<string>();
 				await Battle.Instance.ChangeWeapon(array[RunManager.Instance.切换武器种子.Next(0, 2)], false, false, this);
 			}
+			WeaponCheckComplete?.TrySetResult(true);
 			await TaskHelper.Wait(Config.PreparationTime, default(CancellationToken));
 			if (Config.Blood > 0 && Config.Blood <= Battle.Instance.CurBlood)
 			{

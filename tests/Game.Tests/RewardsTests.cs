@@ -47,14 +47,16 @@ namespace Game.Tests
             return h;
         }
 
-        /// <summary>The last blow: the enemies are left 1 hp and a 砍 is queued on the first as CardView queues an aimed card
-        /// (the stand-in pointer can't be over the trigger line and an enemy at once).</summary>
+        /// <summary>The last blow, played as the player plays it: the enemy is left 1 hp, its 砍 is picked up by its key
+        /// (选择牌N), the pointer goes over the enemy and 确认选牌 (Return) strikes.</summary>
         static void Win(GameHost h)
         {
-            foreach (var e in B.Enemies) e.CurHp = 1;
-            var strike = B.Hand.First(c => c.Id == "砍");
-            strike.CardView.RefreshState = CardView.CardRefreshState.Used;
-            B.CardsToUse.Add(Tuple.Create(strike, (Unit)B.Enemies[0]));
+            var enemy = B.Enemies.Single();
+            enemy.CurHp = 1;
+            h.Key(KeyCode.Alpha1 + B.Hand.FindIndex(c => c.Id == "砍"));
+            Input.SetPointer(enemy.UnitView.GetComponentInChildren<BoxCollider>().gameObject);
+            h.Run(0.3f);
+            h.Key(KeyCode.Return);
             h.RunUntil(() => B.PlayerState == BattleState.End, 10, "the win");
         }
 

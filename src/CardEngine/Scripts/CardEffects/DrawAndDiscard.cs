@@ -9,6 +9,7 @@ namespace DeckBuildingGame
 
         public override async Task Use(Unit source, Unit target = null, bool conduct = false)
         {
+            WeaponCheckComplete?.TrySetResult(true);
             await TaskHelper.Wait(Config.PreparationTime);
             if (Config.Blood > 0 && Config.Blood <= Battle.Instance.CurBlood)
             {
