@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using DeckBuildingGame;
 using UnityEngine;
@@ -8,7 +7,8 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Job 7: every card row played in a battle through the game's own Battle (its queue → UseFromHand), selection screens by pointer.</summary>
+    /// <summary>Job 7: every card row played in a loaded battle through the game's own Battle (its queue, then UseFromHand),
+    /// the selection screens a card opens answered by the pointer; then the rules of each card family on the state it changes.</summary>
     public class CardPlayTests
     {
         static MainMenuManager Menu => MainMenuManager.Instance;
@@ -18,15 +18,23 @@ namespace Game.Tests
         static HandSelectionManager Hsm => HandSelectionManager.Instance;
         static DisplayManager Dm => DisplayManager.Instance;
 
-        /// <summary>A new run as the hero (the hero page's pick), its opening event's 直接上路, the first road the troop.</summary>
+        static readonly string[] Heroes = { "侍卫", "道士", "巫女", "龙妹", "盗贼", "和尚" };
+        public static IEnumerable<object[]> HeroNames => Heroes.Select(h => new object[] { h });
+        /// <summary>An enemy's skill: an intent, and no hero's colour (怪物, or none for the skills phase 1 added).</summary>
+        static bool IsEnemySkill(Card_ c) => !string.IsNullOrEmpty(c.EnemyIntent) && !Heroes.Contains(c.CardColor);
+        /// <summary>The hero whose battle plays a row: its colour; status, curse and son rows are played by 侍卫.</summary>
+        static string HeroOf(Card_ c) => Heroes.Contains(c.CardColor) ? c.CardColor : "侍卫";
+
+        /// <summary>A new run as the hero (what the hero page's pick sets), the opening event's 直接上路, the first road the troop;
+        /// frames until the first turn is the player's.</summary>
         static GameHost EnterBattle(string hero, string troop = "山贼")
         {
             var h = new GameHost();
-            if (Environment.GetEnvironmentVariable("DEBUGLOG") is string dl) UnityEngine.Debug.LogTarget = m => File.AppendAllText(dl, m + "\n");
+            if (Environment.GetEnvironmentVariable("DEBUGLOG") is string dl) UnityEngine.Debug.LogTarget = m => System.IO.File.AppendAllText(dl, m + "\n");
             h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
             h.Click(Menu.NewGameBtn);
             h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            for (int i = 0; i < GameManager.Instance.TutorialSteps.Length; i++) GameManager.Instance.TutorialSteps[i] = 1; // the first-battle tutorials were seen
+            for (int i = 0; i < GameManager.Instance.TutorialSteps.Length; i++) GameManager.Instance.TutorialSteps[i] = 1; // tutorials seen
             GameManager.Instance.HeroId = hero;
             h.Click(Menu.RockBtn);
             h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
@@ -41,105 +49,414 @@ namespace Game.Tests
         }
 
         static bool PlayersTurn() => B.PlayerState == BattleState.Normal && B.CanEndTurn && B.CardsToUse.Count == 0 && B.CardInUse == null;
-        static bool Selecting() => B.PlayerState == BattleState.Select && Hsm.ConfirmBtn.activeSelf;
+        static bool Selecting() => B.PlayerState == BattleState.Select && Hsm.ConfirmBtn.activeSelf && Hsm.SelectionConfirmed != null;
         static bool Picking() => Dm.IsShowed && Dm.AllowPicking > 0 && Dm.ListedCards.Count > 0 && Dm.SelectionConfirmed != null;
 
-        static Card ToHand(GameHost h, string id)
+        /// <summary>The card on top of the draw pile, then the game's own draw (by a card when asked).</summary>
+        static Card ToHand(GameHost h, string id, bool byCard = false)
         {
             int no = Run.No++;
-            B.DrawPile.Insert(0, new CardInfo(id, no, 0, 0, 0, 0, false, false, false, false, false, ""));
-            _ = B.DrawHand();
-            h.RunUntil(() => B.Hand.Any(c => c.No == no), 5, "the draw of " + id);
+            B.DrawPile.Insert(0, new CardInfo(id, no));
+            var draw = B.DrawHand(byCard);
+            h.RunUntil(() => B.Hand.Any(c => c.No == no) || draw.IsFaulted, 5, "the draw of " + id);
+            if (draw.IsFaulted) throw draw.Exception.InnerException;
             h.Run(0.2f);
             return B.Hand.First(c => c.No == no);
         }
 
+        static Card InHand(string id) => B.Hand.First(c => c.Id == id);
         static GameObject Face(Card c) => c.CardView.transform.Find("CardBase").gameObject;
 
-        /// <summary>Queues the card as CardView does on release, then answers a selection it opens by pointer, until the turn is the player's again.</summary>
-        static string Play(GameHost h, Card card, Unit target)
+        /// <summary>What CardView does on release (an aiming card over its target: the stand-in pointer can't be over the trigger
+        /// line and the unit at once), then the screens the card opens, answered as the player does: a hand selection by pointer
+        /// on each card (press) and a click on 确认; a pile display by a click on the shown card (and 确认 when it asks for more).</summary>
+        static void Play(GameHost h, Card card, Unit target = null, Func<List<Card>, IEnumerable<Card>> pick = null)
         {
             card.CardView.RefreshState = CardView.CardRefreshState.Used;
             B.CardsToUse.Add(Tuple.Create(card, target));
-            var log = "";
             for (int step = 0; step < 6; step++)
             {
                 h.RunUntil(() => PlayersTurn() || Selecting() || Picking() || B.PlayerState == BattleState.End, 20, "the use of " + card.Id);
                 if (Selecting())
                 {
                     int n = Hsm.SelectionCnt < 500 ? Hsm.SelectionCnt : Hsm.SelectionCnt > 6660 ? Hsm.SelectionCnt - 6660 : 1;
-                    log += $" select{Hsm.SelectionCnt}";
-                    foreach (var c in B.Hand.Where(c => c.CardView.CanSelect).Take(n).ToList())
+                    var shown = B.Hand.Where(c => c.CardView.CanSelect).ToList();
+                    foreach (var c in (pick ?? (l => l.Take(n)))(shown).ToList())
                     {
-                        Input.SetPointer(c.CardView.gameObject); h.Run(0.1f);
+                        Input.SetPointer(c.CardView.gameObject); h.Run(0.1f); // Battle.CheckHoverHand makes it HoverHand
                         Input.PressKey(KeyCode.Mouse0); EngineLoop.Frame();
                         Input.ReleaseKey(KeyCode.Mouse0); EngineLoop.Frame();
                     }
                     h.Click(Hsm.ConfirmBtn);
-                    h.Run(0.3f);
                 }
                 else if (Picking())
                 {
-                    log += $" pick{Dm.AllowPicking}/{Dm.ListedCards.Count}";
-                    h.RunUntil(() => Run.ClickDelay <= 0, 2, "click delay");
-                    if (Dm.AllowPicking == 1 && !Dm.IsRemove) h.Click(Face(Dm.ListedCards[0]));
-                    else
-                    {
-                        foreach (var c in Dm.ListedCards.Take(Dm.AllowPicking).ToList()) h.Click(Face(c));
-                        h.Click(Dm.ConfirmBtn);
-                    }
-                    h.Run(0.3f);
+                    h.RunUntil(() => Run.ClickDelay <= 0, 2, "the display's click delay");
+                    var chosen = (pick ?? (l => l.Take(Dm.AllowPicking)))(Dm.ListedCards.ToList()).ToList();
+                    foreach (var c in chosen) h.Click(Face(c));
+                    if (Dm.AllowPicking > 1 || Dm.IsRemove) h.Click(Dm.ConfirmBtn);
                 }
                 else break;
+                h.Run(0.3f);
             }
-            return log;
         }
 
-        static readonly string[] Heroes = { "侍卫", "道士", "巫女", "龙妹", "盗贼", "和尚" };
-
-        [Fact]
-        public void Explore()
+        static void EndTurn(GameHost h)
         {
-            var heroes = (Environment.GetEnvironmentVariable("HEROES") ?? string.Join(",", Heroes)).Split(',');
-            var log = new List<string>();
-            foreach (var hero in heroes)
+            int turn = B.TurnCnt;
+            h.Key(KeyCode.E); // 结束回合
+            h.RunUntil(() => B.TurnCnt == turn + 1 && PlayersTurn() || B.PlayerState == BattleState.End, 30, "the next turn");
+        }
+
+        static Unit TargetOf(Card card)
+        {
+            var aim = card.AimingLayer();
+            return aim == null ? null : aim.Contains("Enemy") ? B.Enemies.FirstOrDefault() : aim.Contains("Summon") ? B.Summons.FirstOrDefault() : B.Player;
+        }
+
+        static List<string> NewExceptions(int from) =>
+            EngineLoop.Exceptions.Skip(from).Select(e => e.GetType().Name + " " + e.Message + " " + (e.StackTrace ?? "").Split('\n').FirstOrDefault(l => l.Contains("/src/"))?.Trim()).Distinct().ToList();
+
+        static void Sturdy()
+        {
+            foreach (var e in B.Enemies) { e.MaxHp = 999; e.CurHp = 999; }
+            B.Player.MaxHp = 999; B.Player.CurHp = 999;
+            foreach (var b in B.Player.Buffs.Where(b => b.Config.Debuff).ToList()) _ = B.Player.RemoveBuff(b); // e.g. 呼吸's 憋气, which doubles each turn
+        }
+
+        /// <summary>A fresh turn when the hand is full, a draw pile to draw from, units that outlive any card; for 巫女 one summon on
+        /// the field (cards aim at it or count it) and no more than fit (more would open the turn end's release screen).</summary>
+        static void Reset(GameHost h, string hero)
+        {
+            if (B.Hand.Count > 6) EndTurn(h);
+            var deck = Run.Player.HeroConfig.InitialDeck;
+            while (B.DrawPile.Count < 6) B.DrawPile.Add(new CardInfo(deck[Run.No % deck.Length], Run.No++));
+            Sturdy();
+            if (hero != "巫女") return;
+            foreach (var s in B.Summons.Skip(1).ToList()) _ = s.Die();
+            h.Run(0.5f);
+            if (B.Summons.Count == 0) { B.SetCost(B.CostCap); Play(h, ToHand(h, "灵蛇")); h.Run(0.7f); }
+        }
+
+        /// <summary>A conditional card's condition, met as play would meet it.</summary>
+        static void MeetCondition(GameHost h, Card card)
+        {
+            switch (TypeHelper.CardName(card.Config.Type))
             {
-                GameHost h = null;
-                try
-                {
-                    h = EnterBattle(hero);
-                    log.Add($"{hero} entered: San={Run.San} SanCap={B.SanCap} sanPos={B.Player.UnitView.transform.Find("SanPos").childCount}:{string.Join("|", B.Player.UnitView.transform.Find("SanPos").Cast<Transform>().Select(t => t.name + (t.gameObject.activeSelf?"":"-off")))} shotPos={B.Player.UnitView.transform.Find("ShotPos").childCount} Charm={Run.Charm} CharmCap={B.CharmCap} Shot={Run.Shot} items={string.Join(",", Run.Items.Select(i => i.Id))}");
-                    var ids = DataManager.Instance.GetAll<Card_>().Where(c => (c.CardColor == hero || hero == "侍卫" && (string.IsNullOrEmpty(c.CardColor) || c.CardColor == "状态" || c.CardColor == "诅咒")) && string.IsNullOrEmpty(c.EnemyIntent)).Select(c => c.id).Where(id => Environment.GetEnvironmentVariable("CARDS") == null || Environment.GetEnvironmentVariable("CARDS").Split(',').Contains(id)).ToList();
-                    foreach (var id in ids)
-                    {
-                        int ex = EngineLoop.Exceptions.Count;
-                        string res;
-                        try
-                        {
-                            foreach (var e in B.Enemies) { e.MaxHp = 999; e.CurHp = 999; }
-                            B.Player.MaxHp = 999; B.Player.CurHp = 999; foreach (var b in B.Player.Buffs.Where(b => b.Config.Debuff).ToList()) _ = B.Player.RemoveBuff(b);
-                            if (B.Hand.Count > 6) { int t = B.TurnCnt; h.Key(KeyCode.E); h.RunUntil(() => B.TurnCnt == t + 1 && PlayersTurn(), 30, "next turn"); }
-                            if (B.DrawPile.Count < 5) foreach (var f in new[] { "砍", "挡", "砍", "挡", "砍" }) B.DrawPile.Add(new CardInfo(f, Run.No++, 0, 0, 0, 0, false, false, false, false, false, ""));
-                            B.SetCost(B.CostCap); h.Run(0.1f);
-                            var card = ToHand(h, id);
-                            var aim = card.AimingLayer();
-                            Unit target = aim == null ? null : aim.Contains("Enemy") ? B.Enemies.FirstOrDefault() : aim.Contains("Summon") ? B.Summons.FirstOrDefault() : B.Player;
-                            int cost = B.CurCost, hand = B.Hand.Count;
-                            bool afford = card.CanAfford();
-                            var sel = Play(h, card, target);
-                            res = $"ok T{B.TurnCnt} afford={afford} aim={(aim == null ? "-" : string.Join("/", aim))} cost {cost}->{B.CurCost} inHand={B.Hand.Contains(card)} hand {hand}->{B.Hand.Count}{sel} state={B.PlayerState} pv={(B.Player.UnitView == null ? "NULL" : "ok")} hp={B.Player.CurHp} pb=[{string.Join(",", B.Player.Buffs.Select(b => b.Id + b.Stack))}] eb=[{string.Join(",", B.Enemies.SelectMany(e => e.Buffs).Select(b => b.Id + b.Stack))}] hand=[{string.Join(",", B.Hand.Select(c => c.Id))}]";
-                        }
-                        catch (Exception e) { res = "FAIL " + e.Message.Split('\n')[0] + $" [state={B.PlayerState} canEnd={B.CanEndTurn} queue={B.CardsToUse.Count} inUse={B.CardInUse?.Status} hsm={Hsm.SelectionConfirmed != null} dm={Dm.IsShowed}/{Dm.AllowPicking} hand={string.Join(",", B.Hand.Select(c => c.Id))} draw0={B.DrawPile.FirstOrDefault()?.Id} weapon={B.CurWeapon}]"; }
-                        var exs = EngineLoop.Exceptions.Skip(ex).Where(e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()"))).Select(e => e.GetType().Name + ": " + e.Message + " @ " + string.Join(" < ", (e.StackTrace ?? "").Split('\n').Where(l => l.Contains(".cs:")).Take(3).Select(l => l.Trim().Replace("/work/main/src/", "")))).Distinct().ToList();
-                        log.Add($"{hero}\t{id}\t{res}" + string.Concat(exs.Select(e => "\n    EX " + e)));
-                        File.WriteAllLines("/work/tmp7/explore-" + string.Join("", heroes) + ".log", log);
-                        if (B.PlayerState == BattleState.End || !res.StartsWith("ok") && !PlayersTurn()) { log.Add("  (battle lost, re-entering)"); h.Dispose(); h = EnterBattle(hero); }
-                    }
-                }
-                catch (Exception e) { log.Add($"{hero}\tENTER FAIL {e.Message}"); }
-                finally { h?.Dispose(); }
-                File.WriteAllLines("/work/tmp7/explore-" + string.Join("", heroes) + ".log", log);
+                case "BloodXToUse": _ = B.SetBlood(int.Parse(card.Config.Data)); break; // 怒气 equal to Data
+                case "BuffToUse": _ = B.Player.AddBuff(card.Config.Data, 1); break; // the buff named by Data
+                case "NoAtkToUse": // no attack card left in the hand
+                    foreach (var c in B.Hand.Where(c => c != card && StringHelper.IsValidTag("攻击", c.Config.Tag)).ToList()) { B.Hand.Remove(c); B.DiscardHand(c); }
+                    break;
             }
+            h.Run(0.2f);
+        }
+
+        /// <summary>Each card row of the hero, drawn into the hand and played as the player plays it, one battle for all of them.
+        /// A row that can't be played (cost -1: status and curse cards, the codex's locked card) must be refused and stay in the hand.</summary>
+        [Theory]
+        [MemberData(nameof(HeroNames))]
+        public void EveryCardRowIsPlayedFromTheHandAndTheTurnStaysPlayable(string hero)
+        {
+            var h = EnterBattle(hero);
+            var failures = new List<string>();
+            var rows = DataManager.Instance.GetAll<Card_>().Where(c => !IsEnemySkill(c) && HeroOf(c) == hero).ToList();
+            try
+            {
+                foreach (var row in rows)
+                {
+                    int ex = EngineLoop.Exceptions.Count;
+                    string why = null;
+                    Card card = null;
+                    try
+                    {
+                        Reset(h, hero);
+                        card = ToHand(h, row.id, TypeHelper.CardName(row.Type) == "CriticalPoint"); // 机不可失！ wants to be drawn by a card
+                        MeetCondition(h, card);
+                        B.SetCost(Math.Max(B.CostCap, card.GetCost()));
+                        bool playable = card.BaseCost() != -1;
+                        if (card.CanAfford() != playable) why = "affordable: " + card.CanAfford();
+                        else
+                        {
+                            Play(h, card, TargetOf(card));
+                            h.Run(0.5f);
+                            if (!PlayersTurn()) why = "the turn isn't the player's: " + B.PlayerState;
+                            else if (card.UseCnt != (playable ? 1 : 0)) why = $"used {card.UseCnt} times";
+                            else if (!playable && !B.Hand.Contains(card)) why = "left the hand";
+                        }
+                    }
+                    catch (Exception e) { why = e.Message.Split('\n')[0]; }
+                    var exs = NewExceptions(ex);
+                    if (why != null || exs.Count > 0) failures.Add($"{row.id}: {why} {string.Join(" | ", exs)}");
+                    if (why != null || B.PlayerState == BattleState.End) { h.Dispose(); h = EnterBattle(hero); }
+                }
+            }
+            finally { h.Dispose(); }
+            Assert.False(failures.Any(), string.Join("\n", failures));
+            Assert.NotEmpty(rows);
+        }
+
+        /// <summary>Each enemy skill row, used by an enemy that has it for a turn (the game's own OverriddenSkill, as 定身符 sets it):
+        /// its intent shows, it acts at the turn's end and the next turn is the player's. Summoning skills act in 山魈's troop,
+        /// which has 召唤点 slots. Left to their owners: 扑咬 and 火麒麟踩踏 are summons' skills (played when the 巫女's summons act,
+        /// SummonsFamily and the 巫女 rows), 剑魔现身 needs the 剑魔 boss's buffs and units (no rows: not a chapter-1 fight).</summary>
+        [Fact]
+        public void EveryEnemySkillRowIsUsedByAnEnemyAtItsTurn()
+        {
+            var skip = new[] { "扑咬", "火麒麟踩踏", "剑魔现身" };
+            var h = EnterBattle("侍卫", "山魈");
+            var failures = new List<string>();
+            try
+            {
+                foreach (var row in DataManager.Instance.GetAll<Card_>().Where(c => IsEnemySkill(c) && !skip.Contains(c.id)).ToList())
+                {
+                    int ex = EngineLoop.Exceptions.Count;
+                    string why = null;
+                    try
+                    {
+                        Sturdy();
+                        var enemy = B.Enemies.FirstOrDefault(e => e.Id == "山魈") ?? B.Enemies[0];
+                        enemy.OverriddenSkill = row.id;
+                        enemy.ShowIntent();
+                        h.RunUntil(() => enemy.Intent.gameObject.activeSelf && enemy.Intent.transform.Find(row.EnemyIntent).gameObject.activeSelf, 2, "the intent " + row.EnemyIntent);
+                        EndTurn(h);
+                        if (B.PlayerState != BattleState.End && !PlayersTurn()) why = "the turn isn't the player's";
+                    }
+                    catch (Exception e) { why = e.Message.Split('\n')[0]; }
+                    var exs = NewExceptions(ex);
+                    if (why != null || exs.Count > 0) failures.Add($"{row.id}: {why} {string.Join(" | ", exs)}");
+                    if (why != null || B.PlayerState == BattleState.End || !B.Enemies.Any(e => e.Id == "山魈")) { h.Dispose(); h = EnterBattle("侍卫", "山魈"); }
+                }
+            }
+            finally { h.Dispose(); }
+            Assert.False(failures.Any(), string.Join("\n", failures));
+        }
+
+        // ---- the rules of each family, on the state the cards change ----
+
+        /// <summary>Damage goes to armour first; 以秽为刃 hits once more for each status or curse card in the hand (Combo).</summary>
+        [Fact]
+        public void DamageAndCombo()
+        {
+            using var h = EnterBattle("龙妹");
+            var bandit = B.Enemies.Single();
+            _ = bandit.GetBlock(5); h.Run(0.3f);
+            Play(h, InHand("砍"), bandit); // 6: 5 on the armour, 1 on the body
+            Assert.Equal((0, 20 - 1), (bandit.CurArmor, bandit.CurHp));
+            ToHand(h, "酒醉"); ToHand(h, "酒醉");
+            var blade = ToHand(h, "以秽为刃");
+            Play(h, blade, bandit); // 4, three times
+            Assert.Equal(3, blade.Combo);
+            Assert.Equal(19 - 12, bandit.CurHp);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>金钟罩: 2 armour and 1 more for each card left in the hand; 不动如山 keeps the energy and gives its son 连击护甲 (3)
+        /// once per point of energy; the enemy's blow then takes the armour first.</summary>
+        [Fact]
+        public void Block()
+        {
+            using var h = EnterBattle("和尚");
+            var me = B.Player;
+            var bell = ToHand(h, "金钟罩");
+            int others = B.Hand.Count - 1;
+            Play(h, bell);
+            Assert.Equal(2 + others, me.CurArmor);
+            int energy = B.CurCost, armour = me.CurArmor;
+            Play(h, ToHand(h, "不动如山"));
+            Assert.Equal((energy, armour + 3 * energy), (B.CurCost, me.CurArmor));
+            int hp = me.CurHp;
+            armour = me.CurArmor;
+            EndTurn(h); // 劈砍 7 against the armour; the armour goes at the turn's start
+            Assert.Equal((hp, 0), (me.CurHp, me.CurArmor));
+            Assert.True(armour >= 7);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>翻检 draws 2 and discards the one picked of them (the others can't be picked); 弃甲 discards the picked card and
+        /// gives 6 armour.</summary>
+        [Fact]
+        public void DrawAndDiscard()
+        {
+            using var h = EnterBattle("盗贼");
+            int hand = B.Hand.Count, draw = B.DrawPile.Count;
+            var before = B.Hand.ToList();
+            Card dropped = null;
+            Play(h, ToHand(h, "翻检"), null, shown => { Assert.Equal(2, shown.Count); Assert.Empty(shown.Intersect(before)); return new[] { dropped = shown[1] }; });
+            Assert.Equal((hand + 1, draw - 2), (B.Hand.Count, B.DrawPile.Count));
+            Assert.DoesNotContain(dropped, B.Hand);
+            Assert.Contains(B.DiscardPile, ci => ci.No == dropped.No);
+
+            var target = B.Hand[0];
+            Play(h, ToHand(h, "弃甲"), null, shown => new[] { target });
+            Assert.DoesNotContain(target, B.Hand);
+            Assert.Contains(B.DiscardPile, ci => ci.No == target.No);
+            Assert.Equal(6, B.Player.CurArmor);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>焚刃 exhausts the two cards picked and hits once per card (its son 连击伤害, 3); 淬体 exhausts itself (消散) and
+        /// raises the hero's max HP for good.</summary>
+        [Fact]
+        public void Exhaust()
+        {
+            using var h = EnterBattle("侍卫");
+            var bandit = B.Enemies.Single();
+            var two = B.Hand.Take(2).ToList();
+            Play(h, ToHand(h, "焚刃"), bandit, shown => two);
+            Assert.Equal(20 - 3 * 2, bandit.CurHp);
+            Assert.Equal(two.Select(c => c.No).OrderBy(n => n), B.ExhaustPile.Select(ci => ci.No).OrderBy(n => n));
+            Assert.All(two, c => Assert.DoesNotContain(c, B.Hand));
+
+            int max = B.Player.MaxHp;
+            var body = ToHand(h, "淬体");
+            Play(h, body);
+            Assert.Equal(max + 4, B.Player.MaxHp);
+            Assert.Contains(B.ExhaustPile, ci => ci.No == body.No);
+            Assert.DoesNotContain(B.DiscardPile, ci => ci.No == body.No);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>速符 (道士) makes the picked card cost 1 less this turn only; 点化 (龙妹) makes it cost 1 less for good: the discarded
+        /// card keeps it.</summary>
+        [Fact]
+        public void CostChangesForTheTurnAndForGood()
+        {
+            using (var h = EnterBattle("道士"))
+            {
+                var kick = InHand("踢");
+                Play(h, ToHand(h, "速符"), null, shown => new[] { kick });
+                Assert.Equal((0, -1), (kick.GetCost(), kick.CostModifierCurTurn));
+                EndTurn(h);
+                Assert.Equal((1, 0), (kick.GetCost(), kick.CostModifierCurTurn));
+                Assert.Equal(0, B.DiscardPile.Concat(B.DrawPile).Single(ci => ci.No == kick.No).CostModifier);
+            }
+            using (var h = EnterBattle("龙妹"))
+            {
+                var cut = InHand("砍");
+                Play(h, ToHand(h, "点化"), null, shown => new[] { cut });
+                Assert.Equal((0, -1), (cut.GetCost(), cut.CostModifier));
+                EndTurn(h);
+                Assert.Equal(-1, B.DiscardPile.Concat(B.DrawPile).Single(ci => ci.No == cut.No).CostModifier);
+                Assert.Empty(EngineLoop.Exceptions);
+            }
+        }
+
+        /// <summary>灵蛇 summons its unit (a summon, a charm); 分灵 clones the summon aimed at, 献祭 kills it; at the turn's end each
+        /// summon acts on its intent (扑咬, 3 on the enemy).</summary>
+        [Fact]
+        public void Summons()
+        {
+            using var h = EnterBattle("巫女");
+            var bandit = B.Enemies.Single();
+            Play(h, ToHand(h, "灵蛇")); h.Run(0.7f);
+            var snake = Assert.Single(B.Summons);
+            Assert.Equal(("灵蛇", 1), (snake.Id, B.CurCharm));
+            Assert.Equal("扑咬", snake.GetCurSkill());
+            Play(h, ToHand(h, "分灵"), snake); h.Run(0.7f);
+            Assert.Equal(new[] { "灵蛇", "灵蛇" }, B.Summons.Select(s => s.Id));
+            Assert.Equal(2, B.CurCharm);
+            Play(h, ToHand(h, "献祭"), snake); h.Run(0.5f);
+            Assert.DoesNotContain(snake, B.Summons);
+            Assert.Equal((1, 1, 1), (B.Summons.Count, B.CurCharm, B.SummonDieCnt));
+            EndTurn(h);
+            Assert.Equal(20 - 3, bandit.CurHp);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>Each hero's resource: 蓄怒 fills 怒气 and 怒斩 spends it (a hit per point); 倾泻 spends the 道士's shots (a hit per
+        /// shot) and 装填 loads 石弹; 定神 restores 理智 and 狂龙乱舞 spends the 失控值 (a hit per point, 理智 back to full).
+        /// (召唤物's charm: Summons.)</summary>
+        [Fact]
+        public void ResourcesBloodShotsSan()
+        {
+            using (var h = EnterBattle("侍卫"))
+            {
+                var bandit = B.Enemies.Single();
+                Play(h, ToHand(h, "蓄怒"));
+                Assert.Equal(2, B.CurBlood);
+                Play(h, ToHand(h, "怒斩"), bandit); // all of it spent: a hit per point; then each hit gives one back, as any 侍卫 hit does
+                Assert.Equal((2, 20 - 2 * 3), (B.CurBlood, bandit.CurHp));
+            }
+            using (var h = EnterBattle("道士"))
+            {
+                var bandit = B.Enemies.Single();
+                int shots = B.CurShot;
+                Assert.Equal((3, 3), (shots, B.ShotCap));
+                Play(h, ToHand(h, "倾泻"), bandit);
+                Assert.Equal((0, 20 - shots * 3), (B.CurShot, bandit.CurHp));
+                Play(h, ToHand(h, "装填"));
+                Assert.Equal(2, B.CurShot);
+                Assert.Equal(new[] { "石弹", "石弹" }, B.Ammos.Take(B.CurShot));
+            }
+            using (var h = EnterBattle("龙妹"))
+            {
+                var bandit = B.Enemies.Single();
+                Assert.Equal((5, 5), (B.CurSan, B.SanCap));
+                _ = B.SetSan(1); h.Run(0.2f); // 4 points out of control
+                Play(h, ToHand(h, "定神"));
+                Assert.Equal(3, B.CurSan);
+                Play(h, ToHand(h, "狂龙乱舞"), bandit);
+                Assert.Equal((5, 20 - 2 * 3), (B.CurSan, bandit.CurHp));
+                Assert.Empty(EngineLoop.Exceptions);
+            }
+        }
+
+        /// <summary>毒刺 (中毒攻击) hits 4 and gives as much 中毒; the enemy takes its stacks at its turn's end, then one stack goes;
+        /// 毒上加毒 doubles it; 引爆灾祸's row puts 灾祸3 on the target.</summary>
+        [Fact]
+        public void BuffsAndTheirTriggers()
+        {
+            using var h = EnterBattle("巫女");
+            var bandit = B.Enemies.Single();
+            Play(h, ToHand(h, "毒刺"), bandit);
+            Assert.Equal(20 - 4, bandit.CurHp);
+            Assert.Equal(4, bandit.GetBuff("中毒").Stack);
+            EndTurn(h);
+            Assert.Equal((16 - 4, 3), (bandit.CurHp, bandit.GetBuff("中毒").Stack));
+            Play(h, ToHand(h, "毒上加毒"), bandit);
+            Assert.Equal(6, bandit.GetBuff("中毒").Stack);
+            Play(h, ToHand(h, "引爆灾祸"), bandit);
+            Assert.Equal(3, bandit.GetBuff("灾祸").Stack);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>藏锋 puts the picked hand card on top of the draw pile; 预知 shows 3 draw-pile cards (DisplayManager): the one
+        /// clicked goes to the hand, the others to the discard pile; 生砍 (a son card) makes a 砍 in the hand.</summary>
+        [Fact]
+        public void CardsCreatedOrMovedBetweenPiles()
+        {
+            using var h = EnterBattle("道士");
+            var kick = InHand("踢");
+            Play(h, ToHand(h, "藏锋"), null, shown => new[] { kick });
+            Assert.DoesNotContain(kick, B.Hand);
+            Assert.Equal(kick.No, B.DrawPile[0].No);
+
+            int hand = B.Hand.Count, draw = B.DrawPile.Count, discard = B.DiscardPile.Count;
+            Card picked = null;
+            Play(h, ToHand(h, "预知"), null, shown => { Assert.Equal(3, shown.Count); Assert.True(Dm.TitleText.gameObject.activeSelf); return new[] { picked = shown[2] }; });
+            Assert.False(Dm.IsShowed);
+            Assert.Equal((hand + 1, draw - 3, discard + 1 + 2), (B.Hand.Count, B.DrawPile.Count, B.DiscardPile.Count)); // 预知 itself is discarded too
+            Assert.Equal(picked.Id, B.Hand.Last().Id);
+
+            int cuts = B.Hand.Count(c => c.Id == "砍");
+            Play(h, ToHand(h, "生砍")); h.Run(0.5f);
+            Assert.Equal(cuts + 1, B.Hand.Count(c => c.Id == "砍"));
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>倾力斩 costs X: it spends all the energy and its son 连击伤害 (3) hits once per point spent.</summary>
+        [Fact]
+        public void XCost()
+        {
+            using var h = EnterBattle("侍卫");
+            var bandit = B.Enemies.Single();
+            var x = ToHand(h, "倾力斩");
+            Assert.Equal("X", x.CardView.CostText.text);
+            B.SetCost(4);
+            Play(h, x, bandit);
+            Assert.Equal((0, 20 - 4 * 3), (B.CurCost, bandit.CurHp));
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

@@ -2741,6 +2741,7 @@ namespace DeckBuildingGame
                             Battle.Instance.IntentInfoCardList.Add(intentInfoCard);
                         }
 
+                        intentInfoCard.EnemySource = Unit;
                         intentInfoCard.CardView.Refresh();
                         string text = DataManager.GetTextForCurLangById("预告：") + cardConfig.CardName + "\n" + intentInfoCard.CardView.Description;
 
