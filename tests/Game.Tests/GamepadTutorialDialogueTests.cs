@@ -217,5 +217,32 @@ namespace Game.Tests
             Assert.Equal(GameManager.ControllerState.endState, gm.controllerState);
             Assert.Empty(EngineLoop.Exceptions);
         }
+
+        /// <summary>The codex by pad: each list opens with South from its category and East goes back. (A list's pad branch scrolls
+        /// its selected entry into view in the frame it opens; CodexManager/CardView's height keeps the first rows in view.)</summary>
+        [Fact]
+        public void PadOpensEachCodexListAndGoesBack()
+        {
+            using var h = new GameHost();
+            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf, 30, "the main menu");
+            h.Click(Menu.SettingBtn);
+            h.Click(GameObject.Find("SettingManager/Root/常规/GamepadCanUsed"));
+            h.Click(SettingManager.Instance.CloseBtn);
+            var lists = new[] { MainMenuManager.SelectedState.CardSelected, MainMenuManager.SelectedState.TalentSelected,
+                MainMenuManager.SelectedState.PillSelected, MainMenuManager.SelectedState.ItemSelected, MainMenuManager.SelectedState.MonsterSelected };
+            for (int i = 0; i < lists.Length; i++)
+            {
+                while (Menu.menuIndex != 3) Pad("dpad/down"); // 图鉴
+                Pad("buttonSouth");
+                h.RunUntil(() => Menu.selectedState == MainMenuManager.SelectedState.CodexSelected && Menu.secondMenu.Count == 5, 2, "the codex categories");
+                while (Menu.secondMenuIndex != i) Pad("dpad/down");
+                Pad("buttonSouth");
+                h.RunUntil(() => Menu.selectedState == lists[i], 2, lists[i].ToString());
+                Pad("dpad/down"); Pad("dpad/right");
+                Pad("buttonEast");
+                h.RunUntil(() => Menu.selectedState == MainMenuManager.SelectedState.MenuSelected, 2, "the main menu again");
+            }
+            Assert.Empty(EngineLoop.Exceptions);
+        }
     }
 }
