@@ -30,7 +30,6 @@ namespace Game.Tests
         static GameHost EnterBattle(string hero, string troop = "山贼")
         {
             var h = new GameHost();
-            if (Environment.GetEnvironmentVariable("DEBUGLOG") is string dl) UnityEngine.Debug.LogTarget = m => System.IO.File.AppendAllText(dl, m + "\n");
             h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
             h.Click(Menu.NewGameBtn);
             h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
@@ -67,9 +66,10 @@ namespace Game.Tests
         static Card InHand(string id) => B.Hand.First(c => c.Id == id);
         static GameObject Face(Card c) => c.CardView.transform.Find("CardBase").gameObject;
 
-        /// <summary>What CardView does on release (an aiming card over its target: the stand-in pointer can't be over the trigger
-        /// line and the unit at once), then the screens the card opens, answered as the player does: a hand selection by pointer
-        /// on each card (press) and a click on 确认; a pile display by a click on the shown card (and 确认 when it asks for more).</summary>
+        /// <summary>What CardView does when the card is put down over the trigger line (on its target, for an aiming card): the card
+        /// queued for Battle.Update, which plays it through UseFromHand; then the screens the card opens, answered as the player
+        /// does: a hand selection by the pointer on each card (press) and a click on 确认; a pile display by a click on the shown
+        /// card (and on 确认 when it asks for more than one).</summary>
         static void Play(GameHost h, Card card, Unit target = null, Func<List<Card>, IEnumerable<Card>> pick = null)
         {
             card.CardView.RefreshState = CardView.CardRefreshState.Used;
