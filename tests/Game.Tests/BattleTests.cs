@@ -4,6 +4,7 @@ using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -13,7 +14,6 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
         // pointer points far over CardView's trigger line (21% of the screen's height) and under its release line (7%)
         static readonly Vector3 Above = new Vector3(0, 500, 0), Below = new Vector3(0, -10, 0);
 
@@ -38,7 +38,6 @@ namespace Game.Tests
             return h;
         }
 
-        static bool PlayersTurn() => B.PlayerState == BattleState.Normal && B.CanEndTurn && B.CardsToUse.Count == 0 && B.CardInUse == null;
         static bool IntentsShown() => B.Enemies.All(e => Intent(e).activeSelf);
 
         /// <summary>Hover the card, press the button, drag it over the trigger line, release (CardView.Update).</summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using DeckBuildingGame;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -14,7 +15,6 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
         static HandSelectionManager Hsm => HandSelectionManager.Instance;
         static DisplayManager Dm => DisplayManager.Instance;
 
@@ -47,7 +47,6 @@ namespace Game.Tests
             return h;
         }
 
-        static bool PlayersTurn() => B.PlayerState == BattleState.Normal && B.CanEndTurn && B.CardsToUse.Count == 0 && B.CardInUse == null;
         static bool Selecting() => B.PlayerState == BattleState.Select && Hsm.ConfirmBtn.activeSelf && Hsm.SelectionConfirmed != null;
         static bool Picking() => Dm.IsShowed && Dm.AllowPicking > 0 && Dm.ListedCards.Count > 0 && Dm.SelectionConfirmed != null;
 

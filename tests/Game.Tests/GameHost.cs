@@ -41,6 +41,14 @@ namespace Game.Tests
         public void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) EngineLoop.Frame(); }
 
         public static GameObject Find(string path) => GameObject.Find(path);
+        /// <summary>The event node the run shows now, if any.</summary>
+        public static DeckBuildingGame.Event Ev => DeckBuildingGame.RunManager.Instance?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
+        /// <summary>The battle waits for the player: no card queued or in use, the turn can be ended.</summary>
+        public static bool PlayersTurn()
+        {
+            var b = DeckBuildingGame.Battle.Instance;
+            return b.PlayerState == DeckBuildingGame.BattleState.Normal && b.CanEndTurn && b.CardsToUse.Count == 0 && b.CardInUse == null;
+        }
 
         /// <summary>Pointer over the object, Mouse0 down one frame and up the next, as the player's click.</summary>
         public void Click(GameObject go)

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -13,9 +14,7 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
         static string Text(Transform t, string path) => t.Find(path).GetComponent<TextMeshPro>().text;
-        static bool PlayersTurn() => B.PlayerState == BattleState.Normal && B.CanEndTurn && B.CardsToUse.Count == 0 && B.CardInUse == null;
         static string Line(string timing) => DataManager.Instance.GetAll<Dialogue_>().Single(d => d.Timing == timing).Text;
 
         /// <summary>A fresh profile: 侍卫's run started with the mouse, the node of the first road set to <paramref name="node"/>,

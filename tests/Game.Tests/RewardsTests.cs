@@ -4,6 +4,7 @@ using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -17,7 +18,6 @@ namespace Game.Tests
         static CampManager Camp => CampManager.Instance;
         static PotionManager Potions => PotionManager.Instance;
         static DisplayManager Display => DisplayManager.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
 
         /// <summary>New run as 侍卫; the opening event's 直接上路 with the first road made the given node (RoadMap.选关id).</summary>
         static GameHost OpenMap(string node = null)
@@ -36,7 +36,6 @@ namespace Game.Tests
             return h;
         }
 
-        static bool PlayersTurn() => B.PlayerState == BattleState.Normal && B.CanEndTurn && B.CardsToUse.Count == 0 && B.CardInUse == null;
 
         static GameHost EnterBattle(string troop)
         {

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -13,7 +14,6 @@ namespace Game.Tests
     {
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
 
         static GameHost HeroPage()
         {

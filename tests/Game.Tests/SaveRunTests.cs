@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -13,7 +14,6 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
         static SummaryController Summary => GameObject.Find("SummaryPanel")?.GetComponent<SummaryController>();
         static string Text(GameObject g) => g.GetComponent<TMP_Text>().text;
         static string Text(string path) => Text(GameObject.Find(path));

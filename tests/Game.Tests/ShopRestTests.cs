@@ -4,6 +4,7 @@ using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -12,7 +13,6 @@ namespace Game.Tests
     {
         static RunManager Run => RunManager.Instance;
         static MainMenuManager Menu => MainMenuManager.Instance;
-        static DeckBuildingGame.Event Ev => Run?.UnknownMapNode?.GetComponent<DeckBuildingGame.Event>();
         static List<string> DeckIds => Run.Deck.Select(c => c.Id).ToList();
         static MoneyTextController Price(Transform slot) => slot.Find("MoneyIcon/MoneyText").GetComponent<MoneyTextController>();
 
