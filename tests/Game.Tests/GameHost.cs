@@ -38,6 +38,43 @@ namespace Game.Tests
             Assert.True(condition(), $"timed out waiting for {what}; exceptions: {string.Join("\n", EngineLoop.Exceptions)}");
         }
 
+        static DeckBuildingGame.MainMenuManager Menu => DeckBuildingGame.MainMenuManager.Instance;
+        static DeckBuildingGame.RunManager RunMgr => DeckBuildingGame.RunManager.Instance;
+
+        /// <summary>One way into a run: a fresh start (or one on <paramref name="dataDir"/>), 开始游戏, the hero's button on the
+        /// hero page (behind its lock and DLC answer), RockBtn, the opening event left by 直接上路 with the first road made
+        /// <paramref name="node"/> (RoadMap.选关id); frames until the map takes a road.</summary>
+        public static GameHost ToMap(string node = null, string hero = "侍卫", bool tutorialsSeen = true, string dataDir = null)
+        {
+            var h = new GameHost("Main", dataDir);
+            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
+            h.Click(Menu.NewGameBtn);
+            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
+            if (tutorialsSeen) for (int i = 0; i < DeckBuildingGame.GameManager.Instance.TutorialSteps.Length; i++) DeckBuildingGame.GameManager.Instance.TutorialSteps[i] = 1;
+            if (hero != DeckBuildingGame.GameManager.Instance.HeroId)
+            {
+                h.Click(Menu.HeroBtns.First(b => b.name == hero));
+                h.RunUntil(() => DeckBuildingGame.GameManager.Instance.HeroId == hero && !Menu.IsBtnClicked, 5, hero);
+            }
+            h.Click(Menu.RockBtn);
+            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
+            if (node != null) RunMgr.Map.选关id = node;
+            h.Click(Ev.Results[2]); // 直接上路
+            h.RunUntil(() => RunMgr.Map.RoadPicking && RunMgr.Map.Roads.Count > 0 && RunMgr.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
+            h.Run(0.3f); // OpenMap's click delay
+            return h;
+        }
+
+        /// <summary><see cref="ToMap"/>, then the first road's battle with the same first hand every time; frames until the first turn is the player's.</summary>
+        public static GameHost EnterBattle(string troop, string hero = "侍卫")
+        {
+            var h = ToMap(troop, hero);
+            RunMgr.战斗洗牌种子 = new System.Random(1);
+            h.Click(RunMgr.Map.Roads[0]);
+            h.RunUntil(() => DeckBuildingGame.Battle.Instance?.LevelId == troop && PlayersTurn(), 30, "the battle's first turn");
+            return h;
+        }
+
         public void Run(float seconds) { for (int i = 0; i < seconds * 60; i++) EngineLoop.Frame(); }
 
         public static GameObject Find(string path) => GameObject.Find(path);

@@ -17,21 +17,7 @@ namespace Game.Tests
         static MoneyTextController Price(Transform slot) => slot.Find("MoneyIcon/MoneyText").GetComponent<MoneyTextController>();
 
         /// <summary>A new 侍卫 run, its opening event left by 直接上路; the map open, its first road the given node.</summary>
-        static GameHost AtMap(string node)
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            GameManager.Instance.TutorialSteps[0] = 1;
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            Run.Map.选关id = node;
-            h.Click(Ev.Results[2]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f);
-            return h;
-        }
+        static GameHost AtMap(string node) => ToMap(node);
 
         /// <summary>Road click to the shop, then a click on the shopkeeper: the cargo stocked.</summary>
         static Cargo OpenCargo(GameHost h)
