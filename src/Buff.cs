@@ -21,8 +21,6 @@ namespace DeckBuildingGame
         public int Counter;
         public int StackCapForCounter;
         public Boolean IsFirstTurnVul;
-        public bool IsValidTrigger(string trigger) => StringHelper.IsValidTrigger(this, trigger);
-        public bool IsValidTrigger(string trigger, bool flag) => StringHelper.IsValidTrigger(this, trigger, flag);
         public async Task Born(string id, int stack, int counter, Unit unit)
         {
             Id = id;

@@ -11,32 +11,10 @@ namespace Game.Tests
     /// <summary>Job 6: a battle node, played through the game's own Battle (cards by the stand-in pointer and keys, turns, enemy intents, win and loss).</summary>
     public class BattleTests
     {
-        static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
         // pointer points far over CardView's trigger line (21% of the screen's height) and under its release line (7%)
         static readonly Vector3 Above = new Vector3(0, 500, 0), Below = new Vector3(0, -10, 0);
-
-        /// <summary>New run as 侍卫, the opening event's 直接上路, and the first road made the given troop (RoadMap.选关id); frames until the first turn is the player's.</summary>
-        static GameHost EnterBattle(string troop, Action beforeRoad = null)
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            GameManager.Instance.TutorialSteps[0] = 1; // the first-battle tutorial was seen
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            Run.Map.选关id = troop;
-            h.Click(Ev.Results[2]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f);
-            Run.战斗洗牌种子 = new System.Random(1); // the same first hand every time
-            beforeRoad?.Invoke();
-            h.Click(Run.Map.Roads[0]);
-            h.RunUntil(() => B.LevelId == troop && PlayersTurn() && IntentsShown(), 30, "the battle's first turn");
-            return h;
-        }
 
         static bool IntentsShown() => B.Enemies.All(e => Intent(e).activeSelf);
 
@@ -65,11 +43,6 @@ namespace Game.Tests
             act();
             h.RunUntil(() => B.TurnCnt == turn + 1 && PlayersTurn() && IntentsShown() || B.PlayerState == BattleState.End, 20, "the next turn");
         }
-
-        /// <summary>Exceptions in frames, but the stand-in's: its Physics.Raycast ignores layer masks, so CardView.Update's
-        /// raycast for the "Rarity" layer hits the hovered card itself, whose transform.parent is null (CardView.cs:1112).</summary>
-        static System.Collections.Generic.IEnumerable<Exception> Unexpected() =>
-            EngineLoop.Exceptions.Where(e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()")));
 
         static Card InHand(string id) => B.Hand.First(c => c.Id == id);
         static GameObject Intent(Enemy e) => e.UnitView.transform.Find("Intent").gameObject;
@@ -132,7 +105,7 @@ namespace Game.Tests
             DragAndRelease(h, card);
             Assert.Equal((hand, 0, CardView.CardRefreshState.Normal), (B.Hand.Count, B.CurCost, card.CardView.RefreshState));
             Assert.Contains(card, B.Hand);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -168,7 +141,7 @@ namespace Game.Tests
             h.RunUntil(() => GameObject.Find("SummaryPanel/Root") != null, 10, "the summary");
             Assert.False(player.Alive());
             Assert.Equal(BattleState.End, B.PlayerState);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -195,7 +168,7 @@ namespace Game.Tests
             Assert.Empty(B.Enemies);
             Assert.Empty(B.Hand);
             Assert.Equal(1, Run.NormalEnemyCnt);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -211,13 +184,13 @@ namespace Game.Tests
             Assert.Equal(RunResult.Victory, Run.result);
             Assert.Equal(1, Run.BossEnemyCnt);
             h.RunUntil(() => TaskHelper.TimeScale == 1, 5, "the end of the last blow's slow motion"); // a static the next test would inherit
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
         public void AnActiveSkillIsUsedByItsButtonThenCoolsDown()
         {
-            using var h = EnterBattle("山贼", () => Run.AddSkill("铁布衫")); // as a relic with a SkillID gives it
+            using var h = EnterBattle("山贼", beforeRoad: () => Run.AddSkill("铁布衫")); // as a relic with a SkillID gives it
             var btn = Run.SkillBtns[0];
             Assert.True(btn.activeSelf);
             Assert.False(Run.SkillBtns[1].activeSelf);
@@ -234,7 +207,7 @@ namespace Game.Tests
             EndTurn(h, () => h.Key(KeyCode.E));
             Assert.Equal(2, B.SkillCDs[0]);
             Assert.Equal("2", btn.transform.Find("Text").GetComponent<TextMeshPro>().text);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         /// <summary>The rules under the battle: damage against armour, buffs stacking and ticking at turn end, drawing from an empty pile.</summary>
@@ -268,7 +241,7 @@ namespace Game.Tests
             EndTurn(h, () => h.Key(KeyCode.E)); // the player's turn end: 6 poison, then 5 stacks; then 毒牙 4 each
             Assert.Equal(72 - 6 - 8, player.CurHp);
             Assert.Equal(5, poison.Stack);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DeckBuildingGame;
+using Steamworks;
 using UnityEngine;
 using Xunit;
 using static Game.Tests.GameHost;
@@ -12,7 +13,6 @@ namespace Game.Tests
     /// the selection screens a card opens answered by the pointer; then the rules of each card family on the state it changes.</summary>
     public class CardPlayTests
     {
-        static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
         static HandSelectionManager Hsm => HandSelectionManager.Instance;
@@ -24,28 +24,8 @@ namespace Game.Tests
         static bool IsEnemySkill(Card_ c) => !string.IsNullOrEmpty(c.EnemyIntent) && !Heroes.Contains(c.CardColor);
         /// <summary>The hero whose battle plays a row: its colour; status, curse and son rows are played by 侍卫.</summary>
         static string HeroOf(Card_ c) => Heroes.Contains(c.CardColor) ? c.CardColor : "侍卫";
-
-        /// <summary>A new run as the hero (what the hero page's pick sets), the opening event's 直接上路, the first road the troop;
-        /// frames until the first turn is the player's.</summary>
-        static GameHost EnterBattle(string hero, string troop = "山贼")
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            for (int i = 0; i < GameManager.Instance.TutorialSteps.Length; i++) GameManager.Instance.TutorialSteps[i] = 1; // tutorials seen
-            GameManager.Instance.HeroId = hero;
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            Run.Map.选关id = troop;
-            h.Click(Ev.Results[2]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f);
-            Run.战斗洗牌种子 = new System.Random(1);
-            h.Click(Run.Map.Roads[0]);
-            h.RunUntil(() => B.LevelId == troop && PlayersTurn(), 30, "the battle's first turn");
-            return h;
-        }
+        /// <summary>盗贼's free DLC: the Steam stand-in answers it not installed unless the test installs it.</summary>
+        const uint 盗贼Dlc = (uint)SteamManager.DLC.盗墓贼沙儿;
 
         static bool Selecting() => B.PlayerState == BattleState.Select && Hsm.ConfirmBtn.activeSelf && Hsm.SelectionConfirmed != null;
         static bool Picking() => Dm.IsShowed && Dm.AllowPicking > 0 && Dm.ListedCards.Count > 0 && Dm.SelectionConfirmed != null;
@@ -157,11 +137,13 @@ namespace Game.Tests
         [MemberData(nameof(HeroNames))]
         public void EveryCardRowIsPlayedFromTheHandAndTheTurnStaysPlayable(string hero)
         {
-            var h = EnterBattle(hero);
+            if (hero == "盗贼") SteamApps.SetDlcInstalledForTest(盗贼Dlc, true);
+            GameHost h = null;
             var failures = new List<string>();
             var rows = DataManager.Instance.GetAll<Card_>().Where(c => !IsEnemySkill(c) && HeroOf(c) == hero).ToList();
             try
             {
+                h = EnterBattle("山贼", hero);
                 foreach (var row in rows)
                 {
                     int ex = EngineLoop.Exceptions.Count;
@@ -187,10 +169,10 @@ namespace Game.Tests
                     catch (Exception e) { why = e.Message.Split('\n')[0]; }
                     var exs = NewExceptions(ex);
                     if (why != null || exs.Count > 0) failures.Add($"{row.id}: {why} {string.Join(" | ", exs)}");
-                    if (why != null || B.PlayerState == BattleState.End) { h.Dispose(); h = EnterBattle(hero); }
+                    if (why != null || B.PlayerState == BattleState.End) { h.Dispose(); h = EnterBattle("山贼", hero); }
                 }
             }
-            finally { h.Dispose(); }
+            finally { h?.Dispose(); SteamApps.SetDlcInstalledForTest(盗贼Dlc, false); }
             Assert.False(failures.Any(), string.Join("\n", failures));
             Assert.NotEmpty(rows);
         }
@@ -203,7 +185,7 @@ namespace Game.Tests
         public void EveryEnemySkillRowIsUsedByAnEnemyAtItsTurn()
         {
             var skip = new[] { "扑咬", "火麒麟踩踏", "剑魔现身" };
-            var h = EnterBattle("侍卫", "山魈");
+            var h = EnterBattle("山魈");
             var failures = new List<string>();
             try
             {
@@ -224,7 +206,7 @@ namespace Game.Tests
                     catch (Exception e) { why = e.Message.Split('\n')[0]; }
                     var exs = NewExceptions(ex);
                     if (why != null || exs.Count > 0) failures.Add($"{row.id}: {why} {string.Join(" | ", exs)}");
-                    if (why != null || B.PlayerState == BattleState.End || !B.Enemies.Any(e => e.Id == "山魈")) { h.Dispose(); h = EnterBattle("侍卫", "山魈"); }
+                    if (why != null || B.PlayerState == BattleState.End || !B.Enemies.Any(e => e.Id == "山魈")) { h.Dispose(); h = EnterBattle("山魈"); }
                 }
             }
             finally { h.Dispose(); }
@@ -237,7 +219,7 @@ namespace Game.Tests
         [Fact]
         public void DamageAndCombo()
         {
-            using var h = EnterBattle("龙妹");
+            using var h = EnterBattle("山贼", "龙妹");
             var bandit = B.Enemies.Single();
             _ = bandit.GetBlock(5); h.Run(0.3f);
             Play(h, InHand("砍"), bandit); // 6: 5 on the armour, 1 on the body
@@ -255,7 +237,7 @@ namespace Game.Tests
         [Fact]
         public void Block()
         {
-            using var h = EnterBattle("和尚");
+            using var h = EnterBattle("山贼", "和尚");
             var me = B.Player;
             var bell = ToHand(h, "金钟罩");
             int others = B.Hand.Count - 1;
@@ -277,21 +259,26 @@ namespace Game.Tests
         [Fact]
         public void DrawAndDiscard()
         {
-            using var h = EnterBattle("盗贼");
-            int hand = B.Hand.Count, draw = B.DrawPile.Count;
-            var before = B.Hand.ToList();
-            Card dropped = null;
-            Play(h, ToHand(h, "翻检"), null, shown => { Assert.Equal(2, shown.Count); Assert.Empty(shown.Intersect(before)); return new[] { dropped = shown[1] }; });
-            Assert.Equal((hand + 1, draw - 2), (B.Hand.Count, B.DrawPile.Count));
-            Assert.DoesNotContain(dropped, B.Hand);
-            Assert.Contains(B.DiscardPile, ci => ci.No == dropped.No);
+            SteamApps.SetDlcInstalledForTest(盗贼Dlc, true);
+            try
+            {
+                using var h = EnterBattle("山贼", "盗贼");
+                int hand = B.Hand.Count, draw = B.DrawPile.Count;
+                var before = B.Hand.ToList();
+                Card dropped = null;
+                Play(h, ToHand(h, "翻检"), null, shown => { Assert.Equal(2, shown.Count); Assert.Empty(shown.Intersect(before)); return new[] { dropped = shown[1] }; });
+                Assert.Equal((hand + 1, draw - 2), (B.Hand.Count, B.DrawPile.Count));
+                Assert.DoesNotContain(dropped, B.Hand);
+                Assert.Contains(B.DiscardPile, ci => ci.No == dropped.No);
 
-            var target = B.Hand[0];
-            Play(h, ToHand(h, "弃甲"), null, shown => new[] { target });
-            Assert.DoesNotContain(target, B.Hand);
-            Assert.Contains(B.DiscardPile, ci => ci.No == target.No);
-            Assert.Equal(6, B.Player.CurArmor);
-            Assert.Empty(EngineLoop.Exceptions);
+                var target = B.Hand[0];
+                Play(h, ToHand(h, "弃甲"), null, shown => new[] { target });
+                Assert.DoesNotContain(target, B.Hand);
+                Assert.Contains(B.DiscardPile, ci => ci.No == target.No);
+                Assert.Equal(6, B.Player.CurArmor);
+                Assert.Empty(EngineLoop.Exceptions);
+            }
+            finally { SteamApps.SetDlcInstalledForTest(盗贼Dlc, false); }
         }
 
         /// <summary>焚刃 exhausts the two cards picked and hits once per card (its son 连击伤害, 3); 淬体 exhausts itself (消散) and
@@ -299,7 +286,7 @@ namespace Game.Tests
         [Fact]
         public void Exhaust()
         {
-            using var h = EnterBattle("侍卫");
+            using var h = EnterBattle("山贼", "侍卫");
             var bandit = B.Enemies.Single();
             var two = B.Hand.Take(2).ToList();
             Play(h, ToHand(h, "焚刃"), bandit, shown => two);
@@ -321,7 +308,7 @@ namespace Game.Tests
         [Fact]
         public void CostChangesForTheTurnAndForGood()
         {
-            using (var h = EnterBattle("道士"))
+            using (var h = EnterBattle("山贼", "道士"))
             {
                 var kick = InHand("踢");
                 Play(h, ToHand(h, "速符"), null, shown => new[] { kick });
@@ -330,7 +317,7 @@ namespace Game.Tests
                 Assert.Equal((1, 0), (kick.GetCost(), kick.CostModifierCurTurn));
                 Assert.Equal(0, B.DiscardPile.Concat(B.DrawPile).Single(ci => ci.No == kick.No).CostModifier);
             }
-            using (var h = EnterBattle("龙妹"))
+            using (var h = EnterBattle("山贼", "龙妹"))
             {
                 var cut = InHand("砍");
                 Play(h, ToHand(h, "点化"), null, shown => new[] { cut });
@@ -346,7 +333,7 @@ namespace Game.Tests
         [Fact]
         public void Summons()
         {
-            using var h = EnterBattle("巫女");
+            using var h = EnterBattle("山贼", "巫女");
             var bandit = B.Enemies.Single();
             Play(h, ToHand(h, "灵蛇")); h.Run(0.7f);
             var snake = Assert.Single(B.Summons);
@@ -369,7 +356,7 @@ namespace Game.Tests
         [Fact]
         public void ResourcesBloodShotsSan()
         {
-            using (var h = EnterBattle("侍卫"))
+            using (var h = EnterBattle("山贼", "侍卫"))
             {
                 var bandit = B.Enemies.Single();
                 Play(h, ToHand(h, "蓄怒"));
@@ -377,7 +364,7 @@ namespace Game.Tests
                 Play(h, ToHand(h, "怒斩"), bandit); // all of it spent: a hit per point; then each hit gives one back, as any 侍卫 hit does
                 Assert.Equal((2, 20 - 2 * 3), (B.CurBlood, bandit.CurHp));
             }
-            using (var h = EnterBattle("道士"))
+            using (var h = EnterBattle("山贼", "道士"))
             {
                 var bandit = B.Enemies.Single();
                 int shots = B.CurShot;
@@ -388,7 +375,7 @@ namespace Game.Tests
                 Assert.Equal(2, B.CurShot);
                 Assert.Equal(new[] { "石弹", "石弹" }, B.Ammos.Take(B.CurShot));
             }
-            using (var h = EnterBattle("龙妹"))
+            using (var h = EnterBattle("山贼", "龙妹"))
             {
                 var bandit = B.Enemies.Single();
                 Assert.Equal((5, 5), (B.CurSan, B.SanCap));
@@ -406,7 +393,7 @@ namespace Game.Tests
         [Fact]
         public void BuffsAndTheirTriggers()
         {
-            using var h = EnterBattle("巫女");
+            using var h = EnterBattle("山贼", "巫女");
             var bandit = B.Enemies.Single();
             Play(h, ToHand(h, "毒刺"), bandit);
             Assert.Equal(20 - 4, bandit.CurHp);
@@ -425,7 +412,7 @@ namespace Game.Tests
         [Fact]
         public void CardsCreatedOrMovedBetweenPiles()
         {
-            using var h = EnterBattle("道士");
+            using var h = EnterBattle("山贼", "道士");
             var kick = InHand("踢");
             Play(h, ToHand(h, "藏锋"), null, shown => new[] { kick });
             Assert.DoesNotContain(kick, B.Hand);
@@ -448,7 +435,7 @@ namespace Game.Tests
         [Fact]
         public void XCost()
         {
-            using var h = EnterBattle("侍卫");
+            using var h = EnterBattle("山贼", "侍卫");
             var bandit = B.Enemies.Single();
             var x = ToHand(h, "倾力斩");
             Assert.Equal("X", x.CardView.CostText.text);

@@ -41,37 +41,73 @@ namespace Game.Tests
         static DeckBuildingGame.MainMenuManager Menu => DeckBuildingGame.MainMenuManager.Instance;
         static DeckBuildingGame.RunManager RunMgr => DeckBuildingGame.RunManager.Instance;
 
-        /// <summary>One way into a run: a fresh start (or one on <paramref name="dataDir"/>), 开始游戏, the hero's button on the
-        /// hero page (behind its lock and DLC answer), RockBtn, the opening event left by 直接上路 with the first road made
-        /// <paramref name="node"/> (RoadMap.选关id); frames until the map takes a road.</summary>
-        public static GameHost ToMap(string node = null, string hero = "侍卫", bool tutorialsSeen = true, string dataDir = null)
+        /// <summary>A fresh start (or one on <paramref name="dataDir"/>), 开始游戏; frames until the hero page takes clicks.</summary>
+        public static GameHost HeroPage(string dataDir = null)
         {
             var h = new GameHost("Main", dataDir);
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
+            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !DeckBuildingGame.GameManager.Instance.LoadingScreen.activeSelf, 30, "the main menu");
             h.Click(Menu.NewGameBtn);
             h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            if (tutorialsSeen) for (int i = 0; i < DeckBuildingGame.GameManager.Instance.TutorialSteps.Length; i++) DeckBuildingGame.GameManager.Instance.TutorialSteps[i] = 1;
-            if (hero != DeckBuildingGame.GameManager.Instance.HeroId)
-            {
-                h.Click(Menu.HeroBtns.First(b => b.name == hero));
-                h.RunUntil(() => DeckBuildingGame.GameManager.Instance.HeroId == hero && !Menu.IsBtnClicked, 5, hero);
-            }
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            if (node != null) RunMgr.Map.选关id = node;
-            h.Click(Ev.Results[2]); // 直接上路
-            h.RunUntil(() => RunMgr.Map.RoadPicking && RunMgr.Map.Roads.Count > 0 && RunMgr.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f); // OpenMap's click delay
             return h;
         }
 
-        /// <summary><see cref="ToMap"/>, then the first road's battle with the same first hand every time; frames until the first turn is the player's.</summary>
-        public static GameHost EnterBattle(string troop, string hero = "侍卫")
+        /// <summary>The hero's button on the hero page; frames until it is picked.</summary>
+        public void PickHero(string hero)
+        {
+            Click(Menu.HeroBtns.First(b => b.name == hero));
+            RunUntil(() => DeckBuildingGame.GameManager.Instance.HeroId == hero && !Menu.IsBtnClicked, 5, hero);
+        }
+
+        /// <summary>RockBtn; frames until the hero's opening event shows its options.</summary>
+        public void Rock()
+        {
+            Click(Menu.RockBtn);
+            RunUntil(() => Ev != null && Ev.Id == RunMgr.Player.HeroConfig.DefaultEvent[0] && Ev.Results?.Count > 0 && Ev.Results.All(r => r != null)
+                && !DeckBuildingGame.GameManager.Instance.LoadingScreen.activeSelf, 30, "the opening event");
+        }
+
+        /// <summary>The event option that leaves it; frames until the map takes a road.</summary>
+        public void EndEvent(int option)
+        {
+            Click(Ev.Results[option]);
+            RunUntil(() => RunMgr.Map.RoadPicking && RunMgr.Map.Roads.Count > 0 && RunMgr.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
+            Run(0.3f); // OpenMap's click delay
+        }
+
+        /// <summary>One way into a run: <see cref="HeroPage"/>, the hero's button (behind its lock and DLC answer: a test that plays
+        /// 盗贼 installs the DLC itself; 巫女 and 龙妹 wait for a cleared chapter, which the profile is given, as one that beat a
+        /// chapter's 大BOSS has it), <see cref="Rock"/>. The profile has seen the tutorials unless <paramref name="tutorialsSeen"/> is false.</summary>
+        public static GameHost ToEvent(string hero = "侍卫", bool tutorialsSeen = true, string dataDir = null)
+        {
+            var h = HeroPage(dataDir);
+            var gm = DeckBuildingGame.GameManager.Instance;
+            if (tutorialsSeen) for (int i = 0; i < gm.TutorialSteps.Length; i++) gm.TutorialSteps[i] = 1;
+            if (hero == "巫女" || hero == "龙妹") gm.UnlockStep = Math.Max(gm.UnlockStep, 1); // the profile's UnlockStep (Battle: +1 at a 大BOSS's death)
+            if (hero != gm.HeroId) h.PickHero(hero);
+            Assert.True(Menu.RockBtn.activeSelf, hero + ": " + Menu.LockedText.GetComponent<TMPro.TextMeshPro>().text);
+            h.Rock();
+            return h;
+        }
+
+        /// <summary><see cref="ToEvent"/>, then the opening event left by 直接上路 with the first road made <paramref name="node"/> (RoadMap.选关id).</summary>
+        public static GameHost ToMap(string node = null, string hero = "侍卫", bool tutorialsSeen = true, string dataDir = null)
+        {
+            var h = ToEvent(hero, tutorialsSeen, dataDir);
+            if (node != null) RunMgr.Map.选关id = node;
+            h.EndEvent(2); // 直接上路
+            return h;
+        }
+
+        /// <summary><see cref="ToMap"/>, <paramref name="beforeRoad"/>, then the first road's battle with the same first hand every time;
+        /// frames until the first turn is the player's and the enemies show their intents.</summary>
+        public static GameHost EnterBattle(string troop, string hero = "侍卫", Action beforeRoad = null)
         {
             var h = ToMap(troop, hero);
             RunMgr.战斗洗牌种子 = new System.Random(1);
+            beforeRoad?.Invoke();
             h.Click(RunMgr.Map.Roads[0]);
-            h.RunUntil(() => DeckBuildingGame.Battle.Instance?.LevelId == troop && PlayersTurn(), 30, "the battle's first turn");
+            var b = new Func<DeckBuildingGame.Battle>(() => DeckBuildingGame.Battle.Instance);
+            h.RunUntil(() => b()?.LevelId == troop && PlayersTurn() && b().Enemies.All(e => e.UnitView.transform.Find("Intent").gameObject.activeSelf), 30, "the battle's first turn");
             return h;
         }
 

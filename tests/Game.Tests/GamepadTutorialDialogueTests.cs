@@ -17,27 +17,10 @@ namespace Game.Tests
         static string Text(Transform t, string path) => t.Find(path).GetComponent<TextMeshPro>().text;
         static string Line(string timing) => DataManager.Instance.GetAll<Dialogue_>().Single(d => d.Timing == timing).Text;
 
-        /// <summary>A fresh profile: 侍卫's run started with the mouse, the node of the first road set to <paramref name="node"/>,
-        /// the opening event left, the map open.</summary>
-        static GameHost ToMap(string node)
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            Run.Map.选关id = node;
-            h.Click(Ev.Results[2]); // 直接上路
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f); // OpenMap's click delay
-            return h;
-        }
-
         [Fact]
         public void TheFirstBattleOfANewHeroShowsItsTutorialPagesThenGoesOn()
         {
-            using var h = ToMap("山贼");
+            using var h = ToMap("山贼", tutorialsSeen: false); // a fresh profile
             Assert.Equal(0, GameManager.Instance.TutorialSteps[0]);
             h.Click(Run.Map.Roads[0]);
             var bandit = new System.Func<Transform>(() => B.Enemies?.FirstOrDefault()?.UnitView.transform);
@@ -70,7 +53,7 @@ namespace Game.Tests
         [Fact]
         public void EnteringTheShopTheKeeperSpeaksHisDialogueLine()
         {
-            using var h = ToMap("Shop");
+            using var h = ToMap("Shop", tutorialsSeen: false);
             h.Click(Run.Map.Roads[0]);
             Transform keeper = null;
             h.RunUntil(() => (keeper = Run.UnknownMapNode?.GetComponent<Shop>()?.ShopKeeper.transform) != null && keeper.gameObject.activeSelf, 20, "the keeper");

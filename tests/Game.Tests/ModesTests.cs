@@ -230,8 +230,7 @@ namespace Game.Tests
             Assert.Equal(12, gm.AscensionLevels[0]);
             h.Click(G(A + "RightBtn"));
 
-            h.Click(Menu.RockBtn);
-            RunUntilRunStarted(h);
+            h.Rock();
             var rm = RunManager.Instance;
             Assert.Equal(13, rm.AscensionLevel);
             Assert.Equal("13", G("TopBar/Ascension").GetComponent<TextMeshPro>().text);

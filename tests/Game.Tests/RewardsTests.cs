@@ -12,39 +12,11 @@ namespace Game.Tests
     /// the deck view and card detail (DisplayManager, CardInfoManager) and an upgrade pick (UpgradePreviewManager).</summary>
     public class RewardsTests
     {
-        static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
         static Battle B => Battle.Instance;
         static CampManager Camp => CampManager.Instance;
         static PotionManager Potions => PotionManager.Instance;
         static DisplayManager Display => DisplayManager.Instance;
-
-        /// <summary>New run as 侍卫; the opening event's 直接上路 with the first road made the given node (RoadMap.选关id).</summary>
-        static GameHost OpenMap(string node = null)
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            GameManager.Instance.TutorialSteps[0] = 1; // the first-battle tutorial was seen
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0, 30, "the opening event");
-            if (node != null) Run.Map.选关id = node;
-            h.Click(Ev.Results[2]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f);
-            return h;
-        }
-
-
-        static GameHost EnterBattle(string troop)
-        {
-            var h = OpenMap(troop);
-            Run.战斗洗牌种子 = new System.Random(1);
-            h.Click(Run.Map.Roads[0]);
-            h.RunUntil(() => B.LevelId == troop && PlayersTurn(), 30, "the battle's first turn");
-            return h;
-        }
 
         /// <summary>The last blow, played as the player plays it: the enemy is left 1 hp, its 砍 is picked up by its key
         /// (选择牌N), the pointer goes over the enemy and 确认选牌 (Return) strikes.</summary>
@@ -67,11 +39,6 @@ namespace Game.Tests
         }
 
         static string Bark => Run.Player.UnitView.transform.Find("Dialogue/Text").GetComponent<TextMeshPro>().text;
-
-        /// <summary>Exceptions in frames, but the stand-in's: its Physics.Raycast ignores layer masks, so CardView.Update's
-        /// raycast for the "Weapon" layer hits the hovered card or unit itself, whose transform.parent.parent is null (CardView.cs:1132).</summary>
-        static System.Collections.Generic.IEnumerable<Exception> Unexpected() =>
-            EngineLoop.Exceptions.Where(e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()")));
 
         [Fact]
         public void AWonBattleOpensTheRewardPanel_CrystalsPillPotionAndAPickedCardAreTaken_SkipWaitsForTheDraw_AFullBeltRefuses_AllTakenLeavesToTheMap()
@@ -122,7 +89,7 @@ namespace Game.Tests
             h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the map");
             Assert.Equal(1, Run.Map.CurrentFloor);
             Assert.False(Camp.IsShowed);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -155,7 +122,7 @@ namespace Game.Tests
             Assert.Equal(new[] { "血饮刀", pick }, ItemManager.Instance.TalentIcons.Select(i => i.name));
             Assert.Equal(B.CurBlood.ToString(), ItemManager.Instance.TalentIcons[0].transform.Find("Text").GetComponent<TextMeshPro>().text); // 血饮刀 counts 怒气
             Assert.True(Run.Relic == null && !relics.isShowed);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -197,13 +164,13 @@ namespace Game.Tests
             h.Click(Potions.ConfirmBtn.transform.Find("Confirm").gameObject);
             h.RunUntil(() => Run.Player.CurHp == heroHp + 10, 5, "the heal");
             Assert.Equal(new[] { "飞刀" }, Potions.PotionBtns.Select(b => b.name));
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
         public void TheDeckIconShowsTheDeck_ScrollsIt_ACardsDetailShowsItsUpgrade_ReturnGoesBackToTheMap()
         {
-            using var h = OpenMap();
+            using var h = ToMap();
             h.Click(Run.DeckIcon);
             Assert.True(Display.IsShowingDeck && Run.ReturnIcon.activeSelf);
             Assert.Equal(Run.Deck.Select(c => c.Id), Display.ListedCards.Select(c => c.Id));
@@ -229,13 +196,13 @@ namespace Game.Tests
             Assert.False(Display.IsShowed || Display.IsShowingDeck || Run.ReturnIcon.activeSelf);
             Assert.Empty(Display.ListedCards);
             h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.All(r => r.activeInHierarchy), 5, "the map");
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
         public void AnUpgradePickPreviewsTheCardAndItsUpgrade_CancelGoesBack_ConfirmUpgradesItInTheDeck()
         {
-            using var h = OpenMap("磨剑石1"); // an event whose option upgrades one card (InEvent_ Upgrade 1)
+            using var h = ToMap("磨剑石1"); // an event whose option upgrades one card (InEvent_ Upgrade 1)
             h.Click(Run.Map.Roads[0]);
             h.RunUntil(() => Ev?.Id == "磨剑石1" && Ev.Results?.Count > 0, 20, "the event");
             h.Click(Ev.Results[0]);
@@ -258,7 +225,7 @@ namespace Game.Tests
             Assert.Equal("挡+", Run.Deck.Single(c => c.No == blockNo).Id);
             Assert.Equal((5, 1), (Run.Deck.Count(c => c.Id == "砍"), Run.Deck.Count(c => c.Id.EndsWith("+"))));
             Assert.False(preview.IsShowed || preview.Root.activeSelf);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

@@ -15,39 +15,10 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
         static RunManager Run => RunManager.Instance;
 
-        static GameHost HeroPage()
-        {
-            var h = new GameHost();
-            h.RunUntil(() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy, 30, "the main menu");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            return h;
-        }
-
-        static void ClickHero(GameHost h, string heroId)
-        {
-            h.Click(Menu.HeroBtns.First(b => b.name == heroId));
-            h.RunUntil(() => GameManager.Instance.HeroId == heroId && !Menu.IsBtnClicked, 5, heroId);
-        }
-
-        /// <summary>RockBtn, then frames until the opening event shows its options.</summary>
-        static void Rock(GameHost h)
-        {
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Id == Run.Player.HeroConfig.DefaultEvent[0] && Ev.Results?.Count > 0, 30, "the opening event");
-        }
-
         static void ClickOption(GameHost h, int i, string next)
         {
             h.Click(Ev.Results[i]);
             h.RunUntil(() => Ev.Id == next && Ev.Results.Count > 0 && Ev.Results.All(r => r != null), 10, next);
-        }
-
-        static void EndEvent(GameHost h, int i)
-        {
-            h.Click(Ev.Results[i]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f); // OpenMap's click delay
         }
 
         [Fact]
@@ -68,7 +39,7 @@ namespace Game.Tests
             Assert.Equal("竹火剑", Menu.DefaultTalent1.transform.Find("DefaultTalentName").GetComponent<TextMeshPro>().text);
             Assert.True(Menu.RockBtn.activeSelf);
 
-            Rock(h);
+            h.Rock();
             Assert.Equal("Run", SceneManager.GetActiveScene().name);
             Assert.Equal(hero.InitialDeck.Append("重整行囊"), Run.Deck.Select(c => c.Id));
             Assert.Equal((hero.Hp, hero.Hp), (Run.Player.CurHp, Run.Player.MaxHp));
@@ -87,7 +58,7 @@ namespace Game.Tests
         public void AnEventOptionAppliesItsRowARefusedOneDoesNothingAndTheEndOpensTheMap()
         {
             using var h = HeroPage();
-            Rock(h);
+            h.Rock();
             int hp = Run.Player.CurHp, crystal = Run.Crystal;
 
             h.Click(Ev.Results[1]); // 花费150碎银: more than the hero has
@@ -101,7 +72,7 @@ namespace Game.Tests
             Assert.Equal(hp + int.Parse(row.Hp), Run.Player.CurHp);
             Assert.Equal($"{Run.Player.CurHp}/{Run.Player.MaxHp}", Run.HpText.GetComponent<TextMeshPro>().text);
 
-            EndEvent(h, 0); // 上路 → 结束
+            h.EndEvent(0); // 上路 → 结束
             var map = Run.Map;
             Assert.Equal(0, map.CurrentFloor);
             Assert.Equal(map.RoadCnt[0], map.Roads.Count);
@@ -119,11 +90,7 @@ namespace Game.Tests
         [InlineData("Temple")]
         public void ARoadClickLoadsTheNodeOfThatRoadsType(string node)
         {
-            using var h = HeroPage();
-            GameManager.Instance.TutorialSteps[0] = 1; // the first-battle tutorial was seen
-            Rock(h);
-            Run.Map.选关id = node;
-            EndEvent(h, 2); // 直接上路
+            using var h = ToMap(node);
             var road = Run.Map.Roads[0];
             Assert.Equal(node, Run.Map.LevelId[0, 0]);
             Assert.Equal(DataManager.GetTextForCurLangById(Run.Map.NameViaId(node)), road.transform.Find("Name").GetComponent<TextMeshPro>().text);
@@ -156,10 +123,10 @@ namespace Game.Tests
         public void TheDlcHeroCannotBeStartedWhileItsDlcIsNotInstalled()
         {
             using var h = HeroPage();
-            ClickHero(h, "巫女"); // locked until a first chapter is cleared
+            h.PickHero("巫女"); // locked until a first chapter is cleared
             Assert.Equal("使用任意角色通关第一章解锁", Menu.LockedText.GetComponent<TextMeshPro>().text);
 
-            ClickHero(h, "盗贼");
+            h.PickHero("盗贼");
             Assert.False(Menu.RockBtn.activeSelf);
             Assert.True(Menu.LockedText.activeSelf);
             Assert.Equal("领取免费DLC解锁", Menu.LockedText.GetComponent<TextMeshPro>().text);
@@ -171,8 +138,8 @@ namespace Game.Tests
             try
             {
                 SteamApps.SetDlcInstalledForTest(3654180, true);
-                ClickHero(h, "侍卫");
-                ClickHero(h, "盗贼");
+                h.PickHero("侍卫");
+                h.PickHero("盗贼");
                 Assert.True(Menu.RockBtn.activeSelf);
                 Assert.False(Menu.LockedText.activeSelf);
             }

@@ -19,32 +19,13 @@ namespace Game.Tests
         static string Text(string path) => Text(GameObject.Find(path));
         static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf;
 
-        /// <summary>侍卫 sets out from the main menu and answers the opening event with 直接上路; node (when given) is floor 1's first road.</summary>
-        static void SetOut(GameHost h, string node = null)
-        {
-            h.RunUntil(MenuUp, 30, "the main page");
-            h.Click(Menu.NewGameBtn);
-            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
-            GameManager.Instance.TutorialSteps[0] = 1; // the first-battle tutorial was seen
-            h.Click(Menu.RockBtn);
-            h.RunUntil(() => Ev != null && Ev.Results?.Count > 0 && !GameManager.Instance.LoadingScreen.activeSelf, 30, "the opening event");
-            if (node == null) return;
-            Run.Map.选关id = node;
-            h.Click(Ev.Results[2]);
-            h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-            h.Run(0.3f);
-            h.Click(Run.Map.Roads[0]);
-        }
-
         static void BattleTurn(GameHost h, string troop) =>
             h.RunUntil(() => B.LevelId == troop && B.PlayerState == BattleState.Normal && B.CanEndTurn && B.Hand?.Count > 0, 30, "the battle's turn");
 
         [Fact]
         public void DyingInABattleShowsTheSummary_TheHeroGainsTheScoreAsExpAndItsLevelReward()
         {
-            using var h = new GameHost();
-            SetOut(h, "山贼");
-            BattleTurn(h, "山贼");
+            using var h = EnterBattle("山贼");
             var gm = GameManager.Instance;
             gm.SetExp("侍卫", 295); // 5 short of level 2 (等级1所需经验 300)
             int score = Run.score;
@@ -88,15 +69,12 @@ namespace Game.Tests
                     return string.Join("\n", j.Properties().Where(p => p.Name == "RandomState" || p.Name.EndsWith("种子")).Select(p => p.Name + p.Value.ToString(Newtonsoft.Json.Formatting.None)));
                 }
                 (int, int, int) hpCrystals; string[] deck, hand, intents; int floor; Vector3 cursor; string[,] levels;
-                using (var h = new GameHost("Main", dir))
+                using (var h = ToEvent(dataDir: dir))
                 {
-                    SetOut(h);
                     Run.Map.选关id = "山贼";
                     h.Click(Ev.Results[0]); // 出手相助: -6 HP, +30 碎银
                     h.RunUntil(() => Ev.Id == "侍卫开场2" && Ev.Results.Count > 0 && Ev.Results.All(r => r != null), 10, "侍卫开场2");
-                    h.Click(Ev.Results[0]);
-                    h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
-                    h.Run(0.3f);
+                    h.EndEvent(0);
                     h.Click(Run.Map.Roads[0]); // RunManager.LoadLevel saves the run as it enters the battle
                     BattleTurn(h, "山贼");
                     hpCrystals = (Run.Player.CurHp, Run.Player.MaxHp, Run.Crystal);
@@ -145,9 +123,7 @@ namespace Game.Tests
         [Fact]
         public void TheThirdChaptersBossDefeatedShowsTheVictory_ReturnPlaysTheEndingAndTheCreditsThatSpaceSkips()
         {
-            using var h = new GameHost();
-            SetOut(h, "蛇妖");
-            BattleTurn(h, "蛇妖");
+            using var h = EnterBattle("蛇妖");
             Run.StageCnt = 3; // the last chapter's 大BOSS
             _ = B.Enemies[0].GetHarm(999, true, null, B.Player); // Enemy.CheckEnd → Battle.QuitLevel
             h.RunUntil(() => Summary.AscesionPanel.activeSelf && !SaveHelper.HasRun(), 30, "the summary");
@@ -177,8 +153,7 @@ namespace Game.Tests
         [Fact]
         public void AbandoningFromTheMainMenu_否KeepsTheRun_是EndsIt_ClearSaveWipesTheProfile()
         {
-            using var h = new GameHost();
-            SetOut(h);
+            using var h = ToEvent();
             GameManager.Instance.ReturnFromRun(); // what 设置 → 保存并退出 does
             h.RunUntil(() => MenuUp() && Text(Menu.NewGameBtn) == "放弃这局游戏", 30, "the main page with a run");
             var confirm = GameObject.Find("ConfirmationManager").transform.Find("Root").gameObject;
@@ -206,8 +181,7 @@ namespace Game.Tests
         [Fact]
         public void AbandoningInARunAsksFirst_是ShowsTheSummaryAndTheRunIsGone()
         {
-            using var h = new GameHost();
-            SetOut(h);
+            using var h = ToEvent();
             var confirm = BackConfirm.Instance.transform.Find("Root").gameObject;
             h.Click(Run.SettingIcon);
             h.Click(SettingManager.Instance.AbandonBtn); // BackConfirm: 否 keeps the run

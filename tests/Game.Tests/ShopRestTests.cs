@@ -131,8 +131,8 @@ namespace Game.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
-        /// <summary>Each place of each chapter (佛堂: its option), loaded by RunManager.LoadLevel on the floor before the boss
-        /// (the next floor is then the boss road: the data holds chapter 1's troops only); its picks made by clicks.</summary>
+        /// <summary>Each place of each chapter (佛堂: its option), entered by its road on the floor before the boss (a run set at that
+        /// chapter and floor: the next floor is then the boss road, as the data holds chapter 1's troops only); its picks made by clicks.</summary>
         [Theory]
         [InlineData("Temple", 2, "茅屋")]
         [InlineData("Temple", 3, "客栈")]
@@ -150,13 +150,15 @@ namespace Game.Tests
         [InlineData("Buddhist", 2, "佛堂")]
         public void EachRestPlaceAppliesItsEffect(string node, int stageOrOption, string place)
         {
-            using var h = AtMap("山贼");
+            using var h = ToEvent();
+            Run.Map.CurrentFloor = 12; // 直接上路 goes on to floor 13, its first road the place
+            Run.Map.选关id = node;
+            h.EndEvent(2);
             if (node != "Buddhist") Run.StageCnt = stageOrOption;
-            Run.Map.CurrentFloor = 13;
             _ = Run.SetCurHp(30 - Run.Player.CurHp);
             var deck0 = DeckIds;
             int crystal0 = Run.Crystal, items0 = Run.Items.Count;
-            Run.LoadLevel(node);
+            h.Click(Run.Map.Roads[0]);
             var bf = BonfireManager.Instance;
             h.RunUntil(() => bf.IsShowed, 20, "the rest place");
             Assert.Equal(place, Run.Map.NameViaId(node));

@@ -137,7 +137,6 @@ public class Buff_
     public string KeepingEffect;
     public string Effect;
     public string[] ModData;
-    public bool IsValidTrigger(string trigger) => StringHelper.IsValidTrigger(this, trigger);
 }
 
 [Serializable]
