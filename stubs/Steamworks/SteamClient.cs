@@ -36,12 +36,13 @@ namespace Steamworks
             {
                 frameHooked = true;
                 UnityEngine.EngineLoop.FrameUpdate += () => { if (valid) RunCallbacks(); };
+                AppDomain.CurrentDomain.ProcessExit += (_, _) => Shutdown(); // the client going away takes the user out of its lobbies
             }
         }
 
         public static void Shutdown()
         {
-            if (valid) SteamMatchmaking.LeaveAll(localId);
+            if (valid) SteamMatchmaking.LeaveAll();
             valid = false;
             while (callbacks.TryDequeue(out _)) { }
         }
@@ -49,6 +50,7 @@ namespace Steamworks
         public static void RunCallbacks()
         {
             if (!valid) return;
+            SteamMatchmaking.Poll();
             int n = callbacks.Count; // the ones queued by now; those the handlers queue wait for the next run
             for (int i = 0; i < n && callbacks.TryDequeue(out Action a); i++)
             {

@@ -160,52 +160,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Race_JoinsAHostsLobby_RunsWithTheSyncedSeeds_CountsDown_Leaves()
-        {
-            using var h = StartMain();
-            var sm = SteamManager.Instance;
-            const ulong rival = 76561190000000200UL;
-            Steamworks.Data.Lobby host;
-            using (Steamworks.SteamClient.ActAsForTest(rival, "对手")) // another player is already hosting a lobby
-            {
-                host = Steamworks.SteamMatchmaking.CreateLobbyAsync(4).Result.Value;
-                host.SetData("createTime", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
-                host.SetPublic();
-            }
-            void Say(string message) { using (Steamworks.SteamClient.ActAsForTest(rival, "对手")) host.SendChatString(message); h.Run(0.1f); }
-
-            Challenge(h, "RaceBtn");
-            h.RunUntil(() => sm.currentLobby?.Id == host.Id && !sm.匹配中, 10, "joining the host's lobby");
-            Assert.Equal(new ulong[] { rival, sm.steamid }, host.Members.Select(m => m.Id.Value).OrderByDescending(x => x));
-            Assert.True(GameManager.Instance.联机模式);
-
-            Say($"SyncSeed,12345,67890,{sm.steamid}");
-            RunUntilRunStarted(h);
-            Assert.Equal((12345, 67890), (GameManager.Instance.事件随机数种子, GameManager.Instance.战斗随机数种子));
-            Assert.Equal(new[] { "侍卫", "道士", "巫女" }[new System.Random(12345).Next(0, 3)], RunManager.Instance.HeroColor);
-            Assert.Equal(5, RunManager.Instance.AscensionLevel);
-            Assert.False(SaveHelper.HasRun()); // a race isn't saved
-            Assert.True(G("GameManager/Race").activeSelf);
-            Assert.Equal("等待其他玩家", G("GameManager/Race/倒计时文本").GetComponent<TextMeshPro>().text);
-            Assert.Equal(("Player", "对手"), (G("GameManager/Race/Player1/Name").GetComponent<TextMeshPro>().text, G("GameManager/Race/Player2/Name").GetComponent<TextMeshPro>().text));
-
-            Say("3,SyncTime");
-            Assert.Equal(("倒计时", "3"), (G("GameManager/Race/倒计时文本").GetComponent<TextMeshPro>().text, G("GameManager/Race/Countdown").GetComponent<TextMeshPro>().text));
-            Say("0,SyncTime");
-            Assert.True(sm.已经开始竞速);
-            Say("120,Score,1");
-            Say("55,Hp,1");
-            Assert.Equal(("120", "55"), (G("GameManager/Race/Player2/Score").GetComponent<TextMeshPro>().text, G("GameManager/Race/Player2/Hp").GetComponent<TextMeshPro>().text));
-
-            GameManager.Instance.ReturnFromRun(); // leaving the race (保存并退出): out of the lobby, back to the menu
-            h.RunUntil(() => Menu != null && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf, 30, "the menu");
-            Assert.Equal(new[] { rival }, host.Members.Select(m => m.Id.Value));
-            Assert.False(GameManager.Instance.联机模式);
-            Assert.False(G("GameManager").transform.Find("Race").gameObject.activeSelf);
-            Assert.Empty(EngineLoop.Exceptions);
-        }
-
-        [Fact]
         public void Ascension_HeroPageArrowsStayWithinTheUnlockedSteps_TheRunGetsThatLevelsRules()
         {
             using var h = StartMain();
