@@ -172,6 +172,7 @@ namespace Steamworks
             List<ulong> ids;
             lock (Gate) ids = readTo.Keys.ToList();
             foreach (ulong id in ids) new Lobby(id).LeaveAs(SteamClient.LocalId);
+            lock (Gate) readTo.Clear();
         }
     }
 }
