@@ -96,6 +96,7 @@ namespace DeckBuildingGame
         public bool MustGao;
 
         public PseudoRandomHelper PotionRandom;
+        public PseudoRandomHelper PillRandom;
 
         public string HeroColor;
         public string HeroId;
@@ -217,6 +218,7 @@ namespace DeckBuildingGame
             RoguePresent = RunManager.RoguePresent;
             MustGao = RunManager.MustGao;
             PotionRandom = RunManager.PotionRandom;
+            PillRandom = RunManager.PillRandom;
             HeroColor = RunManager.HeroColor;
             HeroId = GameManager.Instance.HeroId;
             key = GameManager.Instance.GetCanTower();
@@ -356,6 +358,7 @@ namespace DeckBuildingGame
             RunManager.RoguePresent = RoguePresent;
             RunManager.MustGao = MustGao;
             RunManager.PotionRandom = PotionRandom;
+            RunManager.PillRandom = PillRandom;
             RunManager.HeroColor = HeroColor;
             GameManager.Instance.HeroId = HeroId;
             GameManager.Instance.SetCanTower(key);

@@ -245,14 +245,14 @@ namespace Game.Tests
         public void Workshop_ListsTheModFolders_SaveWritesTheUntickedOnes_StoreOpensThePage()
         {
             var data = new DirectoryInfo(Application.dataPath); // where the code looks, as in the game
-            string content = Path.Combine(data.Parent.Parent.Parent.FullName, "workshop", "content", "STEAM_APP_ID");
+            string content = Path.Combine(data.Parent.Parent.Parent.FullName, "workshop", "content", "1915510"); // the game's Steam app id
             string dontLoad = Path.Combine(data.Parent.FullName, "DontLoadModsList.txt");
             foreach (var (id, title) in new[] { ("3100001", "更多卡牌"), ("3100002", "新的英雄") })
             {
                 Directory.CreateDirectory(Path.Combine(content, id));
                 File.WriteAllText(Path.Combine(content, id, "mod.bin"), $"{{\"Title\":\"{title}\",\"Des\":\"{title}的说明\"}}");
             }
-            File.WriteAllText(dontLoad, "");
+            File.Delete(dontLoad); // a fresh install: the save writes the list
             var log = new List<string>();
             try
             {
@@ -278,7 +278,7 @@ namespace Game.Tests
                 Assert.False(rows.Find("3100001/钩/Ticked").gameObject.activeSelf);
                 Assert.True(rows.Find("3100002/钩/Ticked").gameObject.activeSelf);
                 h.Click(G("创意工坊界面/打开商店按钮"));
-                Assert.Contains(log, l => l.Contains("steamcommunity.com") && l.Contains("workshop"));
+                Assert.Contains(log, l => l.Contains("steamcommunity.com") && l.Contains("workshop") && l.EndsWith("appid%3D1915510"));
                 Assert.Empty(EngineLoop.Exceptions);
             }
             finally

@@ -122,12 +122,16 @@ namespace Game.Tests
             Assert.Equal((GameManager.GetSystemData("破庙按钮名字"), GameManager.GetSystemData("破庙按钮上说明")),
                 (bf.RockBtn.transform.Find("Text").GetComponent<TextMeshPro>().text, bf.Title.text));
 
+            Run.Map.选关id = "Temple"; // the next floor's first road: a second rest place
             h.Click(bf.RockBtn.transform.Find("Bgd").gameObject);
             h.RunUntil(() => Run.Map.RoadPicking, 10, "the map");
             Assert.Equal(30 + 80 / 4, Run.Player.CurHp);
             Assert.Equal("50/80", Run.HpText.GetComponent<TextMeshPro>().text);
             Assert.False(bf.transform.Find("Root").gameObject.activeSelf);
             Assert.Equal(1, Run.Map.CurrentFloor);
+            h.RunUntil(() => Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the roads"); h.Run(0.3f);
+            h.Click(Run.Map.Roads[0]); // faded out when left, its Root fades in again (Anim_FadeIn)
+            h.RunUntil(() => bf.IsShowed && bf.transform.Find("Root").GetComponentsInChildren<TextMeshPro>().All(t => t.color.a > 0.99f), 20, "the second rest place shown");
             Assert.Empty(EngineLoop.Exceptions);
         }
 

@@ -19,7 +19,7 @@ namespace DeckBuildingGame
     public class SteamManager : MonoBehaviour
     {
         public static SteamManager Instance;
-        const uint appid = 1915510;
+        public const uint appid = 1915510;
         public ulong steamid;
         public ulong[] AdminIds = {
             76561198139627247, 

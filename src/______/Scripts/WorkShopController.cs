@@ -56,7 +56,7 @@ public class WorkShopController : MonoBehaviour
 		DirectoryInfo directoryInfo = new DirectoryInfo(AppPath);
 		DirectoryInfo parent = directoryInfo.Parent.Parent.Parent;
 		string fullName = directoryInfo.Parent.FullName;
-		string text = parent.FullName + "/workshop/content/STEAM_APP_ID/";
+		string text = parent.FullName + "/workshop/content/" + SteamManager.appid + "/";
 		string text2 = fullName + "/DontLoadModsList.txt";
 		FileInfo fileInfo = new FileInfo(text2);
 		List<string> list = new List<string>();
@@ -115,7 +115,7 @@ public class WorkShopController : MonoBehaviour
 
 	public void 打开网页()
 	{
-		Application.OpenURL("https://steamcommunity.com/login/home/?goto=workshop%2Fbrowse%3Fappid%3D" + "STEAM_APP_ID");
+		Application.OpenURL("https://steamcommunity.com/login/home/?goto=workshop%2Fbrowse%3Fappid%3D" + SteamManager.appid);
 	}
 
 	public void OnEnable()
@@ -123,7 +123,7 @@ public class WorkShopController : MonoBehaviour
 		DirectoryInfo directoryInfo = new DirectoryInfo(AppPath);
 		DirectoryInfo parent = directoryInfo.Parent.Parent.Parent;
 		string fullName = directoryInfo.Parent.FullName;
-		string text = parent.FullName + "/workshop/content/STEAM_APP_ID/";
+		string text = parent.FullName + "/workshop/content/" + SteamManager.appid + "/";
 		string text2 = fullName + "/DontLoadModsList.txt";
 		FileInfo fileInfo = new FileInfo(text2);
 		List<string> list = new List<string>();
@@ -218,7 +218,6 @@ public class WorkShopController : MonoBehaviour
 		DirectoryInfo directoryInfo = new DirectoryInfo(AppPath);
 		_ = directoryInfo.Parent.Parent.Parent;
 		string text = directoryInfo.Parent.FullName + "/DontLoadModsList.txt";
-		if (new FileInfo(text).Exists)
 		{
 			List<string> list = new List<string>();
 			foreach (WorkShopClickBoxController item in 特效按钮)

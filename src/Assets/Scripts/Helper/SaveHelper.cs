@@ -104,6 +104,7 @@ namespace DeckBuildingGame
         public static void SaveRun(string levelId, bool isElite, bool isInitial)
         {
             Write(RunPath, new RunData(levelId, isElite, isInitial));
+            SaveProfile(); // 本局已计入的局数、击杀数随这一局一起存下
         }
 
         public static RunData GetRunData()
@@ -126,7 +127,7 @@ namespace DeckBuildingGame
                 }
                 data.Import();
                 RunManager runManager = RunManager.Instance;
-                if (runManager.PillRandom == null) // RunData 不存丹药掉落的随机器：按开局时的设定重建
+                if (runManager.PillRandom == null) // 旧存档没有丹药掉落的随机器：按开局时的设定重建
                 {
                     float pillProb = Utils.ParseFloat(GameManager.GetSystemData("丹药掉落率"));
                     runManager.PillRandom = new PseudoRandomHelper(new List<float> { pillProb, 1 - pillProb });

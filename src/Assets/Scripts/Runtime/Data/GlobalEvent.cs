@@ -47,7 +47,7 @@ namespace DeckBuildingGame
 
                     if (curLala == "负伤前行")
                     {
-                        await RunManager.Instance.SetCurHp(1);
+                        await RunManager.Instance.SetCurHp(1 - RunManager.Instance.Player.CurHp);
                     }
 
                     if (curLala == "获胜可选择卡数")
