@@ -110,7 +110,7 @@ namespace Game.Tests
             Pad("dpad/down");
             Pad("buttonSouth");
             Assert.Equal((2560, 1440), (Screen.width, Screen.height));
-            Pad("dpad/right"); // to the boxes' column: 屏幕震动 unticked
+            Pad("dpad/right"); // over to the boxes' column (屏幕震动, 关闭对话, 显示快捷键): 关闭对话
             Pad("dpad/down"); Pad("dpad/down"); Pad("dpad/up");
             Assert.Equal(G("SettingManager/Root/常规/CloseDialogue"), set.option);
             Pad("buttonSouth");
