@@ -3,8 +3,9 @@
 // prints Debug.Log lines and what the screen holds.
 //   show            every active object that holds text or a sprite: its path and text
 //   find TEXT       paths of active objects whose text holds TEXT
-//   click PATH      pointer over PATH, Mouse0 down one frame, up the next
-//   hover PATH      pointer over PATH
+//   click PATH      pointer at PATH's screen point, Mouse0 down one frame, up the next (not when off the screen)
+//   hover PATH      pointer at PATH's screen point (not when off the screen)
+//   type TEXT       types the characters of TEXT (into the text field that has focus)
 //   key KEYCODE     the key down one frame, up the next (a UnityEngine.KeyCode name)
 //   pad BUTTON      plugs in a gamepad and presses BUTTON (buttonSouth, dpad/up, leftStick/left, start, ...)
 //   scroll AMOUNT   turns the mouse wheel (positive: up) for one frame
@@ -82,10 +83,11 @@ static class Program
             case "click":
                 var go = FindPath(arg);
                 if (go == null) { Console.WriteLine($"no active object at '{arg}'"); break; }
-                UnityEngine.Input.SetPointer(go);
+                if (!UnityEngine.Input.SetPointer(go)) { Console.WriteLine($"'{arg}' is off the screen"); break; }
                 RunFrames(1);
                 if (cmd == "click") Tap(KeyCode.Mouse0);
                 break;
+            case "type": UnityEngine.Input.Type(arg); RunFrames(1); break;
             case "key":
                 if (Enum.TryParse(arg, true, out KeyCode k)) Tap(k); else Console.WriteLine($"no key '{arg}'");
                 break;
@@ -94,7 +96,7 @@ static class Program
                 pad.Press(arg); RunFrames(1);
                 pad.Release(arg); RunFrames(1);
                 break;
-            default: Console.WriteLine($"unknown command '{cmd}' (show, find, click, hover, key, pad, scroll, wait, quit)"); break;
+            default: Console.WriteLine($"unknown command '{cmd}' (show, find, click, hover, type, key, pad, scroll, wait, quit)"); break;
         }
         return true;
     }

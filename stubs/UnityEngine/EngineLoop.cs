@@ -19,6 +19,7 @@ namespace UnityEngine
         public static float timeSinceLevelLoad => time - EngineLoop.levelLoadTime;
         public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; internal set; }
     }
@@ -154,6 +155,9 @@ namespace UnityEngine
             var live = behaviours.Where(b => b.onEnabled).ToList();
             foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && !mb.started) { mb.started = true; Messages.Call(mb, "Start"); }
+            for (; Time.fixedTime + Time.fixedDeltaTime <= Time.time; Time.fixedTime += Time.fixedDeltaTime) // FixedUpdate on the fixed time step
+                foreach (var mb in live)
+                    if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "FixedUpdate");
             foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "Update");
             StepCoroutines(false);
@@ -239,6 +243,7 @@ namespace UnityEngine
             roots.RemoveAll(r => r.destroyed); coroutines.Clear(); destroyQueue.Clear(); timedDestroys.Clear();
             pendingScene = null; pendingOp = null; Exceptions.Clear();
             Time.timeScale = 1;
+            Time.fixedTime = Time.time;
             context.Clear();
             Input.Reset();
             InputSystem.Gamepad.Unplug();

@@ -1,5 +1,6 @@
-// Stand-in for Unity's input, camera and physics: the pointer is over one object at a time (set by the host),
-// Physics.Raycast hits that object's collider, keys and mouse buttons go down and up on frames (the engine can't be had here).
+// Stand-in for Unity's input, camera and physics: the pointer stays at the screen point where the host put it (over an
+// object, or at a point), rays hit the nearest active collider box they cross (the one the pointer was put over first),
+// keys, mouse buttons and typed characters come on frames (the engine can't be had here).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,12 +33,23 @@ namespace UnityEngine
         static GameObject pointerTarget, lastHover, pressedOn;
         static Vector3 pointer;
         static Vector2 scroll, pendingScroll;
+        static string typed = "", pendingTyped = "";
 
         // The host's side: what the player did.
-        /// <summary>Puts the pointer over an object (or nowhere, with null); the pointer's position is the object's.</summary>
-        public static void SetPointer(GameObject target) { pointerTarget = target; if (target != null) pointer = target.transform.position; }
+        /// <summary>Puts the pointer at the screen point where the camera shows the object, and over it; the pointer stays
+        /// there when the object moves. False, the pointer left where it was, when that point lies off the screen.</summary>
+        public static bool SetPointer(GameObject target)
+        {
+            var p = Camera.main is Camera cam ? cam.WorldToScreenPoint(target.transform.position) : target.transform.position;
+            if (p.x < 0 || p.y < 0 || p.x > Screen.width || p.y > Screen.height) return false;
+            pointerTarget = target; pointer = new Vector3(p.x, p.y, 0);
+            return true;
+        }
+        /// <summary>Puts the pointer at a screen point, over nothing in particular.</summary>
         public static void SetPointer(Vector3 position) { pointerTarget = null; pointer = position; }
-        public static GameObject PointerObject => pointerTarget != null ? pointerTarget : null;
+        public static GameObject PointerObject => pointerTarget != null && pointerTarget.activeInHierarchy ? pointerTarget : null;
+        /// <summary>Characters typed: they come in the next frame's inputString.</summary>
+        public static void Type(string text) => pendingTyped += text;
         public static void PressKey(KeyCode k) => pending.Enqueue((k, true));
         public static void ReleaseKey(KeyCode k) => pending.Enqueue((k, false));
         public static void Scroll(float y) => pendingScroll = new Vector2(0, y);
@@ -57,10 +69,11 @@ namespace UnityEngine
                 if (press) { if (held.Add(k)) down.Add(k); } else if (held.Remove(k)) up.Add(k);
             }
             scroll = pendingScroll; pendingScroll = Vector2.zero;
+            typed = pendingTyped; pendingTyped = "";
             PointerMessages();
         }
         internal static void EndFrame() { }
-        internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); pending.Clear(); pointerTarget = lastHover = pressedOn = null; scroll = pendingScroll = Vector2.zero; }
+        internal static void Reset() { held.Clear(); down.Clear(); up.Clear(); pending.Clear(); pointerTarget = lastHover = pressedOn = null; scroll = pendingScroll = Vector2.zero; typed = pendingTyped = ""; }
 
         static void Send(GameObject g, string message)
         {
@@ -84,13 +97,8 @@ namespace UnityEngine
             }
         }
 
-        internal static GameObject HitObject()
-        {
-            var t = pointerTarget;
-            if (t == null || !t.activeInHierarchy) return null;
-            var c = t.GetComponent<Collider>() as Behaviour;
-            return c != null && c.enabled ? t : null;
-        }
+        /// <summary>What a ray from the camera through the pointer hits (OnMouse* go there, as in Unity).</summary>
+        static GameObject HitObject() => Camera.main is Camera cam && Physics.Raycast(cam.ScreenPointToRay(pointer), out var hit) ? hit.collider.gameObject : null;
 
         public static bool GetKey(KeyCode k) => held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
@@ -104,16 +112,11 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
         public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
-        /// <summary>Screen pixels: over an object, the camera's projection of its position.</summary>
-        public static Vector3 mousePosition => pointerTarget != null && pointerTarget.activeInHierarchy
-            ? (Camera.main is Camera cam ? cam.WorldToScreenPoint(pointerTarget.transform.position) : pointerTarget.transform.position) : pointer;
+        /// <summary>Screen pixels: where the host put the pointer.</summary>
+        public static Vector3 mousePosition => pointer;
         public static Vector2 mouseScrollDelta => scroll;
-        public static string inputString => string.Concat(down.Where(k => k >= KeyCode.A && k <= KeyCode.Z || k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9 || k == KeyCode.Space)
-            .Select(k => k == KeyCode.Space ? ' ' : k <= KeyCode.Alpha9 ? (char)('0' + (k - KeyCode.Alpha0)) : (char)('a' + (k - KeyCode.A))));
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? scroll.y : 0;
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
-        public static bool GetButtonDown(string b) => false;
-        public static string[] GetJoystickNames() => new string[0];
+        /// <summary>The characters typed this frame ('\b' a backspace).</summary>
+        public static string inputString => typed;
     }
 
     public struct RaycastHit
@@ -125,66 +128,68 @@ namespace UnityEngine
         public Vector3 normal => Vector3.back;
     }
 
-    public struct RaycastHit2D
-    {
-        public Collider2D collider { get; internal set; }
-        public Transform transform => collider?.transform;
-        public Vector2 point { get; internal set; }
-        public static implicit operator bool(RaycastHit2D h) => h.collider != null;
-    }
-
+    /// <summary>A collider is an axis-aligned box: BoxCollider's size and centre, scaled with its object (rotation left out).</summary>
     public class Collider : Behaviour
     {
+        internal static readonly List<Collider> all = new List<Collider>();
+        public Collider() { all.Add(this); }
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public Vector3 ClosestPoint(Vector3 p) => transform.position;
+        public Bounds bounds => this is BoxCollider b ? new Bounds(transform.TransformPoint(b.center), Vector3.Scale(b.size, Abs(transform.lossyScale)))
+            : new Bounds(transform.position, Abs(transform.lossyScale));
+        static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
     }
     public class BoxCollider : Collider
     {
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
     }
-    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
-    public class MeshCollider : Collider { }
-    public class Collider2D : Behaviour { }
-    public class BoxCollider2D : Collider2D { public Vector2 size { get; set; } = Vector2.one; public Vector2 offset { get; set; } }
-    public class PolygonCollider2D : Collider2D { }
-    public class CircleCollider2D : Collider2D { public float radius { get; set; } = 0.5f; }
-    public class Rigidbody : Component { public bool isKinematic { get; set; } public Vector3 velocity { get; set; } }
-    public class Rigidbody2D : Component { public Vector2 velocity { get; set; } }
 
-    /// <summary>Raycasts hit the collider of the object under the pointer (the stand-in has no geometry).</summary>
+    /// <summary>Raycasts hit the nearest active, enabled collider the ray crosses, on the layers asked for; where the object
+    /// the pointer was put over is among them, that one (the stand-in's boxes overlap where the scenes give no positions).</summary>
     public static class Physics
     {
-        static bool Hit(Ray ray, out RaycastHit hit, int layerMask = -1)
+        public const int DefaultRaycastLayers = ~(1 << 2); // all but Ignore Raycast
+        static bool Hit(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
             hit = default;
-            var target = ray.target != null && ray.target.activeInHierarchy ? ray.target : null;
-            if (target == null || target != Input.HitObject() || (layerMask & (1 << target.layer)) == 0) return false;
-            hit = new RaycastHit { collider = target.GetComponent<Collider>(), point = target.transform.position, distance = 10 };
-            return true;
+            Input.PointerObject?.GetComponent<Collider>(); // the object clicked has a collider (grown when its file is missing)
+            Collider.all.RemoveAll(c => c.destroyed);
+            float best = float.PositiveInfinity;
+            bool bestOver = false;
+            foreach (var c in Collider.all)
+            {
+                if (!c.isActiveAndEnabled || (layerMask & (1 << c.gameObject.layer)) == 0 || !Cross(ray, c.bounds, out float d) || d > maxDistance) continue;
+                bool over = c.gameObject == Input.PointerObject;
+                if (bestOver && !over || !(over && !bestOver) && d >= best) continue;
+                best = d; bestOver = over;
+                hit = new RaycastHit { collider = c, point = ray.GetPoint(d), distance = d };
+            }
+            return hit.collider != null;
         }
-        public static bool Raycast(Ray ray) => Hit(ray, out _);
-        public static bool Raycast(Ray ray, float maxDistance) => Hit(ray, out _);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Hit(ray, out _, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hit) => Hit(ray, out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Hit(ray, out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Hit(ray, out hit, layerMask);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-            => Hit(new Ray(origin, direction) { target = Input.HitObject() }, out hit, layerMask);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -1) => Hit(ray, out var h, layerMask) ? new[] { h } : new RaycastHit[0];
-        public static bool queriesHitTriggers { get; set; } = true;
-    }
 
-    public static class Physics2D
-    {
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = -1)
+        /// <summary>Where a ray enters a box (slab test): its distance along the ray, 0 when it starts inside.</summary>
+        static bool Cross(Ray ray, Bounds b, out float enter)
         {
-            var t = Input.HitObject();
-            var c = t?.GetComponent<Collider2D>();
-            return c != null && c.enabled ? new RaycastHit2D { collider = c, point = t.transform.position } : default;
+            float near = 0, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i], d = ray.direction[i], lo = b.min[i], hi = b.max[i];
+                if (Math.Abs(d) < 1e-9f) { if (o < lo || o > hi) { enter = 0; return false; } continue; }
+                float t1 = (lo - o) / d, t2 = (hi - o) / d;
+                near = Math.Max(near, Math.Min(t1, t2)); far = Math.Min(far, Math.Max(t1, t2));
+            }
+            enter = near;
+            return near <= far;
         }
-        public static Collider2D OverlapPoint(Vector2 p) => Raycast(p, Vector2.zero).collider;
+
+        public static bool Raycast(Ray ray) => Hit(ray, out _);
+        public static bool Raycast(Ray ray, float maxDistance) => Hit(ray, out _, maxDistance);
+        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Hit(ray, out _, maxDistance, layerMask);
+        public static bool Raycast(Ray ray, out RaycastHit hit) => Hit(ray, out hit);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Hit(ray, out hit, maxDistance);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Hit(ray, out hit, maxDistance, layerMask);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+            => Hit(new Ray(origin, direction), out hit, maxDistance, layerMask);
     }
 
     public static class LayerMask
@@ -224,7 +229,7 @@ namespace UnityEngine
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         // orthographic projection: the view is 2*orthographicSize world units high, centred on the camera
-        public Ray ScreenPointToRay(Vector3 p) { var w = ScreenToWorldPoint(p); return new Ray(new Vector3(w.x, w.y, transform.position.z), Vector3.forward) { target = Input.PointerObject }; }
+        public Ray ScreenPointToRay(Vector3 p) { var w = ScreenToWorldPoint(p); return new Ray(new Vector3(w.x, w.y, transform.position.z), Vector3.forward); }
         public Vector3 ScreenToWorldPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(c.x + (p.x / Screen.width * 2 - 1) * h * aspect, c.y + (p.y / Screen.height * 2 - 1) * h, p.z + c.z); }
         public Vector3 WorldToScreenPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(((p.x - c.x) / (h * aspect) + 1) / 2 * Screen.width, ((p.y - c.y) / h + 1) / 2 * Screen.height, p.z - c.z); }
         public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }

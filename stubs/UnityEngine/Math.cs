@@ -270,9 +270,7 @@ namespace UnityEngine
     public struct Ray
     {
         public Vector3 origin, direction;
-        /// <summary>The object under the pointer when the ray was cast from the screen (the stand-in has no geometry).</summary>
-        internal GameObject target;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction; target = null; }
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
         public Vector3 GetPoint(float d) => origin + direction * d;
     }
 

@@ -421,7 +421,6 @@ namespace UnityEngine
             done = true;
             StandIn.Default(typeof(Collider), typeof(BoxCollider));
             StandIn.Default(typeof(Renderer), typeof(SpriteRenderer));
-            StandIn.Default(typeof(Collider2D), typeof(BoxCollider2D));
             StandIn.Default(typeof(TMPro.TMP_Text), typeof(TMPro.TextMeshPro));
             StandIn.Default(typeof(UI.Graphic), typeof(UI.Image));
         }

@@ -87,10 +87,10 @@ namespace Game.Tests
             return b.PlayerState == DeckBuildingGame.BattleState.Normal && b.CanEndTurn && b.CardsToUse.Count == 0 && b.CardInUse == null;
         }
 
-        /// <summary>Pointer over the object, Mouse0 down one frame and up the next, as the player's click.</summary>
+        /// <summary>Pointer at the object's screen point, Mouse0 down one frame and up the next, as the player's click.</summary>
         public void Click(GameObject go)
         {
-            UnityEngine.Input.SetPointer(go);
+            Assert.True(UnityEngine.Input.SetPointer(go), go.name + " is off the screen");
             EngineLoop.Frame();
             UnityEngine.Input.PressKey(KeyCode.Mouse0); EngineLoop.Frame();
             UnityEngine.Input.ReleaseKey(KeyCode.Mouse0); EngineLoop.Frame();
