@@ -50,12 +50,11 @@ namespace Game.Tests
             h.RunUntil(PlayersTurn, 10, "the card's use");
         }
 
-        /// <summary>What CardView does when an aiming card is released over an enemy: the stand-in pointer can't be over the
-        /// trigger line and an enemy at once (its screen is the world plane), so the card is queued as CardView queues it.</summary>
+        /// <summary>An aiming card played as the player plays it: the card clicked (CardView picks it up), then its target.</summary>
         static void PlayOn(GameHost h, Card card, Unit target)
         {
-            card.CardView.RefreshState = CardView.CardRefreshState.Used;
-            B.CardsToUse.Add(Tuple.Create(card, target));
+            h.Click(card.CardView.gameObject);
+            h.Click(target.UnitView.transform.Find("Avatar/Spine").gameObject);
             h.RunUntil(() => PlayersTurn() || B.PlayerState == BattleState.End, 10, "the card's use");
         }
 

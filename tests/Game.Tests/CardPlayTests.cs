@@ -65,14 +65,16 @@ namespace Game.Tests
         static Card InHand(string id) => B.Hand.First(c => c.Id == id);
         static GameObject Face(Card c) => c.CardView.transform.Find("CardBase").gameObject;
 
-        /// <summary>What CardView does when the card is put down over the trigger line (on its target, for an aiming card): the card
-        /// queued for Battle.Update, which plays it through UseFromHand; then the screens the card opens, answered as the player
+        /// <summary>The card played as the player plays it: clicked (CardView picks it up), then a click over the trigger line (on its
+        /// target, for an aiming card); then the screens the card opens, answered as the player
         /// does: a hand selection by the pointer on each card (press) and a click on 确认; a pile display by a click on the shown
         /// card (and on 确认 when it asks for more than one).</summary>
         static void Play(GameHost h, Card card, Unit target = null, Func<List<Card>, IEnumerable<Card>> pick = null)
         {
-            card.CardView.RefreshState = CardView.CardRefreshState.Used;
-            B.CardsToUse.Add(Tuple.Create(card, target));
+            Input.SetPointer(card.CardView.gameObject); h.Run(0.5f); // the pointer to the card first: the hand makes room for it
+            h.Click(card.CardView.gameObject);
+            if (card.IsAiming()) h.Click(target.UnitView.transform.Find("Avatar/Spine").gameObject);
+            else { Input.SetPointer(new Vector3(Screen.width / 2f, Screen.height * 0.6f)); h.Key(KeyCode.Mouse0); }
             for (int step = 0; step < 6; step++)
             {
                 h.RunUntil(() => PlayersTurn() || Selecting() || Picking() || B.PlayerState == BattleState.End, 20, "the use of " + card.Id);

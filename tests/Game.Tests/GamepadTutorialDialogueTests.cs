@@ -90,11 +90,6 @@ namespace Game.Tests
             for (int i = 1; i < frames; i++) EngineLoop.Frame();
         }
 
-        /// <summary>The stand-in has no geometry: Camera.ScreenPointToRay(p) casts at the pointer's object whatever p is. The pad
-        /// branches that cast from the screen point of the object they select (Event.cs:1072-1076, RoadMap.cs:1288-1292,
-        /// CampManager.cs:89) hit it only with the pointer over it; moving the pointer presses no button, so controller mode stays.</summary>
-        static void Aim(GameObject selected) => UnityEngine.Input.SetPointer(selected);
-
         [Fact]
         public void PadAlone_MenuHeroPageMapTutorialHandSelectionBattleWonAndRewards_AMouseClickGivesThePointerBack()
         {
@@ -137,13 +132,12 @@ namespace Game.Tests
             Run.Map.选关id = "山贼";
             Pad("dpad/down"); Pad("dpad/down"); // 直接上路
             h.Run(0.5f);
-            Aim(Ev.Results[2]);
             Pad("buttonSouth");
             h.RunUntil(() => Run.Map.RoadPicking && Run.Map.Roads.Count > 0 && Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the open map");
             Pad("dpad/up"); Pad("dpad/down"); // roads: up and down
             Run.Deck.Add(new CardInfo("翻检", 90)); // 抽2张牌，然后弃掉其中1张: a hand selection
             Run.战斗洗牌种子 = new System.Random(1); // the same first hand every time
-            Aim(Run.Map.Roads[0]);
+            for (int i = 0; i < 3 && !Run.Map.Roads[0].transform.Find("Glow").gameObject.activeSelf; i++) Pad("dpad/down");
             h.RunUntil(() => Run.Map.Roads[0].transform.Find("Glow").gameObject.activeSelf, 2, "the selected road's glow");
             Pad("buttonSouth");
             h.RunUntil(() => B.LevelId == "山贼" && Object.FindObjectOfType<HelpPageController>() != null, 30, "the battle's tutorial");
@@ -204,7 +198,6 @@ namespace Game.Tests
             Pad("dpad/down"); Pad("dpad/up");
             Assert.Same(camp.PickBtn, camp.BtnList[camp.buttonId]);
             int crystal = Run.Crystal, n = camp.BtnList.Count;
-            Aim(camp.PickBtn);
             Pad("buttonSouth");
             h.RunUntil(() => Run.Crystal == crystal + camp.CrystalPicked, 5, "the crystals");
             Assert.Equal(n - 1, camp.BtnList.Count);
