@@ -31,7 +31,6 @@ namespace UnityEngine
     {
         internal bool awoken, onEnabled, started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; }
 
         internal void Activate()
         {
@@ -77,10 +76,8 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
 
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeRoutine(methodName, time, -1)).methodName = "Invoke:" + methodName;
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeRoutine(methodName, time, repeatRate)).methodName = "Invoke:" + methodName;
         public void CancelInvoke() { foreach (var c in coroutines) if (c.methodName?.StartsWith("Invoke:") == true) c.done = true; }
         public void CancelInvoke(string methodName) => StopCoroutine("Invoke:" + methodName);
-        public bool IsInvoking(string methodName) => coroutines.Any(c => !c.done && c.methodName == "Invoke:" + methodName);
         IEnumerator InvokeRoutine(string methodName, float time, float repeat)
         {
             if (time > 0) yield return new WaitForSeconds(time);
@@ -146,7 +143,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {

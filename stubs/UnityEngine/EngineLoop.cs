@@ -16,8 +16,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - EngineLoop.levelLoadTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1;
@@ -43,7 +41,6 @@ namespace UnityEngine
         static int building;
         static string pendingScene;
         static AsyncOperation pendingOp;
-        internal static float levelLoadTime;
         internal static string activeScene = "";
         static readonly FrameContext context = new FrameContext();
 
@@ -214,7 +211,6 @@ namespace UnityEngine
             string path = Path.Combine(AppContext.BaseDirectory, "Scenes", name + ".json");
             if (!File.Exists(path)) throw new FileNotFoundException($"Scene '{name}' has no file", path);
             activeScene = name;
-            levelLoadTime = Time.time;
             var built = SceneFile.Build(File.ReadAllText(path));
             foreach (var r in built) Release(r);
             SceneManagement.SceneManager.RaiseLoaded(name);
@@ -278,7 +274,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex => 0;
         public bool isLoaded => true;
         public bool IsValid() => !string.IsNullOrEmpty(name);
         public GameObject[] GetRootGameObjects() => EngineLoop.Roots().ToArray();

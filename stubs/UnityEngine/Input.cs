@@ -53,8 +53,6 @@ namespace UnityEngine
         public static void PressKey(KeyCode k) => pending.Enqueue((k, true));
         public static void ReleaseKey(KeyCode k) => pending.Enqueue((k, false));
         public static void Scroll(float y) => pendingScroll = new Vector2(0, y);
-        /// <summary>Keys and buttons queued and not yet seen by a frame.</summary>
-        public static bool HasPendingInput => pending.Count > 0;
 
         internal static void BeginFrame()
         {
@@ -110,7 +108,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
         /// <summary>Screen pixels: where the host put the pointer.</summary>
         public static Vector3 mousePosition => pointer;
@@ -123,9 +120,6 @@ namespace UnityEngine
     {
         public Collider collider { get; internal set; }
         public Transform transform => collider?.transform;
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
-        public Vector3 normal => Vector3.back;
     }
 
     /// <summary>A collider is an axis-aligned box: BoxCollider's size and centre, scaled with its object (rotation left out).</summary>
@@ -133,7 +127,6 @@ namespace UnityEngine
     {
         internal static readonly List<Collider> all = new List<Collider>();
         public Collider() { all.Add(this); }
-        public bool isTrigger { get; set; }
         public Bounds bounds => this is BoxCollider b ? new Bounds(transform.TransformPoint(b.center), Vector3.Scale(b.size, Abs(transform.lossyScale)))
             : new Bounds(transform.position, Abs(transform.lossyScale));
         static Vector3 Abs(Vector3 v) => new Vector3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
@@ -162,7 +155,7 @@ namespace UnityEngine
                 bool over = c.gameObject == Input.PointerObject;
                 if (bestOver && !over || !(over && !bestOver) && d >= best) continue;
                 best = d; bestOver = over;
-                hit = new RaycastHit { collider = c, point = ray.GetPoint(d), distance = d };
+                hit = new RaycastHit { collider = c };
             }
             return hit.collider != null;
         }
@@ -182,14 +175,8 @@ namespace UnityEngine
             return near <= far;
         }
 
-        public static bool Raycast(Ray ray) => Hit(ray, out _);
-        public static bool Raycast(Ray ray, float maxDistance) => Hit(ray, out _, maxDistance);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Hit(ray, out _, maxDistance, layerMask);
         public static bool Raycast(Ray ray, out RaycastHit hit) => Hit(ray, out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Hit(ray, out hit, maxDistance);
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) => Hit(ray, out hit, maxDistance, layerMask);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Hit(new Ray(origin, direction), out hit, maxDistance, layerMask);
     }
 
     public static class LayerMask
@@ -200,7 +187,6 @@ namespace UnityEngine
         public static int NameToLayer(string name) { int i = layers.IndexOf(name); if (i < 0) { layers.Add(name); i = layers.Count - 1; } return i; }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     /// <summary>A camera whose screen is the world plane: screen point (x, y) is world point (x, y).</summary>
     public class Camera : Behaviour
@@ -217,26 +203,14 @@ namespace UnityEngine
         }
         public float orthographicSize { get; set; } = 5;
         public bool orthographic { get; set; } = true;
-        public float fieldOfView { get; set; } = 60;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000;
         public float depth { get; set; }
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public RenderTexture targetTexture { get; set; }
         public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         // orthographic projection: the view is 2*orthographicSize world units high, centred on the camera
         public Ray ScreenPointToRay(Vector3 p) { var w = ScreenToWorldPoint(p); return new Ray(new Vector3(w.x, w.y, transform.position.z), Vector3.forward); }
         public Vector3 ScreenToWorldPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(c.x + (p.x / Screen.width * 2 - 1) * h * aspect, c.y + (p.y / Screen.height * 2 - 1) * h, p.z + c.z); }
         public Vector3 WorldToScreenPoint(Vector3 p) { var c = transform.position; float h = orthographicSize; return new Vector3(((p.x - c.x) / (h * aspect) + 1) / 2 * Screen.width, ((p.y - c.y) / h + 1) / 2 * Screen.height, p.z - c.z); }
         public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
         public Vector3 ViewportToWorldPoint(Vector3 p) => ScreenToWorldPoint(new Vector3(p.x * Screen.width, p.y * Screen.height, p.z));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / Screen.width, p.y / Screen.height, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * Screen.width, p.y * Screen.height, p.z);
-        public void Render() { }
     }
 
     public class RenderTexture : Texture

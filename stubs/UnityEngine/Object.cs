@@ -8,7 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -18,8 +17,6 @@ namespace UnityEngine
         string objName;
 
         public virtual string name { get => objName ?? ""; set => objName = value; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => instanceId;
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         static bool IsNull(Object o) => o is null || o.destroyed;
@@ -36,7 +33,6 @@ namespace UnityEngine
             if (t > 0) EngineLoop.DestroyLater(obj, t);
             else EngineLoop.QueueDestroy(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) EngineLoop.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object obj)
         {
             GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
@@ -122,7 +118,6 @@ namespace UnityEngine
 
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && !isAsset && activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -212,9 +207,6 @@ namespace UnityEngine
             foreach (var g in EngineLoop.AllObjects()) if (g.name == name && g.activeInHierarchy) return g;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => EngineLoop.AllObjects().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => EngineLoop.AllObjects().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
 
         public void SendMessage(string method, object value = null) => Messages.Send(this, method, value, false);
         public void SendMessage(string method, SendMessageOptions options) => Messages.Send(this, method, null, false);
@@ -282,16 +274,7 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public int GetSiblingIndex() => parentT != null ? parentT.children.IndexOf(this) : EngineLoop.RootIndex(gameObject);
-        public void SetSiblingIndex(int i)
-        {
-            if (parentT == null) return;
-            parentT.children.Remove(this);
-            parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         /// <summary>Finds a child by name or path. On a placeholder a missing child is made as an empty placeholder.</summary>
@@ -326,12 +309,10 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string name) => Find(name);
 
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
         public Vector3 position
         {
             get => parentT == null ? localPos : parentT.TransformPoint(localPos);
@@ -354,8 +335,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(rotation) * (p - position); Vector3 s = lossyScale;
             return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Translate(Vector3 d, Space space = Space.Self) => position += space == Space.Self ? rotation * d : d;
         public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
@@ -366,12 +345,6 @@ namespace UnityEngine
         }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRot = localRot * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
         public void LookAt(Vector3 target) => rotation = Quaternion.FromToRotation(Vector3.forward, target - position);
         public void LookAt(Transform target) => LookAt(target.position);
     }
@@ -382,19 +355,8 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
-        public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
         public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-        public enum Axis { Horizontal, Vertical }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
     }
 
     /// <summary>Which missing components the stand-in grows on GetComponent: stand-in types, never the game's own.</summary>

@@ -9,29 +9,17 @@ namespace UnityEngine
     {
         public virtual int width { get; set; } = 1;
         public virtual int height { get; set; } = 1;
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
 
     public class Texture2D : Texture
     {
-        Color[] pixels = new Color[1];
         public Texture2D() { }
-        public Texture2D(int w, int h) { width = w; height = h; pixels = new Color[Math.Max(1, w * h)]; }
+        public Texture2D(int w, int h) { width = w; height = h; }
         public Texture2D(int w, int h, TextureFormat f, bool mip) : this(w, h) { }
         public Texture2D(int w, int h, TextureFormat f, bool mip, bool linear) : this(w, h) { }
-        public static Texture2D whiteTexture => new Texture2D(1, 1) { pixels = new[] { Color.white } };
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
-        public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void LoadRawTextureData(byte[] data) { }
-        public bool LoadImage(byte[] data) => data != null && data.Length > 0;
         public void Apply() { }
-        public byte[] EncodeToPNG() => new byte[0];
     }
 
     public enum SpriteMeshType { FullRect, Tight }
@@ -50,7 +38,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         public static Shader Find(string name) => (Shader)Resources.Placeholder(typeof(Shader), name);
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -61,8 +48,6 @@ namespace UnityEngine
         public Material(Material m) { shader = m.shader; color = m.color; props = new Dictionary<string, object>(m.props); }
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; }
         public void SetFloat(string n, float v) => props[n] = v;
         public void SetFloat(int id, float v) => props[id.ToString()] = v;
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
@@ -76,14 +61,8 @@ namespace UnityEngine
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public void SetVector(string n, Vector4 v) => props[n] = v;
         public Vector4 GetVector(string n) => props.TryGetValue(n, out var v) && v is Vector4 x ? x : default;
-        public bool HasProperty(string n) => true;
-        public void EnableKeyword(string k) => props["#" + k] = true;
-        public void DisableKeyword(string k) => props.Remove("#" + k);
-        public bool IsKeywordEnabled(string k) => props.ContainsKey("#" + k);
     }
 
-    public class Font : Object { }
-    public class Mesh : Object { }
 
     public class Renderer : Behaviour
     {
@@ -93,9 +72,7 @@ namespace UnityEngine
         public Material[] materials { get => new[] { material }; set => material = value.Length > 0 ? value[0] : null; }
         public Material[] sharedMaterials { get => materials; set => materials = value; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public int sortingLayerID { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
         MaterialPropertyBlock block;
         public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopyFrom(block);
@@ -122,46 +99,22 @@ namespace UnityEngine
     public class Display
     {
         public static Display main { get; } = new Display();
-        public static Display[] displays => new[] { main };
         public int systemWidth => 1920;
         public int systemHeight => 1080;
     }
 
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
-        public SpriteDrawMode drawMode { get; set; }
-        public SpriteMaskInteraction maskInteraction { get; set; }
     }
     public class MeshRenderer : Renderer { }
     public class SpriteMask : Renderer
     {
         public Sprite sprite { get; set; }
-        public bool isCustomRangeActive { get; set; }
-        public int frontSortingOrder { get; set; }
-        public int backSortingOrder { get; set; }
     }
-    public class LineRenderer : Renderer
-    {
-        Vector3[] points = new Vector3[0];
-        public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
-        public void SetPosition(int i, Vector3 p) => points[i] = p;
-        public Vector3 GetPosition(int i) => points[i];
-        public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
-        public float startWidth { get; set; } = 1;
-        public float endWidth { get; set; } = 1;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public bool useWorldSpace { get; set; } = true;
-    }
-    public class TrailRenderer : Renderer { public float time { get; set; } = 5; public void Clear() { } }
 
     public class ParticleSystem : Component
     {
@@ -169,26 +122,18 @@ namespace UnityEngine
         public bool isPlaying => playing;
         float playStart;
         public float time { get => playing ? Time.time - playStart : 0; set => playStart = Time.time - value; }
-        public bool isStopped => !playing;
-        public bool isEmitting => playing;
-        public int particleCount { get; private set; }
         public void Play() => Play(true);
         public void Play(bool withChildren) { if (!playing) playStart = Time.time; playing = true; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.playing = true; }
         public void Stop() => Stop(true);
         public void Stop(bool withChildren) { playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>()) if (p != this) p.playing = false; }
         public void Pause() { playing = false; }
-        public void Clear() { particleCount = 0; }
-        public void Emit(int count) { particleCount += count; }
         public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        internal Color startColorValue = Color.white;
-        internal float duration = 1, startLifetime = 1, startSize = 1, simulationSpeed = 1, rate = 10, rotationZ, sizeX = 1;
-        internal bool loop = true, emissionEnabled = true;
+        internal float duration = 1, startLifetime = 1, startSize = 1, simulationSpeed = 1, rotationZ, sizeX = 1;
+        internal bool loop = true;
         public struct MainModule
         {
             readonly ParticleSystem p;
             internal MainModule(ParticleSystem p) { this.p = p; }
-            public MinMaxGradient startColor { get => p.startColorValue; set => p.startColorValue = value.color; }
             public float duration { get => p.duration; set => p.duration = value; }
             public bool loop { get => p.loop; set => p.loop = value; }
             public MinMaxCurve startLifetime { get => p.startLifetime; set => p.startLifetime = value.constant; }
@@ -197,19 +142,6 @@ namespace UnityEngine
             public MinMaxCurve startRotationZ { get => p.rotationZ; set => p.rotationZ = value.constant; }
             public float startSizeXMultiplier { get => p.sizeX; set => p.sizeX = value; }
         }
-        public struct EmissionModule
-        {
-            readonly ParticleSystem p;
-            internal EmissionModule(ParticleSystem p) { this.p = p; }
-            public bool enabled { get => p.emissionEnabled; set => p.emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => p.rate; set => p.rate = value.constant; }
-        }
-        public struct MinMaxGradient
-        {
-            public Color color;
-            public MinMaxGradient(Color c) { color = c; }
-            public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
-        }
         public struct MinMaxCurve
         {
             public float constant;
@@ -217,13 +149,10 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c);
         }
     }
-    public class ParticleSystemRenderer : Renderer { }
 
     public class AudioClip : Object
     {
         public float length { get; set; }
-        public int samples => 0;
-        public int frequency => 44100;
     }
 
     public class AudioSource : Behaviour
@@ -231,12 +160,9 @@ namespace UnityEngine
         bool playing;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1;
-        public float pitch { get; set; } = 1;
         public bool loop { get; set; }
         public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float time { get; set; }
-        public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying => playing && enabled;
@@ -245,31 +171,12 @@ namespace UnityEngine
         public void PlayDelayed(float delay) => Play();
         public void Stop() { playing = false; }
         public void Pause() { playing = false; }
-        public void UnPause() { playing = clip != null; }
         /// <summary>The last clip played once; nothing is heard.</summary>
         public AudioClip lastOneShot { get; private set; }
         public void PlayOneShot(AudioClip c) => lastOneShot = c;
         public void PlayOneShot(AudioClip c, float volumeScale) => lastOneShot = c;
     }
-    public class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1;
-        public static bool pause { get; set; }
-    }
 
-    public class Animator : Behaviour
-    {
-        readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-        public float speed { get; set; } = 1;
-        public void SetTrigger(string n) => parameters[n] = true;
-        public void ResetTrigger(string n) => parameters.Remove(n);
-        public void SetBool(string n, bool v) => parameters[n] = v;
-        public bool GetBool(string n) => parameters.TryGetValue(n, out var v) && v is bool b && b;
-        public void SetFloat(string n, float v) => parameters[n] = v;
-        public void SetInteger(string n, int v) => parameters[n] = v;
-        public void Play(string state) => parameters["$state"] = state;
-        public void Play(string state, int layer, float t) => Play(state);
-    }
 }
 
 namespace UnityEngine.Audio
@@ -282,7 +189,6 @@ namespace UnityEngine.Audio
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
         public bool SetFloat(string name, float value) { values[name] = value; return true; }
         public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => values.Remove(name);
         public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path, audioMixer = this } };
     }
 }

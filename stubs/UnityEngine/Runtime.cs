@@ -13,13 +13,10 @@ namespace UnityEngine
     {
         /// <summary>Where log lines go; the stand-in player and tests may point it elsewhere.</summary>
         public static Action<string> LogTarget = Console.WriteLine;
-        public static bool isDebugBuild => true;
         public static void Log(object message) => LogTarget?.Invoke(message?.ToString() ?? "Null");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Log("Warning: " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Log("Error: " + message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
@@ -31,11 +28,8 @@ namespace UnityEngine
         public static void LogException(Exception e, Object context) => LogException(e);
         public static void Assert(bool condition, object message = null) { if (!condition) LogError("Assertion failed: " + message); }
         public static void DrawLine(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c = default, float d = 0) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7 }
-    public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, Korean = 23, ChineseSimplified = 40, ChineseTraditional = 41, Unknown = 42 }
 
     public static class Application
     {
@@ -50,16 +44,9 @@ namespace UnityEngine
             }
         }
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
-        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string version => "1.1";
-        public static string productName => "DeckBuildingGame";
         public static bool isPlaying => true;
         public static bool isFocused => true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.ChineseSimplified;
-        public static int targetFrameRate { get; set; } = 60;
-        public static bool runInBackground { get; set; }
         /// <summary>Set when the game asks to quit; the host ends its loop.</summary>
         public static bool quitRequested { get; private set; }
         public static void Quit() { quitRequested = true; Debug.Log("Application.Quit"); }
@@ -88,8 +75,6 @@ namespace UnityEngine
         static void Set(string key, JToken v) { Values[key] = v; Save(); }
         public static void Save() => File.WriteAllText(FilePath, JsonConvert.SerializeObject(Values, Formatting.Indented));
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
         public static void SetInt(string key, int v) => Set(key, v);
         public static void SetFloat(string key, float v) => Set(key, v);
         public static void SetString(string key, string v) => Set(key, v);
@@ -115,8 +100,6 @@ namespace UnityEngine
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1920, height = 1080, refreshRate = 60 } };
-        public static float dpi => 96;
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
     }
@@ -145,10 +128,6 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => Activator.CreateInstance<T>();
     }
 
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
 
     /// <summary>Assets beside the game's dll under Resources/: data files are read, prefab files built, every other
     /// asset is a blank placeholder named after its path (missing art is a blank placeholder).</summary>
@@ -202,14 +181,6 @@ namespace UnityEngine
             if (!Directory.Exists(dir)) return new T[0];
             return Directory.GetFiles(dir).Select(f => Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)))).Where(x => x != null).ToArray();
         }
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object
-        {
-            var r = new ResourceRequest { asset = Load<T>(path) };
-            r.Complete();
-            return r;
-        }
-        public static AsyncOperation UnloadUnusedAssets() { var r = new AsyncOperation(); r.Complete(); return r; }
-        public static void UnloadAsset(Object o) { }
     }
 
     public static class JsonUtility
@@ -218,9 +189,7 @@ namespace UnityEngine
         {
             ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { IgnoreSerializableAttribute = true }
         };
-        public static string ToJson(object o, bool pretty = false) => JsonConvert.SerializeObject(o, pretty ? Formatting.Indented : Formatting.None, settings);
         public static T FromJson<T>(string json) => JsonConvert.DeserializeObject<T>(json, settings);
-        public static void FromJsonOverwrite(string json, object o) => JsonConvert.PopulateObject(json, o, settings);
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -234,11 +203,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int min, int max) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class MultilineAttribute : Attribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type a, Type b = null, Type c = null) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menu) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName { get; set; } public string menuName { get; set; } public int order { get; set; } }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string name) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class ColorUsageAttribute : Attribute { public ColorUsageAttribute(bool alpha) { } public ColorUsageAttribute(bool alpha, bool hdr) { } }
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
