@@ -188,7 +188,7 @@ namespace UnityEngine
     }
 
 
-    /// <summary>A camera whose screen is the world plane: screen point (x, y) is world point (x, y).</summary>
+    /// <summary>An orthographic camera looking along +z: the screen shows 2*orthographicSize world units high around it.</summary>
     public class Camera : Behaviour
     {
         static readonly List<Camera> cameras = new List<Camera>();

@@ -82,6 +82,7 @@ namespace Game.Tests
             h.RunUntil(() => Run.Crystal == crystal + camp.CrystalPicked, 5, "the crystals");
             Assert.Equal(n - 1, camp.BtnList.Count);
             Assert.DoesNotContain(camp.PickBtn, camp.BtnList);
+            Assert.False(Input.SetPointer(camp.PickBtn)); // parked off the screen (MoveController.OldPosition): no click reaches it
         }
 
         static GameHost MainMenu()
