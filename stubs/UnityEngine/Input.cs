@@ -67,7 +67,7 @@ namespace UnityEngine
                 if (press) { if (held.Add(k)) down.Add(k); } else if (held.Remove(k)) up.Add(k);
             }
             scroll = pendingScroll; pendingScroll = Vector2.zero;
-            typed = pendingTyped; pendingTyped = "";
+            typed = pendingTyped + (down.Contains(KeyCode.Backspace) ? "\b" : "") + (down.Contains(KeyCode.Return) ? "\n" : ""); pendingTyped = "";
             PointerMessages();
         }
         internal static void EndFrame() { }
@@ -112,7 +112,7 @@ namespace UnityEngine
         /// <summary>Screen pixels: where the host put the pointer.</summary>
         public static Vector3 mousePosition => pointer;
         public static Vector2 mouseScrollDelta => scroll;
-        /// <summary>The characters typed this frame ('\b' a backspace).</summary>
+        /// <summary>The characters typed this frame ('\b' a backspace, '\n' a return).</summary>
         public static string inputString => typed;
     }
 

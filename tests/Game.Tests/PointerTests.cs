@@ -102,7 +102,8 @@ namespace Game.Tests
             var box = Menu.自定义模式界面.GetComponent<CustomModeController2>().输入框;
             Input.Type("x"); h.Run(0.1f); // no focus yet: not taken
             h.Click(box.gameObject);
-            Input.Type(seed + "x\b"); h.Run(0.1f);
+            Input.Type(seed + "x"); h.Run(0.1f);
+            h.Key(KeyCode.Backspace);
             Assert.Equal(seed, box.text);
             h.Click(Menu.自定义模式界面.GetComponent<CustomModeController2>().开始按钮);
             h.RunUntil(() => Ev?.Results?.Count > 0 && !GameManager.Instance.LoadingScreen.activeSelf, 40, "the run's opening event");
