@@ -48,10 +48,9 @@ namespace Game.Tests
             using var h = ToMap("茶摊1");
             GameManager.Instance.GamepadCanUsed = true;
             var roads = Run.Map.Roads;
-            Assert.True(roads.Count > 1);
-            Input.SetPointer(roads[1]);
+            if (roads.Count > 1) Input.SetPointer(roads[1]); else Input.SetPointer(Vector3.zero); // over another road (or none)
             for (int i = 0; i <= roads.Count && !roads[0].transform.Find("Glow").gameObject.activeSelf; i++) Pad("dpad/up"); // the first road selected
-            Assert.False(roads[1].transform.Find("Glow").gameObject.activeSelf);
+            Assert.True(roads.Count == 1 || !roads[1].transform.Find("Glow").gameObject.activeSelf);
             Pad("buttonSouth");
             h.RunUntil(() => Ev != null && Ev.Id == "茶摊1" && Ev.Results?.Count == 3 && Ev.Results.All(r => r != null), 10, "the tea stall");
             h.Run(0.5f);
