@@ -16,9 +16,8 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - EngineLoop.levelLoadTime;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime { get; internal set; }
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; internal set; }
     }
@@ -42,7 +41,6 @@ namespace UnityEngine
         static int building;
         static string pendingScene;
         static AsyncOperation pendingOp;
-        internal static float levelLoadTime;
         internal static string activeScene = "";
         static readonly FrameContext context = new FrameContext();
 
@@ -154,6 +152,9 @@ namespace UnityEngine
             var live = behaviours.Where(b => b.onEnabled).ToList();
             foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && !mb.started) { mb.started = true; Messages.Call(mb, "Start"); }
+            for (; Time.fixedTime + Time.fixedDeltaTime <= Time.time; Time.fixedTime += Time.fixedDeltaTime) // FixedUpdate on the fixed time step
+                foreach (var mb in live)
+                    if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "FixedUpdate");
             foreach (var mb in live)
                 if (!mb.destroyed && mb.onEnabled && mb.started) Messages.Call(mb, "Update");
             StepCoroutines(false);
@@ -210,7 +211,6 @@ namespace UnityEngine
             string path = Path.Combine(AppContext.BaseDirectory, "Scenes", name + ".json");
             if (!File.Exists(path)) throw new FileNotFoundException($"Scene '{name}' has no file", path);
             activeScene = name;
-            levelLoadTime = Time.time;
             var built = SceneFile.Build(File.ReadAllText(path));
             foreach (var r in built) Release(r);
             SceneManagement.SceneManager.RaiseLoaded(name);
@@ -239,6 +239,7 @@ namespace UnityEngine
             roots.RemoveAll(r => r.destroyed); coroutines.Clear(); destroyQueue.Clear(); timedDestroys.Clear();
             pendingScene = null; pendingOp = null; Exceptions.Clear();
             Time.timeScale = 1;
+            Time.fixedTime = Time.time;
             context.Clear();
             Input.Reset();
             InputSystem.Gamepad.Unplug();
@@ -273,7 +274,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex => 0;
         public bool isLoaded => true;
         public bool IsValid() => !string.IsNullOrEmpty(name);
         public GameObject[] GetRootGameObjects() => EngineLoop.Roots().ToArray();
