@@ -65,7 +65,11 @@ namespace Game.Tests
             Assert.Equal("2", G(R + "妖气/进阶数").GetComponent<TextMeshPro>().text);
             Assert.Equal(DataManager.Instance.Get<Ascension_>("2").Description, G(R + "妖气/进阶效果").GetComponent<TextMeshPro>().text);
 
-            cm.输入框.text = seed; // typed into the seed box (the stand-in has no typing)
+            Input.Type("x"); h.Run(0.1f); // no focus yet: not taken
+            h.Click(cm.输入框.gameObject);
+            Input.Type(seed + "x"); h.Run(0.1f);
+            h.Key(KeyCode.Backspace);
+            Assert.Equal(seed, cm.输入框.text);
             h.Click(cm.开始按钮);
             RunUntilRunStarted(h);
             var rm = RunManager.Instance;

@@ -10,7 +10,7 @@ namespace Game.Tests
 {
     /// <summary>Issue 17: the pointer stays where the player put it, a cast finds what lies at its point, text fields take
     /// typing, FixedUpdate runs: a card picked up then its target clicked, pad casts with the pointer over another item,
-    /// the custom mode's typed seed, the daily screen's time left.</summary>
+    /// the daily screen's time left (the typed seed: ModesTests' custom run).</summary>
     public class PointerTests
     {
         static RunManager Run => RunManager.Instance;
@@ -91,31 +91,6 @@ namespace Game.Tests
             h.Click(Menu.ChallengeBtn);
             h.RunUntil(() => Menu.selectedState == MainMenuManager.SelectedState.ChallengeSelected, 5, "the challenge menu");
             return h;
-        }
-
-        /// <summary>自定义模式: the seed box clicked, the seed typed, 开始; the run's map.</summary>
-        static string TypedSeedMap(string seed)
-        {
-            using var h = MainMenu();
-            h.Click(GameObject.Find("ChallengeManager/CategoryMenu/CustomBtn"));
-            var box = Menu.自定义模式界面.GetComponent<CustomModeController2>().输入框;
-            Input.Type("x"); h.Run(0.1f); // no focus yet: not taken
-            h.Click(box.gameObject);
-            Input.Type(seed + "x"); h.Run(0.1f);
-            h.Key(KeyCode.Backspace);
-            Assert.Equal(seed, box.text);
-            h.Click(Menu.自定义模式界面.GetComponent<CustomModeController2>().开始按钮);
-            h.RunUntil(() => Ev?.Results?.Count > 0 && !GameManager.Instance.LoadingScreen.activeSelf, 40, "the run's opening event");
-            Assert.Equal(seed, GameManager.Instance.显示的随机数种子);
-            return string.Join(",", Run.Map.LevelId.Cast<string>());
-        }
-
-        [Fact]
-        public void ATypedSeed_GivesTheSameMapTwice_AndAnotherSeedAnotherMap()
-        {
-            var first = TypedSeedMap("山海经");
-            Assert.Equal(first, TypedSeedMap("山海经"));
-            Assert.NotEqual(first, TypedSeedMap("西游记"));
         }
 
         [Fact]
