@@ -127,6 +127,7 @@ namespace Game.Tests
         /// the field (cards aim at it or count it) and no more than fit (more would open the turn end's release screen).</summary>
         static void Reset(GameHost h, string hero)
         {
+            if (hero == "巫女" && B.Summons.Count > 1) { foreach (var s in B.Summons.Skip(1).ToList()) _ = s.Die(); h.Run(0.5f); } // before the turn's end (引蛇出洞+ plays every 灵蛇 in the piles)
             if (B.Hand.Count > 6) EndTurn(h);
             var deck = Run.Player.HeroConfig.InitialDeck;
             while (B.DrawPile.Count < 6) B.DrawPile.Add(new CardInfo(deck[Run.No % deck.Length], Run.No++));
