@@ -410,6 +410,7 @@ namespace DeckBuildingGame
                         }
                         break;
                 }
+                viewToRoll = displayType == CodexDisplayType.Talents ? rootRelicView : displayType == CodexDisplayType.Pills ? rootPillView : displayType == CodexDisplayType.Items ? rootItemView : displayType == CodexDisplayType.Monsters ? rootMonsterView : rootCardView; // a list opened above scrolls its own view, not the one shown before
 
                 // LT/RT或者[]切换当前英雄的图鉴
                 switch (MainMenuManager.Instance.selectedState)
