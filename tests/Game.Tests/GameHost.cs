@@ -132,6 +132,18 @@ namespace Game.Tests
             UnityEngine.Input.ReleaseKey(KeyCode.Mouse0); EngineLoop.Frame();
         }
 
+        /// <summary>Presses and releases a gamepad button (plugged in first), as the player's `pad BUTTON`.</summary>
+        public static void Pad(string button, int frames = 2)
+        {
+            var pad = UnityEngine.InputSystem.Gamepad.current ?? UnityEngine.InputSystem.Gamepad.PlugIn();
+            pad.Press(button); EngineLoop.Frame();
+            pad.Release(button);
+            for (int i = 1; i < frames; i++) EngineLoop.Frame();
+        }
+
+        /// <summary>The main page is up and takes clicks.</summary>
+        public static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !DeckBuildingGame.GameManager.Instance.LoadingScreen.activeSelf;
+
         public void Key(KeyCode k)
         {
             UnityEngine.Input.PressKey(k); EngineLoop.Frame();

@@ -2,7 +2,6 @@ using System.Linq;
 using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 using static Game.Tests.GameHost;
 
@@ -62,15 +61,6 @@ namespace Game.Tests
             Assert.True(bubble.gameObject.activeSelf);
             h.RunUntil(() => !bubble.gameObject.activeSelf, 5, "the bubble faded");
             Assert.Empty(EngineLoop.Exceptions);
-        }
-
-        /// <summary>Presses and releases a gamepad button, as the player's `pad BUTTON`.</summary>
-        static void Pad(string button, int frames = 2)
-        {
-            var pad = Gamepad.current ?? Gamepad.PlugIn();
-            pad.Press(button); EngineLoop.Frame();
-            pad.Release(button);
-            for (int i = 1; i < frames; i++) EngineLoop.Frame();
         }
 
         [Fact]

@@ -5,7 +5,6 @@ using System.Reflection;
 using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static Game.Tests.GameHost;
@@ -21,16 +20,7 @@ namespace Game.Tests
         static Battle B => Battle.Instance;
         static GameObject G(string path) => GameObject.Find(path) ?? throw new Exception("no " + path);
         static string Text(GameObject g) => g.GetComponent<TMP_Text>().text;
-        static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf;
         static readonly Vector3 Above = new Vector3(0, 500, 0);
-
-        /// <summary>Presses and releases a gamepad button, as the player's `pad BUTTON`.</summary>
-        static void Pad(string button)
-        {
-            var pad = Gamepad.current ?? Gamepad.PlugIn();
-            pad.Press(button); EngineLoop.Frame();
-            pad.Release(button); EngineLoop.Frame();
-        }
 
         /// <summary>A new start of the game is a new process: DataManager's static instance, loaded in that start's language, goes with it.</summary>
         static void DropDataManager()

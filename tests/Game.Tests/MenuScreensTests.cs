@@ -4,6 +4,7 @@ using Steamworks;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
@@ -11,7 +12,6 @@ namespace Game.Tests
     public class MenuScreensTests
     {
         static MainMenuManager Menu => MainMenuManager.Instance;
-        static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf;
         static GameObject Go(string path) => GameObject.Find(path);
         static string Text(GameObject g) => g.GetComponent<TMP_Text>().text;
         static string[] ShownCards() => CodexManager.Instance.rootCardView.GetComponentsInChildren<CardView>().Select(v => v.Card.Id).ToArray();

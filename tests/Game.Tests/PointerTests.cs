@@ -2,7 +2,6 @@ using System.Linq;
 using DeckBuildingGame;
 using TMPro;
 using UnityEngine;
-using InputSystem = UnityEngine.InputSystem;
 using Xunit;
 using static Game.Tests.GameHost;
 
@@ -18,13 +17,6 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
 
         static GameObject Spine(Unit u) => u.UnitView.transform.Find("Avatar/Spine").gameObject;
-
-        static void Pad(string button)
-        {
-            var pad = InputSystem.Gamepad.current ?? InputSystem.Gamepad.PlugIn();
-            pad.Press(button); EngineLoop.Frame();
-            pad.Release(button); EngineLoop.Frame();
-        }
 
         [Fact]
         public void ACardPickedUp_ThenItsTargetClickedAMomentLater_IsPlayedOnIt()

@@ -17,7 +17,6 @@ namespace Game.Tests
         static SummaryController Summary => GameObject.Find("SummaryPanel")?.GetComponent<SummaryController>();
         static string Text(GameObject g) => g.GetComponent<TMP_Text>().text;
         static string Text(string path) => Text(GameObject.Find(path));
-        static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !GameManager.Instance.LoadingScreen.activeSelf;
 
         static void BattleTurn(GameHost h, string troop) =>
             h.RunUntil(() => B.LevelId == troop && B.PlayerState == BattleState.Normal && B.CanEndTurn && B.Hand?.Count > 0, 30, "the battle's turn");
