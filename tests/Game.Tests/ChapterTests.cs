@@ -119,5 +119,110 @@ namespace Game.Tests
             Assert.Equal(2, DataManager.Instance.Get<Troop_>(B.LevelId).Chapter);
             Assert.Empty(Unexpected());
         }
+        [Fact]
+        public void TheThirdChaptersBossWon_VictorySummaryEndingCreditsMainMenu_TheNextAscensionStepOpensOnTheHeroPage()
+        {
+            using var h = Fight("狼王", 3);
+            Assert.Equal((3, "大BOSS", "3_B_狼王"), (B.Config.Chapter, B.Config.Type, B.Config.Monster1));
+            Win(h);
+            h.RunUntil(() => Summary.AscesionPanel.activeSelf && !SaveHelper.HasRun(), 30, "the summary");
+            Assert.Equal(RunResult.Victory, Run.result);
+            Assert.True(Summary.VicTitle.activeSelf);
+            Assert.Equal("击败了狼王", Text("SummaryPanel/Root/ResultInfo"));
+            Assert.Equal("妖气值1", Text("SummaryPanel/Root/AscesionPanel/UnlockAscession"));
+
+            h.Click(Summary.ReturnBtn); // the chapter-3 ending picture, then the credits
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.HeroLine.gameObject.activeSelf; }, 30, "the ending's line"); // Task.Delay: real time
+            Assert.Equal("完结第三章侍卫", Summary.EndingScene.GetComponent<SpriteRenderer>().sprite.name);
+            h.Run(0.1f);
+            h.Click(Summary.EndingScene);
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Object.FindObjectOfType<CreditController>()?.transform.Find("Root").gameObject.activeSelf == true; }, 30, "the credits");
+            h.Run(1);
+            UnityEngine.Input.PressKey(KeyCode.Space); h.Run(1.2f); UnityEngine.Input.ReleaseKey(KeyCode.Space); // held: skipped
+            h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
+
+            h.Click(Menu.NewGameBtn);
+            h.RunUntil(() => Menu.HeroPage.activeInHierarchy && !Menu.IsBtnClicked, 5, "the hero page");
+            Assert.Equal("侍卫", GameManager.Instance.HeroId);
+            Assert.True(Menu.AscensionCtrl.transform.Find("Root").gameObject.activeSelf);
+            Assert.Equal("妖气值：1", Text(Menu.AscensionCtrl.Level.gameObject)); // the next step is chosen
+            Assert.Equal((1, 1), (GameManager.Instance.AscensionLevels[0], GameManager.Instance.AscensionSteps[0]));
+            Assert.True(Menu.FourthUnlocked.activeSelf); // and the tower opens
+            Assert.Empty(Unexpected());
+        }
+        [Fact]
+        public void WithTheTowerKeys_TheThirdChaptersBossLeadsToTheTower_ItsBossEndsTheRunWithTheEndingAndCredits()
+        {
+            using var h = Fight("狼王", 3);
+            GameManager.Instance.SetCanTower(9); // seven keys picked up over the chapters (GameManager.GetKey)
+            Win(h);
+            Assert.Equal("血饮斩", TakeTheDrawAndLeave(h)); // no summary: the run goes on
+            Assert.NotEqual(RunResult.Victory, Run.result);
+
+            h.RunUntil(() => Ev != null && Ev.Id == "第四章开场" && Ev.Results?.Count > 0 && Ev.Results[0].activeInHierarchy, 30, "the tower's opening");
+            Assert.Equal(4, Run.StageCnt);
+            Assert.Equal("剑魔", Run.Map.BossId);
+            Assert.Equal(new[] { "蝎王", "Buddhist", "猴王", "Buddhist", "Shop", "守卫的遗物1" }, Enumerable.Range(0, 6).Select(i => Run.Map.LevelId[i, 0]));
+            LeaveTheOpening(h, "第四章开场");
+            Assert.Equal("0/7", Run.Map.LevelCnt.text); // the tower has seven floors
+            Assert.Single(Run.Map.Roads);
+            Assert.Equal("蝎王", Run.Map.LevelId[0, 0]);
+
+            Run.Map.CurrentFloor = 5; Run.Map.NextFloor(); // the tower climbed to its top
+            h.Run(0.5f);
+            Assert.Equal("剑魔", Text(Run.Map.Roads.Single().transform.Find("Name").gameObject));
+            Run.战斗洗牌种子 = new System.Random(1);
+            h.Click(Run.Map.Roads[0]);
+            h.RunUntil(() => B.LevelId == "剑魔" && PlayersTurn(), 30, "the tower's boss");
+            Assert.Equal("4_B_剑魔", B.Config.Monster1);
+            Win(h);
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.EndingAnimation.activeSelf; }, 30, "the ending animation");
+            Assert.Equal(RunResult.Victory, Run.result);
+            Assert.False(SaveHelper.HasRun());
+            Assert.Equal("完结第四章侍卫2", Summary.EndingAnimation.transform.Find("2").GetComponent<SpriteRenderer>().sprite.name);
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Object.FindObjectOfType<CreditController>()?.transform.Find("Root").gameObject.activeSelf == true; }, 30, "the credits");
+            h.Run(1);
+            UnityEngine.Input.PressKey(KeyCode.Space); h.Run(1.2f); UnityEngine.Input.ReleaseKey(KeyCode.Space); // held: skipped
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.HeroLine.gameObject.activeSelf; }, 30, "the last picture");
+            Assert.Equal("完结第四章侍卫4", Summary.EndingScene.GetComponent<SpriteRenderer>().sprite.name);
+            h.Click(Summary.EndingScene);
+            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.ReturnBtn.activeInHierarchy; }, 30, "the victory summary");
+            Assert.True(Summary.VicTitle.activeSelf);
+            Assert.Equal("击败了剑魔", Text("SummaryPanel/Root/ResultInfo"));
+            h.Click(Summary.ReturnBtn);
+            h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
+            Assert.Empty(Unexpected());
+        }
+        [Fact]
+        public void AnAchievementEarnedInPlay_ABossBeaten_ShowsAchievedOnTheAchievementsPage()
+        {
+            using var h = Fight("鱼人守卫", 2); // 2_R_鱼人守卫: AchievementManager's 打败盾哥
+            Assert.Equal(0, SteamUserStats.GetStatInt("Stat_打败盾哥"));
+            Win(h);
+            Assert.Equal(1, SteamUserStats.GetStatInt("Stat_打败盾哥"));
+            Assert.Contains(SteamUserStats.Achievements, a => a.Identifier == "打败盾哥" && a.State);
+            h.RunUntil(() => Run.Relic != null && Run.Relic.GetComponent<BoxCollider>().enabled, 10, "the inner core");
+            h.Click(Run.SettingIcon); // 设置 → 保存并退出
+            h.Click(SettingManager.Instance.SaveReturnBtn);
+            h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
+
+            h.Click(Menu.btnRunStat); h.Run(0.2f);
+            var items = GameObject.Find("HistoryPageManager/AllStat/AchievementList").GetComponentsInChildren<StatUIAchievementManager>();
+            var all = DataManager.Instance.GetAll<Achievement_>().Select(a => a.id).ToList();
+            Assert.Equal(all.Count, items.Length);
+            var won = items[all.IndexOf("打败盾哥")].transform;
+            Assert.True(won.Find("Achieved").gameObject.activeSelf && !won.Find("Locked").gameObject.activeSelf);
+            Assert.Equal("打败盾哥", won.Find("Achieved").GetComponent<SpriteRenderer>().sprite.name);
+            var locked = items[all.IndexOf("打败河神")].transform; // one not earned
+            Assert.True(locked.Find("Locked").gameObject.activeSelf && !locked.Find("Achieved").gameObject.activeSelf);
+            Assert.Equal("打败河神_未解锁", locked.Find("Locked").GetComponent<SpriteRenderer>().sprite.name);
+            UnityEngine.Input.SetPointer(won.gameObject); h.Run(0.1f); // hover: name and description
+            Assert.Equal("打败盾哥\n打败鱼人守卫", Text(won.Find("Tooltip/Text").gameObject));
+            Assert.Equal("1", Text("HistoryPageManager/AllStat/Stats/总计/局数")); // all-time statistics beside them: this run
+
+            h.Click(GameObject.Find("HistoryPageManager/ReturnBtn")); h.Run(0.2f);
+            Assert.Null(GameObject.Find("HistoryPageManager/AllStat"));
+            Assert.Empty(Unexpected());
+        }
     }
 }

@@ -126,34 +126,5 @@ namespace Game.Tests
             Assert.Equal(MainMenuManager.SelectedState.MenuSelected, Menu.selectedState);
             Assert.Empty(EngineLoop.Exceptions);
         }
-
-        [Fact]
-        public void Achievements_OneUnlockedInPlayShowsAchievedOnTheStatisticsPage()
-        {
-            using var h = new GameHost();
-            h.RunUntil(MenuUp, 30, "the main page");
-            GameManager.Instance.AscensionSteps[0] = 1; // 侍卫 beat the game once (Battle.cs): the hero page opens the tower
-            h.Click(Menu.NewGameBtn); h.Run(0.5f);
-            h.Click(Menu.ReturnBtn); h.Run(0.5f);
-            AchievementManager.Instance.OnChapterFourUnlock();
-            Assert.Equal(1, SteamUserStats.GetStatInt("Stat_侍卫锁妖塔"));
-            Assert.Contains(SteamUserStats.Achievements, a => a.Identifier == "侍卫锁妖塔" && a.State);
-
-            h.Click(Menu.btnRunStat); h.Run(0.2f);
-            var items = Go("HistoryPageManager/AllStat/AchievementList").GetComponentsInChildren<StatUIAchievementManager>();
-            Assert.Equal(DataManager.Instance.GetAll<Achievement_>().Length, items.Length);
-            var first = items[0].transform;
-            Assert.True(first.Find("Achieved").gameObject.activeSelf && !first.Find("Locked").gameObject.activeSelf);
-            Assert.Equal("侍卫锁妖塔", first.Find("Achieved").GetComponent<SpriteRenderer>().sprite.name);
-            Assert.All(items.Skip(1), i => Assert.True(i.transform.Find("Locked").gameObject.activeSelf && !i.transform.Find("Achieved").gameObject.activeSelf));
-            Assert.Equal("道士锁妖塔_未解锁", items[1].transform.Find("Locked").GetComponent<SpriteRenderer>().sprite.name);
-            UnityEngine.Input.SetPointer(first.gameObject); h.Run(0.1f); // hover: name and description
-            Assert.Equal("侍卫锁妖塔\n使用侍卫解锁锁妖塔", Text(first.Find("Tooltip/Text").gameObject));
-            Assert.Equal("0", Text(Go("HistoryPageManager/AllStat/Stats/总计/局数"))); // all-time statistics beside them
-
-            h.Click(Go("HistoryPageManager/ReturnBtn")); h.Run(0.2f);
-            Assert.Null(Go("HistoryPageManager/AllStat"));
-            Assert.Empty(EngineLoop.Exceptions);
-        }
     }
 }
