@@ -224,5 +224,17 @@ namespace Game.Tests
             Assert.Null(GameObject.Find("HistoryPageManager/AllStat"));
             Assert.Empty(Unexpected());
         }
+        [Fact]
+        public void AChaptersBattlesRunOut_TheMapFallsBackToTroop3201_AndTakingTheLastOneDoesNotThrow()
+        {
+            using var h = ToMap();
+            var used = new System.Collections.Generic.HashSet<string>();
+            string id;
+            while ((id = CombatHelper.GetCombatId(0, 3, used)) != "3201") // each road shown takes one, each pick takes its troop's copies
+                CombatHelper.UpdateChosen(0, 3, DataManager.Instance.Get<Troop_>(id.TrimEnd('+')));
+            Assert.Equal("", DataManager.Instance.Get<Troop_>("3201").Type); // the fallback is a plain battle
+            CombatHelper.UpdateChosen(0, 3, DataManager.Instance.Get<Troop_>("3201")); // no list left: nothing to take
+            Assert.Empty(Unexpected());
+        }
     }
 }

@@ -143,7 +143,7 @@ namespace DeckBuildingGame
         {
             List<Troop_> listChosen = CombatIds.FirstOrDefault(l =>
                 l.Any(t => t.Chapter == stageCnt + 1 && t.FloorMin <= floorCnt + 1 && floorCnt + 1 <= t.FloorMax));
-            listChosen.RemoveAll(t => t.id == troopConfig.id);
+            listChosen?.RemoveAll(t => t.id == troopConfig.id);
         }
     }
 }
