@@ -26,9 +26,6 @@ namespace Game.Tests
 
         /// <summary>Exceptions in frames, but the stand-in's: its Physics.Raycast ignores layer masks, so CardView.Update's
         /// raycast for the "Weapon" layer hits the hovered card or unit itself, whose transform.parent.parent is null (CardView.cs:1132).</summary>
-        static System.Collections.Generic.IEnumerable<Exception> Unexpected() =>
-            EngineLoop.Exceptions.Where(e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()")));
-
         /// <summary>The first road made <paramref name="troop"/> in a run put at <paramref name="chapter"/>; its battle entered by a click.</summary>
         static GameHost Fight(string troop, int chapter)
         {
@@ -39,30 +36,11 @@ namespace Game.Tests
             h.RunUntil(() => B.LevelId == troop && PlayersTurn(), 30, "the battle's first turn");
             return h;
         }
-
-        /// <summary>The last blow as the player plays it: the enemy left 1 hp, a 砍 picked up by its key, aimed, struck with Return.</summary>
-        static void Win(GameHost h)
-        {
-            var enemy = B.Enemies.Single();
-            enemy.CurHp = 1;
-            h.Key(KeyCode.Alpha1 + B.Hand.FindIndex(c => c.Id == "砍"));
-            Input.SetPointer(enemy.UnitView.GetComponentInChildren<BoxCollider>().gameObject);
-            h.Run(0.3f);
-            h.Key(KeyCode.Return);
-            h.RunUntil(() => B.PlayerState == BattleState.End, 10, "the win");
-        }
-
-        static void CampClick(GameHost h, GameObject btn)
-        {
-            h.Click(btn);
-            h.RunUntil(() => { System.Threading.Thread.Sleep(2); return Camp.CanClick; }, 5, "the panel's next click");
-        }
-
         /// <summary>A 大BOSS's rewards left for the next chapter: the 翡翠 draw taken (the skip waits for it), then 跳过.</summary>
         static string TakeTheDrawAndLeave(GameHost h)
         {
             h.RunUntil(() => Camp.IsShowed && Camp.CanClick, 10, "the reward panel");
-            CampClick(h, Camp.DrawBtn);
+            h.CampClick(Camp.DrawBtn);
             h.RunUntil(() => Run.CardPicking && DisplayManager.Instance.ListedCards.Count > 0, 5, "the card draw");
             Assert.All(DisplayManager.Instance.ListedCards, c => Assert.Equal(4, DataManager.Instance.Get<Card_>(c.Id).Rarity));
             h.Run(0.4f);
@@ -70,7 +48,7 @@ namespace Game.Tests
             h.Click(DisplayManager.Instance.ListedCards[0].CardView.gameObject);
             h.RunUntil(() => !Run.CardPicking, 5, "the pick");
             h.RunUntil(() => { System.Threading.Thread.Sleep(2); return Camp.CanClick; }, 5, "the panel");
-            CampClick(h, Camp.SkipBtn);
+            h.CampClick(Camp.SkipBtn);
             return card;
         }
 
@@ -88,7 +66,7 @@ namespace Game.Tests
         public void TheFirstChaptersBossWon_TheRewardsLeadToTheSecondChaptersOpeningEvent_ThenItsMap()
         {
             using var h = EnterBattle("蛇妖");
-            Win(h);
+            h.Win();
             h.RunUntil(() => Run.Relic != null && Run.Relic.GetComponent<BoxCollider>().enabled, 10, "the inner core");
             h.Click(Run.Relic);
             var relics = RelicManager.Instance;
@@ -117,14 +95,14 @@ namespace Game.Tests
             h.Click(Run.Map.Roads.First(r => DataManager.Instance.Get<Troop_>(Run.Map.LevelId[0, Run.Map.Roads.IndexOf(r)].TrimEnd('+'), false) != null));
             h.RunUntil(() => B.LevelId != "蛇妖" && PlayersTurn(), 30, "a second-chapter battle");
             Assert.Equal(2, DataManager.Instance.Get<Troop_>(B.LevelId).Chapter);
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
         [Fact]
         public void TheThirdChaptersBossWon_VictorySummaryEndingCreditsMainMenu_TheNextAscensionStepOpensOnTheHeroPage()
         {
             using var h = Fight("狼王", 3);
             Assert.Equal((3, "大BOSS", "3_B_狼王"), (B.Config.Chapter, B.Config.Type, B.Config.Monster1));
-            Win(h);
+            h.Win();
             h.RunUntil(() => Summary.AscesionPanel.activeSelf && !SaveHelper.HasRun(), 30, "the summary");
             Assert.Equal(RunResult.Victory, Run.result);
             Assert.True(Summary.VicTitle.activeSelf);
@@ -148,14 +126,14 @@ namespace Game.Tests
             Assert.Equal("妖气值：1", Text(Menu.AscensionCtrl.Level.gameObject)); // the next step is chosen
             Assert.Equal((1, 1), (GameManager.Instance.AscensionLevels[0], GameManager.Instance.AscensionSteps[0]));
             Assert.True(Menu.FourthUnlocked.activeSelf); // and the tower opens
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
         [Fact]
         public void WithTheTowerKeys_TheThirdChaptersBossLeadsToTheTower_ItsBossEndsTheRunWithTheEndingAndCredits()
         {
             using var h = Fight("狼王", 3);
             GameManager.Instance.SetCanTower(9); // seven keys picked up over the chapters (GameManager.GetKey)
-            Win(h);
+            h.Win();
             Assert.Equal("血饮斩", TakeTheDrawAndLeave(h)); // no summary: the run goes on
             Assert.NotEqual(RunResult.Victory, Run.result);
 
@@ -175,7 +153,7 @@ namespace Game.Tests
             h.Click(Run.Map.Roads[0]);
             h.RunUntil(() => B.LevelId == "剑魔" && PlayersTurn(), 30, "the tower's boss");
             Assert.Equal("4_B_剑魔", B.Config.Monster1);
-            Win(h);
+            h.Win();
             h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.EndingAnimation.activeSelf; }, 30, "the ending animation");
             Assert.Equal(RunResult.Victory, Run.result);
             Assert.False(SaveHelper.HasRun());
@@ -191,14 +169,14 @@ namespace Game.Tests
             Assert.Equal("击败了剑魔", Text("SummaryPanel/Root/ResultInfo"));
             h.Click(Summary.ReturnBtn);
             h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
         [Fact]
         public void AnAchievementEarnedInPlay_ABossBeaten_ShowsAchievedOnTheAchievementsPage()
         {
             using var h = Fight("鱼人守卫", 2); // 2_R_鱼人守卫: AchievementManager's 打败盾哥
             Assert.Equal(0, SteamUserStats.GetStatInt("Stat_打败盾哥"));
-            Win(h);
+            h.Win();
             Assert.Equal(1, SteamUserStats.GetStatInt("Stat_打败盾哥"));
             Assert.Contains(SteamUserStats.Achievements, a => a.Identifier == "打败盾哥" && a.State);
             h.RunUntil(() => Run.Relic != null && Run.Relic.GetComponent<BoxCollider>().enabled, 10, "the inner core");
@@ -222,7 +200,7 @@ namespace Game.Tests
 
             h.Click(GameObject.Find("HistoryPageManager/ReturnBtn")); h.Run(0.2f);
             Assert.Null(GameObject.Find("HistoryPageManager/AllStat"));
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
         [Fact]
         public void AChaptersBattlesRunOut_TheMapFallsBackToTroop3201_AndTakingTheLastOneDoesNotThrow()
@@ -234,7 +212,7 @@ namespace Game.Tests
                 CombatHelper.UpdateChosen(0, 3, DataManager.Instance.Get<Troop_>(id.TrimEnd('+')));
             Assert.Equal("", DataManager.Instance.Get<Troop_>("3201").Type); // the fallback is a plain battle
             CombatHelper.UpdateChosen(0, 3, DataManager.Instance.Get<Troop_>("3201")); // no list left: nothing to take
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

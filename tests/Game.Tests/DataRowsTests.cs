@@ -17,21 +17,11 @@ namespace Game.Tests
         static MainMenuManager Menu => MainMenuManager.Instance;
 
         /// <summary>Exceptions in frames, but the stand-in's (as RewardsTests: CardView.Update's raycast for the "Weapon" layer).</summary>
-        static System.Collections.Generic.IEnumerable<Exception> Unexpected() =>
-            EngineLoop.Exceptions.Where(e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()")));
-
         [Fact]
         public void ADaoshisInnerCoreOffersThreeOfHis心法_ThePickedOneIsAdded()
         {
             using var h = EnterBattle("大野猪", "道士"); // a 头目
-            var enemy = B.Enemies.Single();
-            enemy.CurHp = 1; // the last blow: 踢 by its key, aimed at the boar, 确认选牌
-            int kick = B.Hand.FindIndex(c => c.Id == "踢");
-            Assert.True(kick >= 0);
-            h.Key(KeyCode.Alpha1 + kick);
-            Input.SetPointer(enemy.UnitView.GetComponentInChildren<BoxCollider>().gameObject);
-            h.Run(0.3f);
-            h.Key(KeyCode.Return);
+            h.Win("踢"); // the last blow: 踢 by its key, aimed at the boar, 确认选牌
             h.RunUntil(() => Run.Relic != null && Run.Relic.GetComponent<BoxCollider>().enabled, 10, "the inner core");
 
             var relics = RelicManager.Instance;
@@ -49,7 +39,7 @@ namespace Game.Tests
             h.RunUntil(() => CampManager.Instance.IsShowed, 10, "the reward panel");
             Assert.Equal(pick, Run.Items.Skip(items).Single().Id);
             Assert.Equal(new[] { "竹火剑", pick }, ItemManager.Instance.TalentIcons.Select(i => i.name));
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         /// <summary>A card's effect text without its rich-text tags and spaces.</summary>
@@ -79,7 +69,7 @@ namespace Game.Tests
             var shown = dm.ListedCards.Single(c => c.Id == "踢+");
             Assert.Equal("造成9点伤害。", Plain(shown.CardView.EffectText.text));
             Assert.Equal("造成6点伤害。", Plain(dm.ListedCards.First(c => c.Id == "踢").CardView.EffectText.text));
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
 
         [Fact]
@@ -100,7 +90,7 @@ namespace Game.Tests
             h.Click(snake.gameObject); h.Run(0.2f);
             Assert.Equal("毒蛇", GameObject.Find("CodexManager/Monsters/名称").GetComponent<TMP_Text>().text);
             Assert.Equal(new[] { "毒牙", "喷毒" }, new[] { "技能1", "技能2" }.Select(s => GameObject.Find("CodexManager/Monsters/" + s).GetComponent<TMP_Text>().text));
-            Assert.Empty(Unexpected());
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

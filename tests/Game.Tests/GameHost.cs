@@ -144,6 +144,29 @@ namespace Game.Tests
         /// <summary>The main page is up and takes clicks.</summary>
         public static bool MenuUp() => Menu != null && Menu.InitFinished && Menu.MainPage.activeInHierarchy && !DeckBuildingGame.GameManager.Instance.LoadingScreen.activeSelf;
 
+        /// <summary>The last blow, played as the player plays it: the enemy is left 1 hp, the card is picked up by its key
+        /// (选择牌N), the pointer goes over the enemy and 确认选牌 (Return) strikes.</summary>
+        public void Win(string card = "砍")
+        {
+            var b = DeckBuildingGame.Battle.Instance;
+            var enemy = b.Enemies.Single();
+            enemy.CurHp = 1;
+            int i = b.Hand.FindIndex(c => c.Id == card);
+            Assert.True(i >= 0, card + " in hand");
+            Key(KeyCode.Alpha1 + i);
+            UnityEngine.Input.SetPointer(enemy.UnitView.GetComponentInChildren<BoxCollider>().gameObject);
+            Run(0.3f);
+            Key(KeyCode.Return);
+            RunUntil(() => b.PlayerState == DeckBuildingGame.BattleState.End, 10, "the win");
+        }
+
+        /// <summary>A reward panel click; it ends on a real-time Task.Delay before the panel takes the next one.</summary>
+        public void CampClick(GameObject btn)
+        {
+            Click(btn);
+            RunUntil(() => { System.Threading.Thread.Sleep(2); return DeckBuildingGame.CampManager.Instance.CanClick; }, 5, "the panel's next click");
+        }
+
         public void Key(KeyCode k)
         {
             UnityEngine.Input.PressKey(k); EngineLoop.Frame();

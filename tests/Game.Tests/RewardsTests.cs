@@ -18,26 +18,6 @@ namespace Game.Tests
         static PotionManager Potions => PotionManager.Instance;
         static DisplayManager Display => DisplayManager.Instance;
 
-        /// <summary>The last blow, played as the player plays it: the enemy is left 1 hp, its 砍 is picked up by its key
-        /// (选择牌N), the pointer goes over the enemy and 确认选牌 (Return) strikes.</summary>
-        static void Win(GameHost h)
-        {
-            var enemy = B.Enemies.Single();
-            enemy.CurHp = 1;
-            h.Key(KeyCode.Alpha1 + B.Hand.FindIndex(c => c.Id == "砍"));
-            Input.SetPointer(enemy.UnitView.GetComponentInChildren<BoxCollider>().gameObject);
-            h.Run(0.3f);
-            h.Key(KeyCode.Return);
-            h.RunUntil(() => B.PlayerState == BattleState.End, 10, "the win");
-        }
-
-        /// <summary>A panel click ends on a real-time Task.Delay before the panel takes the next one.</summary>
-        static void CampClick(GameHost h, GameObject btn)
-        {
-            h.Click(btn);
-            h.RunUntil(() => { System.Threading.Thread.Sleep(2); return Camp.CanClick; }, 5, "the panel's next click");
-        }
-
         static string Bark => Run.Player.UnitView.transform.Find("Dialogue/Text").GetComponent<TextMeshPro>().text;
 
         [Fact]
@@ -50,36 +30,36 @@ namespace Game.Tests
             Assert.Equal(Potions.PotionMax, Potions.PotionCards.Count);
             int crystal = Run.Crystal, deck = Run.Deck.Count;
             Run.随机卡牌奖励种子 = new System.Random(1); // a seed that rolls a pill too
-            Win(h);
+            h.Win();
             h.RunUntil(() => Camp.IsShowed && Camp.transform.Find("Root").gameObject.activeSelf, 10, "the reward panel");
             Assert.Equal(new[] { "PickBtn", "EventPickBtn", "Potion1", "PillBtn", "DrawBtn" }, Camp.BtnList.Select(b => b.name));
             Assert.Equal(DataManager.Instance.Get<Troop_>("山贼").Money2, Camp.EventCrystalPicked);
             Assert.Equal(Camp.CrystalPicked.ToString(), Camp.PickBtn.transform.Find("Crystal").GetComponent<TextMeshPro>().text);
             Assert.Contains(Camp.PotionsPicked[0], new[] { "伤药", "飞刀" });
 
-            CampClick(h, Camp.SkipBtn); // refused while the draw is left
+            h.CampClick(Camp.SkipBtn); // refused while the draw is left
             h.RunUntil(() => Bark.Contains("我还有一招没学"), 2, "the bark");
-            CampClick(h, Camp.PotionBtns[0]); // refused: no free slot
+            h.CampClick(Camp.PotionBtns[0]); // refused: no free slot
             Assert.True(Camp.IsShowed);
             Assert.Contains(Camp.PotionBtns[0], Camp.BtnList);
             Assert.Equal(Potions.PotionMax, Potions.PotionCards.Count);
-            CampClick(h, Potions.PotionBtns[3]); // a slot freed: the offer is taken (any click makes the panel wait)
-            CampClick(h, Potions.ConfirmBtn.transform.Find("Discard").gameObject);
-            CampClick(h, Camp.PotionBtns[0]);
+            h.CampClick(Potions.PotionBtns[3]); // a slot freed: the offer is taken (any click makes the panel wait)
+            h.CampClick(Potions.ConfirmBtn.transform.Find("Discard").gameObject);
+            h.CampClick(Camp.PotionBtns[0]);
             h.RunUntil(() => Potions.PotionCards.Count == Potions.PotionMax, 5, "the potion");
             Assert.Equal(Camp.PotionsPicked[0], Potions.PotionBtns.Last().name);
             Assert.DoesNotContain(Camp.PotionBtns[0], Camp.BtnList);
 
-            CampClick(h, Camp.PickBtn);
-            CampClick(h, Camp.EventPickBtn);
+            h.CampClick(Camp.PickBtn);
+            h.CampClick(Camp.EventPickBtn);
             h.RunUntil(() => Run.Crystal == crystal + Camp.CrystalPicked + Camp.EventCrystalPicked, 5, "the crystals");
             Assert.DoesNotContain(Camp.PickBtn, Camp.BtnList);
             int maxHp = Run.Player.MaxHp;
-            CampClick(h, Camp.PillBtn); // 小还丹: into the pill bar, +3 max hp
+            h.CampClick(Camp.PillBtn); // 小还丹: into the pill bar, +3 max hp
             h.RunUntil(() => ItemManager.Instance.PotionIcons.Any(i => i.name == Camp.pillId), 5, "the pill");
             Assert.Equal(maxHp + 3, Run.Player.MaxHp);
 
-            CampClick(h, Camp.DrawBtn);
+            h.CampClick(Camp.DrawBtn);
             h.RunUntil(() => Run.CardPicking && Display.ListedCards.Count == Run.RewardCnt, 5, "the card draw");
             h.Run(0.4f); // the pick's click delay
             var card = Display.ListedCards[1];
@@ -96,7 +76,7 @@ namespace Game.Tests
         public void ABossesInnerCoreOffersThree心法_RefreshedOnce_ThePickJoinsTheTalentBar()
         {
             using var h = EnterBattle("大野猪"); // a 头目 (Troop_ Type BOSS)
-            Win(h);
+            h.Win();
             h.RunUntil(() => Run.Relic != null && Run.Relic.GetComponent<BoxCollider>().enabled, 10, "the inner core");
             var relics = RelicManager.Instance;
             Assert.Equal(3, relics.relicList.Count);
@@ -148,7 +128,7 @@ namespace Game.Tests
             Assert.Equal(new[] { "飞刀", "飞刀" }, Run.ItemLost);
 
             _ = Run.AddItem("飞刀");
-            Win(h); // out of battle now
+            h.Win(); // out of battle now
             Run.Player.CurHp -= 20;
             int heroHp = Run.Player.CurHp;
             h.Click(Potions.PotionBtns[1]); // 飞刀: its confirm is greyed and does nothing
