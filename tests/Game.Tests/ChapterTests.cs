@@ -116,7 +116,10 @@ namespace Game.Tests
             h.Click(Summary.EndingScene);
             h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Object.FindObjectOfType<CreditController>()?.transform.Find("Root").gameObject.activeSelf == true; }, 30, "the credits");
             h.Run(1);
+            var credits = Object.FindObjectOfType<CreditController>();
             UnityEngine.Input.PressKey(KeyCode.Space); h.Run(1.2f); UnityEngine.Input.ReleaseKey(KeyCode.Space); // held: skipped
+            h.Run(0.3f);
+            Assert.True(credits == null || !credits.transform.Find("Root").gameObject.activeSelf); // long before its 25 seconds
             h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
 
             h.Click(Menu.NewGameBtn);

@@ -120,36 +120,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheThirdChaptersBossDefeatedShowsTheVictory_ReturnPlaysTheEndingAndTheCreditsThatSpaceSkips()
-        {
-            using var h = EnterBattle("蛇妖");
-            Run.StageCnt = 3; // the last chapter's 大BOSS
-            _ = B.Enemies[0].GetHarm(999, true, null, B.Player); // Enemy.CheckEnd → Battle.QuitLevel
-            h.RunUntil(() => Summary.AscesionPanel.activeSelf && !SaveHelper.HasRun(), 30, "the summary");
-            Assert.Equal(RunResult.Victory, Run.result);
-            Assert.True(Summary.VicTitle.activeSelf && !Summary.FailTitle.activeSelf);
-            Assert.Equal(("击败了蛇妖", "1", "继续"), (Text("SummaryPanel/Root/ResultInfo"), Text("SummaryPanel/Root/BossCnt"), Text("SummaryPanel/Root/ReturnBtn/Text")));
-            Assert.Equal(1, GameManager.Instance.AscensionLevels[0]); // the next 妖气值 unlocked
-            Assert.Equal("妖气值1", Text("SummaryPanel/Root/AscesionPanel/UnlockAscession"));
-
-            h.Click(Summary.ReturnBtn); // the chapter-3 ending picture, then the credits
-            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Summary.HeroLine.gameObject.activeSelf; }, 30, "the ending's line"); // Task.Delay: real time
-            Assert.Equal("完结第三章侍卫", Summary.EndingScene.GetComponent<SpriteRenderer>().sprite.name);
-            h.Run(0.1f);
-            h.Click(Summary.EndingScene);
-            h.RunUntil(() => { System.Threading.Thread.Sleep(5); return Object.FindObjectOfType<CreditController>()?.transform.Find("Root").gameObject.activeSelf == true; }, 30, "the credits");
-            h.Run(2);
-            Assert.Equal("Run", SceneManager.GetActiveScene().name);
-            var credits = Object.FindObjectOfType<CreditController>();
-            UnityEngine.Input.PressKey(KeyCode.Space); h.Run(1.2f); UnityEngine.Input.ReleaseKey(KeyCode.Space); // held for a second: skipped, the run ends
-            h.Run(0.3f);
-            Assert.True(credits == null || !credits.transform.Find("Root").gameObject.activeSelf); // long before its 25 seconds
-            h.RunUntil(() => SceneManager.GetActiveScene().name == "Main" && MenuUp(), 30, "the main menu");
-            Assert.Equal("开始游戏", Text(Menu.NewGameBtn));
-            Assert.Empty(EngineLoop.Exceptions);
-        }
-
-        [Fact]
         public void AbandoningFromTheMainMenu_否KeepsTheRun_是EndsIt_ClearSaveWipesTheProfile()
         {
             using var h = ToEvent();
