@@ -324,7 +324,7 @@ namespace DeckBuildingGame
 
         private async void Update()
         {
-            GameObject viewToRoll = displayType switch
+            GameObject ViewToRoll() => displayType switch
             {
                 CodexDisplayType.Cards => rootCardView,     // 卡牌
                 CodexDisplayType.Talents => rootRelicView,      // 心法
@@ -333,6 +333,7 @@ namespace DeckBuildingGame
                 CodexDisplayType.Monsters => rootMonsterView, // 妖怪
                 _ => rootCardView
             };
+            GameObject viewToRoll = ViewToRoll();
 
             if (scrollBar != null && scrollBar.activeSelf && scroll != null && scroll.activeSelf)
             {
@@ -410,7 +411,7 @@ namespace DeckBuildingGame
                         }
                         break;
                 }
-                viewToRoll = displayType == CodexDisplayType.Talents ? rootRelicView : displayType == CodexDisplayType.Pills ? rootPillView : displayType == CodexDisplayType.Items ? rootItemView : displayType == CodexDisplayType.Monsters ? rootMonsterView : rootCardView; // a list opened above scrolls its own view, not the one shown before
+                viewToRoll = ViewToRoll(); // a list opened above scrolls its own view, not the one shown before
 
                 // LT/RT或者[]切换当前英雄的图鉴
                 switch (MainMenuManager.Instance.selectedState)
