@@ -429,8 +429,8 @@ namespace Game.Tests
             Assert.Equal(picked.Id, B.Hand.Last().Id);
 
             int cuts = B.Hand.Count(c => c.Id == "砍");
-            Play(h, ToHand(h, "生砍")); h.Run(0.5f);
-            Assert.Equal(cuts + 1, B.Hand.Count(c => c.Id == "砍"));
+            Play(h, ToHand(h, "生砍"));
+            h.RunUntil(() => B.Hand.Count(c => c.Id == "砍") == cuts + 1, 5, "生砍's 砍 in the hand"); // spawned after the use ends
             Assert.Empty(EngineLoop.Exceptions);
         }
 
