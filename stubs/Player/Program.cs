@@ -6,7 +6,7 @@
 //   click PATH      pointer at PATH's screen point, Mouse0 down one frame, up the next (not when off the screen)
 //   hover PATH      pointer at PATH's screen point (not when off the screen)
 //   type TEXT       types the characters of TEXT (into the text field that has focus)
-//   key KEYCODE     the key down one frame, up the next (a UnityEngine.KeyCode name)
+//   key KEYCODE [SECONDS]  the key down one frame, up the next, or held that long (a UnityEngine.KeyCode name)
 //   pad BUTTON      plugs in a gamepad and presses BUTTON (buttonSouth, dpad/up, leftStick/left, start, ...)
 //   scroll AMOUNT   turns the mouse wheel (positive: up) for one frame
 //   wait SECONDS    runs frames for that long
@@ -89,7 +89,9 @@ static class Program
                 break;
             case "type": UnityEngine.Input.Type(arg); RunFrames(1); break;
             case "key":
-                if (Enum.TryParse(arg, true, out KeyCode k)) Tap(k); else Console.WriteLine($"no key '{arg}'");
+                var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0 || !Enum.TryParse(parts[0], true, out KeyCode k)) { Console.WriteLine($"no key '{arg}'"); break; }
+                Tap(k, parts.Length == 1 ? 1 : Math.Max(1, (int)Math.Round(float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) * 60)));
                 break;
             case "pad":
                 var pad = Gamepad.current ?? Gamepad.PlugIn();
@@ -101,9 +103,9 @@ static class Program
         return true;
     }
 
-    static void Tap(KeyCode k)
+    static void Tap(KeyCode k, int frames = 1)
     {
-        UnityEngine.Input.PressKey(k); RunFrames(1);
+        UnityEngine.Input.PressKey(k); RunFrames(frames);
         UnityEngine.Input.ReleaseKey(k); RunFrames(1);
     }
 

@@ -126,6 +126,7 @@ namespace UnityEngine
     public class Collider : Behaviour
     {
         internal static readonly List<Collider> all = new List<Collider>();
+        internal bool grown;
         public Collider() { all.Add(this); }
         public Bounds bounds => this is BoxCollider b ? new Bounds(transform.TransformPoint(b.center), Vector3.Scale(b.size, Abs(transform.lossyScale)))
             : new Bounds(transform.position, Abs(transform.lossyScale));
@@ -137,27 +138,51 @@ namespace UnityEngine
         public Vector3 center { get; set; }
     }
 
-    /// <summary>Raycasts hit the nearest active, enabled collider the ray crosses, on the layers asked for; where the object
-    /// the pointer was put over is among them, that one (the stand-in's boxes overlap where the scenes give no positions).</summary>
+    /// <summary>Raycasts hit the nearest active, enabled collider the ray crosses, on the layers asked for; where the pointer
+    /// was put over an object, the collider nearest to it in its tree first: its own, a parent's, then one under a parent,
+    /// the nearer parent first (the stand-in's boxes overlap where the scenes give no positions). Where neither the object
+    /// nor a parent has a collider, one is grown on it (its file leaves it out) unless it is a label or icon with a collider
+    /// beside it under its parent or grandparent: the ray goes on to that one. A button (a file points a field at it, or it
+    /// holds a game script) always gets its own. Placeholders for unset fields are not hit.</summary>
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2); // all but Ignore Raycast
         static bool Hit(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
         {
-            hit = default;
-            Input.PointerObject?.GetComponent<Collider>(); // the object clicked has a collider (grown when its file is missing)
             Collider.all.RemoveAll(c => c.destroyed);
-            float best = float.PositiveInfinity;
-            bool bestOver = false;
-            foreach (var c in Collider.all)
+            var pointed = Input.PointerObject;
+            hit = Nearest(ray, pointed, false, maxDistance, layerMask);
+            int rank = hit.collider == null || pointed == null ? int.MaxValue : Rank(pointed.transform, hit.collider.transform);
+            bool button = pointed != null && (pointed.referenced || pointed.components.Any(c => c.GetType().Assembly != typeof(Physics).Assembly));
+            if (pointed != null && pointed.GetComponents<Collider>().All(c => c.grown) && rank % 2 == 1 && (rank > 5 || button))
             {
-                if (!c.isActiveAndEnabled || (layerMask & (1 << c.gameObject.layer)) == 0 || !Cross(ray, c.bounds, out float d) || d > maxDistance) continue;
-                bool over = c.gameObject == Input.PointerObject;
-                if (bestOver && !over || !(over && !bestOver) && d >= best) continue;
-                best = d; bestOver = over;
-                hit = new RaycastHit { collider = c };
+                pointed.GetComponent<Collider>().grown = true; // the object clicked gets a collider (its file is missing)
+                hit = Nearest(ray, pointed, true, maxDistance, layerMask);
             }
             return hit.collider != null;
+        }
+
+        /// <summary>How far the collider's object is from the object pointed at: 0 itself, 2k its k-th parent, 2k+1 under that parent.</summary>
+        static int Rank(Transform pointed, Transform t)
+        {
+            int k = 0;
+            for (var a = pointed; a != null; a = a.parent, k += 2) if (t == a) return k; else if (t.IsChildOf(a)) return k + 1;
+            return int.MaxValue;
+        }
+
+        static RaycastHit Nearest(Ray ray, GameObject pointed, bool grownOnPointed, float maxDistance, int layerMask)
+        {
+            var hit = default(RaycastHit);
+            (int rank, float d) best = (int.MaxValue, float.PositiveInfinity);
+            foreach (var c in Collider.all)
+            {
+                if (c.grown && !(grownOnPointed && c.gameObject == pointed) || c.gameObject.placeholder && c.gameObject != pointed || !c.isActiveAndEnabled || (layerMask & (1 << c.gameObject.layer)) == 0 || !Cross(ray, c.bounds, out float d) || d > maxDistance) continue;
+                int rank = pointed == null ? int.MaxValue : Rank(pointed.transform, c.transform);
+                if (rank > best.rank || rank == best.rank && d >= best.d) continue;
+                best = (rank, d);
+                hit = new RaycastHit { collider = c };
+            }
+            return hit;
         }
 
         /// <summary>Where a ray enters a box (slab test): its distance along the ray, 0 when it starts inside.</summary>

@@ -98,6 +98,7 @@ namespace UnityEngine
         internal bool placeholder;
         internal bool persistent;
         internal bool fromFile;
+        internal bool referenced; // a scene or prefab file points a field at it: an object the game's code compares with
         internal bool released;
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
@@ -395,7 +396,7 @@ namespace UnityEngine
 
         public static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, placeholder = src.placeholder, fromFile = src.fromFile };
+            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, placeholder = src.placeholder, fromFile = src.fromFile, referenced = src.referenced };
             go.activeSelfFlag = src.activeSelfFlag;
             map[src] = go;
             map[src.transform] = go.transform;

@@ -11,8 +11,9 @@ using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 16: mends seen in play (objects shown again after fading out, pad on the custom and settings screens,
-    /// the tutorial in the player's language, what a run start keeps and does).</summary>
+    /// <summary>Issues 16 and 24: mends seen in play (objects shown again after fading out, pad on the custom and settings screens,
+    /// the tutorial in the player's language, what a run start keeps and does, clicks on labels and icons, a potion before the
+    /// first battle, the main page in the other languages, the DLC hero by pad).</summary>
     public class MendsTests
     {
         static MainMenuManager Menu => MainMenuManager.Instance;
@@ -61,23 +62,29 @@ namespace Game.Tests
             Assert.DoesNotContain(EngineLoop.Exceptions, e => !(e is NullReferenceException && e.StackTrace.Contains("CardView.Update()")));
         }
 
+        /// <summary>启用手柄 ticked in the settings, then 挑战 → 自定义模式: frames until its mutation list is filled.</summary>
+        static CustomModeController2 CustomScreenWithPadTicked(GameHost h)
+        {
+            h.RunUntil(MenuUp, 30, "the main page");
+            h.Click(Menu.SettingBtn);
+            h.Click(G("SettingManager/Root/常规/GamepadCanUsed"));
+            h.Click(SettingManager.Instance.CloseBtn);
+            h.Click(Menu.ChallengeBtn);
+            h.RunUntil(() => Menu.selectedState == MainMenuManager.SelectedState.ChallengeSelected, 5, "the challenge menu");
+            h.Click(G("ChallengeManager/CategoryMenu/CustomBtn"));
+            var cm = Menu.自定义模式界面.GetComponent<CustomModeController2>();
+            h.RunUntil(() => cm.特效按钮.Count > 0, 5, "the mutation list");
+            return cm;
+        }
+
         /// <summary>The custom screen and the settings pages by pad (GamepadCanUsed ticked): CustomModeController2 scrolls until the
         /// picked mutation is inside y -3.6..3.2, and SettingManager walks its firstOptions / secondOptions.</summary>
         [Fact]
         public void PadPressesOnTheCustomScreenAndTheSettingsPages()
         {
             using var h = new GameHost();
-            h.RunUntil(MenuUp, 30, "the main page");
-            h.Click(Menu.SettingBtn);
-            h.Click(G("SettingManager/Root/常规/GamepadCanUsed"));
-            h.Click(SettingManager.Instance.CloseBtn);
+            var cm = CustomScreenWithPadTicked(h);
             Assert.True(GameManager.Instance.GamepadCanUsed);
-
-            h.Click(Menu.ChallengeBtn);
-            h.RunUntil(() => Menu.selectedState == MainMenuManager.SelectedState.ChallengeSelected, 5, "the challenge menu");
-            h.Click(G("ChallengeManager/CategoryMenu/CustomBtn"));
-            var cm = Menu.自定义模式界面.GetComponent<CustomModeController2>();
-            h.RunUntil(() => cm.特效按钮.Count > 0, 5, "the mutation list");
             Assert.All(cm.特效按钮, t => Assert.InRange(t.transform.position.y, -3.6f, 3.2f)); // else a pad press never ends its frame
             Pad("dpad/down"); // controller mode on, and the next mutation
             Assert.True(GameManager.Instance.ControllerInputMode);
@@ -205,6 +212,88 @@ namespace Game.Tests
                 }
             }
             finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+        }
+
+        /// <summary>A click on an option's text reaches its Result's collider (Event compares that); a click on a pill's icon reaches
+        /// the Cabinet that sits where that pill is (Cargo.json: the pairs apart).</summary>
+        [Fact]
+        public void AClickOnAnOptionsTextOrAPillsIconReachesTheColliderThere()
+        {
+            using var h = ToEvent();
+            h.Click(Ev.Results[0].transform.Find("Text").gameObject); // 【出手相助】
+            h.RunUntil(() => Run.Player.CurHp == 74 && Ev.Results.Count == 1, 5, "the option taken");
+            Run.Map.选关id = "Shop";
+            h.EndEvent(0);
+            var cargo = ShopRestTests.OpenCargo(h);
+            Run.SetCrystal(999);
+            h.Click(cargo.transform.Find("Root/Pill2/Icon").gameObject);
+            h.RunUntil(() => Run.Items.Any(it => it.Id == cargo.ShopPills[1].Id) && !cargo.Solding, 5, "the second pill bought");
+            Assert.DoesNotContain(Run.Items, it => it.Id == cargo.ShopPills[0].Id);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>Before the start's first battle Battle.Ghosts is still null: 伤药's AreaHit skips the ghost check and heals.</summary>
+        [Fact]
+        public void APotionUsedBeforeTheFirstBattleHeals()
+        {
+            using var h = ToEvent();
+            h.Click(Ev.Results[0]); // 【出手相助】: 74/80
+            h.RunUntil(() => Run.Player.CurHp == 74 && Ev.Results.Count == 1, 5, "the option taken");
+            h.EndEvent(0);
+            h.Click(PotionManager.Instance.PotionBtns[0]);
+            h.Click(G("PotionManager/ConfirmBtn/Confirm"));
+            h.RunUntil(() => PotionManager.Instance.PotionBtns.Count == 0, 5, "the potion used");
+            h.RunUntil(() => Run.Player.CurHp == 80, 5, "the heal");
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>日本語 picked in the settings: after a restart the main page's buttons come from System_InCode's Japanese column.</summary>
+        [Fact]
+        public void InJapaneseTheMainPagesButtonsAreNotBlank()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var h = new GameHost("Main", dir))
+                {
+                    h.RunUntil(MenuUp, 30, "the main page");
+                    h.Click(Menu.SettingBtn);
+                    h.Click(G("SettingManager/Root/常规/Language"));
+                    h.Click(G("SettingManager/Root/常规/Language/Item4/DropdownText"));
+                    Assert.Equal("日本語", Text(G("SettingManager/Root/常规/Language/BoxText")));
+                }
+                DropDataManager();
+                using (var h = new GameHost("Main", dir))
+                {
+                    h.RunUntil(MenuUp, 30, "the main page");
+                    Assert.Equal(GameManager.Language.日语, GameManager.Instance.CurLanguage);
+                    Assert.Equal(new[] { "ゲーム開始", "続きから", "チャレンジ", "図鑑", "設定", "ゲーム終了" }, Menu.MenuButtons.Select(Text));
+                }
+            }
+            finally
+            {
+                DropDataManager();
+                try { Directory.Delete(dir, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>By pad the custom screen asks for the DLC as the mouse does: 盗贼 without it hides 开始按钮, and North starts nothing.</summary>
+        [Fact]
+        public void ByPadTheCustomScreensDlcHeroShowsItsUnlockTextAndDoesNotStart()
+        {
+            using var h = new GameHost();
+            var cm = CustomScreenWithPadTicked(h);
+            Pad("buttonWest"); // 角色
+            for (int i = 0; i < 4; i++) Pad("dpad/right");
+            Assert.Equal("盗贼", GameManager.Instance.HeroId);
+            Assert.False(cm.开始按钮.activeSelf);
+            Assert.True(cm.解锁文字.activeSelf);
+            Pad("buttonNorth");
+            h.Run(1);
+            Assert.True(Menu.自定义模式界面.activeSelf);
+            Assert.False(GameManager.Instance.LoadingScreen.activeSelf);
+            Assert.Equal("Main", SceneManager.GetActiveScene().name);
+            Assert.Empty(EngineLoop.Exceptions);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Game.Tests
         static GameHost AtMap(string node) => ToMap(node);
 
         /// <summary>Road click to the shop, then a click on the shopkeeper: the cargo stocked.</summary>
-        static Cargo OpenCargo(GameHost h)
+        internal static Cargo OpenCargo(GameHost h)
         {
             h.Click(Run.Map.Roads[0]);
             h.RunUntil(() => Run.UnknownMapNode?.GetComponent<Shop>()?.ShopKeeper.activeSelf == true, 20, "the shopkeeper");

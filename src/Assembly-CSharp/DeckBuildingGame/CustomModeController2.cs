@@ -170,7 +170,7 @@ namespace DeckBuildingGame
                         MainMenuManager.Instance.selectedState = MainMenuManager.SelectedState.MenuSelected;
                     }
 
-                    if (Gamepad.current.buttonNorth.wasPressedThisFrame)
+                    if (Gamepad.current.buttonNorth.wasPressedThisFrame && 开始按钮.activeSelf)
                     {
                         开始游戏();
                     }
@@ -216,6 +216,8 @@ namespace DeckBuildingGame
                             巫女按钮发光.SetActive(characterIndex == 2);
                             龙妹按钮发光.SetActive(characterIndex == 3);
                             盗贼按钮发光.SetActive(characterIndex == 4);
+                            开始按钮.SetActive(characterIndex != 4 || SteamManager.Instance.HasDLC(SteamManager.DLC.盗墓贼沙儿));
+                            解锁文字.SetActive(!开始按钮.activeSelf);
                             break;
                         case CustomModeState.DifficultState:
                             if (Gamepad.current.leftShoulder.wasPressedThisFrame)

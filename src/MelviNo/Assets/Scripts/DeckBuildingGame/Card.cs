@@ -2083,7 +2083,7 @@ namespace DeckBuildingGame
                     return;
                 }
                 
-                if (Battle.Instance.Ghosts.Contains(hitTarget) && Battle.Instance.Config.Monster1 == "4_R_两个鬼魂")
+                if (Battle.Instance.Ghosts != null && Battle.Instance.Ghosts.Contains(hitTarget) && Battle.Instance.Config.Monster1 == "4_R_两个鬼魂")
                     return;
                     
                 await Hit(source, hitTarget);
