@@ -1,5 +1,6 @@
 // Stand-in for Unity's input, camera and physics: the pointer stays at the screen point where the host put it (over an
-// object, or at a point), rays hit the nearest active collider box they cross (the one the pointer was put over first),
+// object, or at a point), rays hit the nearest active collider box they cross (the one nearest in the tree of the object
+// the pointer was put over first: its own, a parent's, one beside it),
 // keys, mouse buttons and typed characters come on frames (the engine can't be had here).
 using System;
 using System.Collections.Generic;
