@@ -9,7 +9,7 @@ namespace DeckBuildingGame {
 			foreach(Unit unit in targets) {
 				Unit hittarget = unit;
 				if (!hittarget.Alive()) {
-					return;
+					continue;
 				}
 				await Hit(source, hittarget);
 				await hittarget.UnitView.EscapeAnim();
@@ -17,7 +17,7 @@ namespace DeckBuildingGame {
 			foreach(Unit unit in targets) {
 				Unit hittarget = unit;
 				if (!hittarget.Alive()) {
-					return;
+					continue;
 				}
 				await hittarget.Die(false, false, false, false);
 				await hittarget.CheckEnd();
