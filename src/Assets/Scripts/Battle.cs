@@ -75,6 +75,7 @@ namespace DeckBuildingGame
                         pointId = pointId >= enemies.Count ? pointId - enemies.Count : pointId;
                         coolDown = Time.time + 0.3f;
                     }
+                    if (pointId >= enemies.Count || pointId < 0) pointId = 0;
                 }
                 var mousePos = (GameManager.Instance.ControllerInputMode && GameManager.Instance.controllerState == GameManager.ControllerState.skillState)
                     ? enemies[pointId].UnitView.gameObject.transform.Find("Frame").position
@@ -224,7 +225,7 @@ namespace DeckBuildingGame
             }
             for (var index = 0; index < SkillCnt; index++)
             {
-                if (!Input.GetKeyDown(KeyCode.F1 + index) || !SkillCards[index].CanAfford() || SkillCDs[index] != 0)
+                if (!Input.GetKeyDown(KeyCode.F1 + index) || !SkillCards[index].CanAfford() || SkillCDs[index] != 0 || Player?.GetBuff("龙") != null || Player?.GetBuff("蓄力") != null)
                     continue;
                 SkillBtns[index].transform.Find("Click").GetComponent<ParticleSystem>().Play();
                 if (SkillCards[index].IsAiming())

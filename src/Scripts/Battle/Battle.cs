@@ -374,6 +374,9 @@ namespace DeckBuildingGame {
             if (CurCharm >= CharmMax) return;
             
             int summonPos = await GetSummonPos();
+            if (summon.Id == "符尸") {
+                summonPos = GetTripleSummonPos();
+            }
             if (summonPos == -1) {
                 return;
             }
@@ -394,6 +397,11 @@ namespace DeckBuildingGame {
 
             await TaskHelper.Wait(0.5f);
             
+            if (summon.Id == "符尸") {
+                summonPos += 2;
+                SummonPositions[summonPos - 1].Find("Placeholder").GetComponent<BoxCollider>().enabled = false;
+                SummonPositions[summonPos - 2].Find("Placeholder").GetComponent<BoxCollider>().enabled = false;
+            }
             newSummon.summonPos = summonPos;
             SummonPositions[summonPos].Find("Placeholder").GetComponent<BoxCollider>().enabled = false;
             
