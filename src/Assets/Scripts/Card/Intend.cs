@@ -32,6 +32,7 @@ namespace DeckBuildingGame
                     }
                 }
                     }
+            RunManager.Instance.IsTopUILocked = false;
             }
             AddSpawned(source);
             if (GetShot() > 0) { await Battle.Instance.FireShot(); }
