@@ -752,6 +752,7 @@ namespace DeckBuildingGame
 
                         if (Card.IsAiming() && enemies.Count > 0)
                         {
+                            pointId = Mathf.Clamp(pointId, 0, enemies.Count - 1);
                             GameObject hit = enemies[pointId].UnitView.gameObject!;
 
                             bool isRaycastFound = !(null != hit &&
@@ -883,9 +884,9 @@ namespace DeckBuildingGame
 
                     if (GameManager.Instance.ControllerInputMode && gamepad.buttonSouth.wasPressedThisFrame)
                     {
-                        GameObject hitObject = Card.IsAiming() ? enemies[pointId].UnitView.gameObject : null;
+                        GameObject hitObject = Card.IsAiming() && pointId >= 0 && pointId < enemies.Count ? enemies[pointId].UnitView.gameObject : null;
                         // 箭头目标
-                        bool isValidTarget = Card.IsAiming() ? Card.Config.Target != "顺劈" || !hitObject.GetComponent<UnitView>().Unit.Id.Contains("九头蛇头") : false;
+                        bool isValidTarget = Card.IsAiming() && hitObject != null ? Card.Config.Target != "顺劈" || !hitObject.GetComponent<UnitView>().Unit.Id.Contains("九头蛇头") : false;
                         if ((!Card.IsAiming() && !isValidTarget) ||
                             (Card.IsAiming() && isValidTarget && hitObject.GetComponent<UnitView>().Unit.UnitView != null))
                         {
@@ -1081,7 +1082,7 @@ namespace DeckBuildingGame
                         cargo = GameManager.Instance.Cargo.GetComponent<Cargo>();
                     else cargo = null;
                     if ((Battle.Instance == null || !ForBattle || (Battle.PlayerState == BattleState.Normal && Battle.Hand.Contains(Card) && Battle.HoverHand == Card))
-                        && (GameManager.Instance.controllerState == GameManager.ControllerState.normal && (Battle.Instance.HoverHand.CardView == this || (DisplayManager.Instance.ListedCards.Count > DisplayManager.Instance.cardIndex && DisplayManager.Instance.ListedCards[DisplayManager.Instance.cardIndex].CardView == this))) ||
+                        && (GameManager.Instance.controllerState == GameManager.ControllerState.normal && ((Battle.Instance != null && Battle.Instance.HoverHand != null && Battle.Instance.HoverHand.CardView == this) || (DisplayManager.Instance.ListedCards.Count > DisplayManager.Instance.cardIndex && DisplayManager.Instance.ListedCards[DisplayManager.Instance.cardIndex].CardView == this))) ||
                         ((Battle.Instance == null || !ForBattle) && ((GameManager.Instance.controllerState == GameManager.ControllerState.endState && cargo != null && cargo.ControllerCargos[cargo.controllerSelectIndex].GetComponent<CardView>() != null && cargo.ControllerCargos[cargo.controllerSelectIndex].GetComponent<CardView>() == this) || (DisplayManager.Instance != null && DisplayManager.Instance.ListedCards.Count > DisplayManager.Instance.cardIndex && DisplayManager.Instance.ListedCards[DisplayManager.Instance.cardIndex].CardView == this))))
                     {
                         RefreshStatus();
@@ -1890,7 +1891,11 @@ namespace DeckBuildingGame
                 story.GetComponent<TextHeightController>().SetText(Card.Config.Story ?? "", null, false, true);
                 bool isNotNullString = !string.IsNullOrWhiteSpace(Card.Config.Story);
                 story.SetActive(false);
-                if (!isNotNullString) StoryList.Remove(story);
+                if (!isNotNullString)
+                {
+                    StoryList.Remove(story);
+                    Destroy(story);
+                }
             }
 
             float height = GetComponent<BoxCollider>().size.y * this.transform.lossyScale.y / 2;
