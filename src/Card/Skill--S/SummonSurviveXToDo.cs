@@ -25,7 +25,7 @@ namespace DeckBuildingGame
                 {
                     return;
                 }
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
                 if (hitTarget.MaxHp < 0)
                 {
                     hitTarget.CurHp += int.Parse(Config.Data);

@@ -10,7 +10,7 @@ namespace DeckBuildingGame
             var targets = GetTargets(source, target);
             foreach (var hitTarget in targets)
             {
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
                 if (hitTarget.MaxHp < 0)
                 {
                     hitTarget.CurHp += int.Parse(Config.Data);

@@ -23,7 +23,7 @@ namespace DeckBuildingGame
             
             foreach (var hitTarget in targets)
             {
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
                 await Hit(source, hitTarget);
                 if (Battle.Instance.PlayerState == BattleState.End)
                 {

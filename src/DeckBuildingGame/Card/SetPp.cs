@@ -12,7 +12,7 @@ namespace DeckBuildingGame
             var targetList = GetTargets(source, target);
             foreach (var hitTarget in targetList)
             {
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
 
                 // 只有是能力值的时候改成当前值
                 if (hitTarget.MaxHp < 0)

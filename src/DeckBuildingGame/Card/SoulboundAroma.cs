@@ -11,7 +11,7 @@ namespace DeckBuildingGame
             var targetList = GetTargets(source, target);
             foreach (var hitTarget in targetList)
             {
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
                 
                 var summon = hitTarget as Enemy;
                 await 0.01f.Wait();

@@ -10,7 +10,7 @@ public class AttuneNextTurn : Card
 	{
 		List<Unit> units=GetTargets(source,target);
 		foreach(var unit in units){
-			if(!unit.Alive()) return;
+			if(!unit.Alive()) continue;
 			await Hit(source,unit);
 			if(Battle.Instance.PlayerState==BattleState.End) return;
 		}
