@@ -51,7 +51,7 @@ namespace DeckBuildingGame
                 foreach (var hitTarget in hitTargets)
                 {
                     if (!hitTarget.Alive())
-                        return;
+                        continue;
                     Enemy enemy = hitTarget as Enemy;
 
                     for (int j = 0; j < int.Parse(Config.Data); j++)
@@ -64,6 +64,7 @@ namespace DeckBuildingGame
                         if (!enemy.Alive())
                         {
                             await enemy.Die();
+                            break;
                         }
                         else
                         {
