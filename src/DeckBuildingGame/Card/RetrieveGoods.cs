@@ -12,7 +12,7 @@ namespace DeckBuildingGame
     {
         public override async Task AreaHit(Unit source, Unit target)
         {
-            if (Battle.Instance.DiscardPile.Count > 0)
+            if (Battle.Instance.DiscardPile.Any(ci => !KeywordHelper.HasKeyword(ci, "底牌")))
             {
                 LanguageUtils.TextMeshChange(DisplayManager.Instance.TooltipText, DataManager.GetTextForCurLangById("选择1张牌加入手牌"));
                 RunManager.Instance.IsTopUILocked = true;

@@ -600,7 +600,7 @@ namespace DeckBuildingGame
 
             target = cnt;
             //According to the card count, calculate the column and row count
-            colCnt = Mathf.Min(colCntRef, target);
+            colCnt = Mathf.Max(1, Mathf.Min(colCntRef, target));
             rowCnt = (target - 1) / colCnt + 1;
             scrollLimit = Mathf.Max(Camera.main.ScreenToWorldPoint(new Vector3(0f, BottomBlankRate * Screen.height)).y + (cardSize.y * rowCnt + verticalGap * (rowCnt - 1)) / 2, 0f);
             if (scrollAllowed)

@@ -10,7 +10,7 @@ namespace DeckBuildingGame
     {
         public override async Task AreaHit(Unit source, Unit target)
         {
-            if (Battle.Instance.ExhaustPile.Count > 0)
+            if (Battle.Instance.ExhaustPile.Any(ci => !KeywordHelper.HasKeyword(ci, "底牌")))
             {
                 DisplayManager.Instance.TooltipText.text = DataManager.GetTextForCurLangById("选择1张牌加入手牌");
                 RunManager.Instance.IsTopUILocked = true;
