@@ -129,10 +129,10 @@ namespace DeckBuildingGame
                 Debug.Log($"Chapter {stageCnt + 1} Floor {floorCnt + 1} 关卡数量不够");
                 return "3201";
             }
-            List<Troop_> _temp = listChosen.Where(t => !usedCombatIds.Contains(t.id)).ToList();
+            List<Troop_> _temp = listChosen.Where(t => t.Chapter == stageCnt + 1 && t.FloorMin <= floorCnt + 1 && floorCnt + 1 <= t.FloorMax && !usedCombatIds.Contains(t.id)).ToList();
             if (_temp.Count == 0)
             {
-                _temp = listChosen;
+                _temp = listChosen.Where(t => t.Chapter == stageCnt + 1 && t.FloorMin <= floorCnt + 1 && floorCnt + 1 <= t.FloorMax).ToList();
             }
             Troop_ troopConfig = _temp[0];
             listChosen.Remove(troopConfig);
