@@ -43,9 +43,10 @@ namespace DeckBuildingGame
             if (optionalLB is { } lb)
             {
                 var totalentry = lb.EntryCount;
-                if (await lb.GetScoresAsync(totalentry % 每页显示数量, 1 + totalentry / 每页显示数量 * 每页显示数量)
+                var lastPage = (totalentry - 1) / 每页显示数量;
+                if (await lb.GetScoresAsync(totalentry - lastPage * 每页显示数量, 1 + lastPage * 每页显示数量)
                     is { } entries)
-                    return (entries, Mathf.FloorToInt(totalentry * 1.0f / 每页显示数量));
+                    return (entries, lastPage);
             }
             return (null, 0);
         }
