@@ -162,12 +162,13 @@ public class PotionManager : MonoBehaviour
                     pointId = pointId >= enemies.Count ? pointId - enemies.Count : pointId;
                     coolDown = Time.time + 0.3f;
                 }
+                if (pointId >= enemies.Count || pointId < 0) pointId = 0;
             }
             
             
 
             //绘制线
-            Vector3 mouse = GameManager.Instance.ControllerInputMode && GameManager.Instance.controllerState == GameManager.ControllerState.potionState ? enemies[pointId].UnitView.gameObject.transform.Find("Frame").position : Camera.main.ScreenToWorldPoint(Input.mousePosition);
+            Vector3 mouse = GameManager.Instance.ControllerInputMode && GameManager.Instance.controllerState == GameManager.ControllerState.potionState && enemies.Count > 0 ? enemies[pointId].UnitView.gameObject.transform.Find("Frame").position : Camera.main.ScreenToWorldPoint(Input.mousePosition);
 
             mouse.z = transform.position.z;
             BezierHelper.DrawLine(PotionBtns[index].transform.position + new Vector3(0.7f, 0, 0), mouse, true);
@@ -188,7 +189,7 @@ public class PotionManager : MonoBehaviour
             // 如果没有取消，正常瞄准
             // Ray的情况
             else if (Physics.Raycast(Camera.main.
-            ScreenPointToRay(GameManager.Instance.ControllerInputMode && GameManager.Instance.controllerState == GameManager.ControllerState.potionState?Camera.main.WorldToScreenPoint(enemies[pointId].UnitView.gameObject.transform.Find("Frame").position) : Input.mousePosition), 
+            ScreenPointToRay(GameManager.Instance.ControllerInputMode && GameManager.Instance.controllerState == GameManager.ControllerState.potionState && enemies.Count > 0?Camera.main.WorldToScreenPoint(enemies[pointId].UnitView.gameObject.transform.Find("Frame").position) : Input.mousePosition), 
                     out RaycastHit hit, Mathf.Infinity, LayerMask.GetMask(InDrag.AimingLayer())))
             {
                 if (Input.GetKeyUp(KeyCode.Mouse0)   || (Gamepad.current != null && Gamepad.current.buttonSouth.wasPressedThisFrame))
@@ -341,7 +342,7 @@ public class PotionManager : MonoBehaviour
             if (hit1.collider.gameObject.name == "Confirm")
             {
                 // 确认按钮
-                bool available = Battle.Instance.PlayerState == BattleState.Normal && Battle.Instance.Player.GetBuff("龙") == null && Battle.Instance.Player.GetBuff("蓄力") == null;
+                bool available = Battle.Instance.PlayerState == BattleState.Normal && Battle.Instance.Player.GetBuff("龙") == null && Battle.Instance.Player.GetBuff("蓄力") == null && !Battle.Instance.CantUsePotion;
                 if (Battle.Instance.PlayerState == BattleState.End)
                 {
                     int index  =PotionCards.IndexOf(InHover);
