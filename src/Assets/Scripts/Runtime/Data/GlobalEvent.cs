@@ -397,6 +397,7 @@ namespace DeckBuildingGame
                             var newCardInfo = new CardInfo(card, false);
                             for (int j = 0; j < Mathf.RoundToInt(num); j++)
                             {
+                                newCardInfo = new CardInfo(card, false);
                                 newCardInfo.No = RunManager.Instance.No++;
                                 RunManager.Instance.Deck.Add(newCardInfo);
                                 RunManager.Instance.CardAdded.Add(newCardInfo.Id);
