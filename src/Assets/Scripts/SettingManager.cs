@@ -694,7 +694,7 @@ namespace DeckBuildingGame
             {
                 float cachedVol = PlayerPrefs.GetFloat(CacheKey, 1.0f);
                 float target = mainMixerRatioCached ? mainMixerRatioCache : cachedVol;
-                SetVolumn("Main", target, true);
+                SetVolumn("Main", Mathf.Pow(10f, target / 20f), false);
             }
         }
 
