@@ -50,10 +50,10 @@ namespace DeckBuildingGame
 
         public async void SingleMatDissolve(Material mat, float speed)
         {
-            DOTween.To(() => 1, (curVal) =>
+            DOTween.To(() => 1f, (curVal) =>
             {
                 mat.SetColor("_Tint", new Color(curVal, curVal, curVal));
-            }, 0, 1f / speed).SetEase(Ease.Linear);
+            }, 0f, 1f / speed).SetEase(Ease.Linear);
             var dissolveVec = mat.GetVector("_Dissolve");
             dissolveVec.x = 0f;
             dissolveVec.y = 0.2f;
