@@ -113,6 +113,10 @@ namespace DeckBuildingGame
                     }
                 }
             }
+            if (Input.GetKeyUp(KeyCode.Mouse0))
+            {
+                OnHover = null;
+            }
         }
 
         void ControllerRightStickPressed(Transform bar, string barName)
