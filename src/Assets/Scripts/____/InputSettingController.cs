@@ -90,7 +90,7 @@ namespace DeckBuildingGame
                         else
                         {
                             // 更新previousKey
-                            Enum.TryParse(文本字典[idx].text, true, out previousKey);
+                            previousKey = Enum.GetValues(typeof(KeyCode)).Cast<KeyCode>().FirstOrDefault(k => 修剪文本(k.ToString()) == 文本字典[idx].text);
                         }
                         
                     }
