@@ -1003,8 +1003,8 @@ namespace DeckBuildingGame
                 Results.Add(result);
             }
             // 最后处理可选子事件的内容
-            await TypeContent(transform.Find("Content").GetComponent<TextMeshPro>(), Config.EventContent, 1f, 3);
             ChildEvents = Config.ChildEvent.Split('\n').Select(s => s.TrimEnd('\r')).ToList();
+            await TypeContent(transform.Find("Content").GetComponent<TextMeshPro>(), Config.EventContent, 1f, 3);
 
             if (Id == RunManager.Instance.Player.HeroConfig.DefaultEvent[0])
                 RunManager.Instance.RunTime = 0f;
@@ -1162,7 +1162,8 @@ private async void Update()
                     RunManager.Instance.Map.RoadPicking = true;
                     transform.Find("Title").gameObject.SetActive(false);
                     transform.Find("Content").gameObject.SetActive(false);
-                    transform.Find("Result(Clone)").gameObject.SetActive(false);
+                    foreach (var result in Results)
+                        result.SetActive(false);
                     transform.Find("装饰").gameObject.SetActive(false);
                     ChangeGraph("事件结束" + RunManager.Instance.HeroColor + RunManager.Instance.ChapterName, true);
                     await RunManager.Instance.OpenMap();
@@ -1324,7 +1325,8 @@ private async void Update()
                     RunManager.Instance.Map.RoadPicking = true;
                     transform.Find("Title").gameObject.SetActive(false);
                     transform.Find("Content").gameObject.SetActive(false);
-                    transform.Find("Result(Clone)").gameObject.SetActive(false);
+                    foreach (var result in Results)
+                        result.SetActive(false);
                     transform.Find("装饰").gameObject.SetActive(false);
                     ChangeGraph("事件结束" + RunManager.Instance.HeroColor + RunManager.Instance.ChapterName, true);
                     await RunManager.Instance.OpenMap();
