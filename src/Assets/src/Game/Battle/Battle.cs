@@ -359,6 +359,7 @@ namespace DeckBuildingGame
             canUseCard = false;
             if (Player.GetBuff("猎杀时刻") != null)
             {
+                canUseCard = true;
                 return;
             }
             if (!isTurnStart)
@@ -517,7 +518,7 @@ namespace DeckBuildingGame
             }
             if (isDrawedByCard && isTreasureHunt)
             {
-                if (card.Config.Tag[0] == "攻击")
+                if (card.Config.Tag != null && card.Config.Tag.FirstOrDefault() == "攻击")
                 {
                     card.TreasureHunt = treasureHuntData;
                 }
