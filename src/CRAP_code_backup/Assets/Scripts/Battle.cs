@@ -331,7 +331,7 @@ namespace DeckBuildingGame
                                 fireCard.Born();
                                 fireCard.IsAncestor = true;
                                 await fireCard.Use(Player, null);
-                                card.IsLitUp = false;
+                                card.IsLitUp2 = false;
 
                                 card.CardView.Refresh(null, false, false);
                             }
