@@ -5,7 +5,7 @@ namespace DeckBuildingGame
         public override System.Threading.Tasks.Task Use(Unit source, Unit target = null, bool conduct = false)
         {
             Combo += Battle.Instance == null ? 0 : Battle.Instance.SpiderSummonCnt;
-            return base.Use(source, target);
+            return base.Use(source, target, conduct);
         }
     
         public override int ShowCnt(int baseCnt)

@@ -7,7 +7,7 @@ namespace DeckBuildingGame
         public override async Task Use(Unit source, Unit target = null, bool conduct = false)
         {
             Battle.Instance.DrawLocked = true;
-            await base.Use(source, target);
+            await base.Use(source, target, conduct);
             Battle.Instance.DrawLocked = false;
             if (Battle.Instance.Player.GetBuff("作旧升级") != null)
             {

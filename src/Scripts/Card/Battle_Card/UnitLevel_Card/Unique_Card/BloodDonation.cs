@@ -31,7 +31,7 @@ namespace DeckBuildingGame
                 Config.CardSpawned = null;
             }
 
-            await base.Use(source, target);
+            await base.Use(source, target, conduct);
         }
     }
 }
