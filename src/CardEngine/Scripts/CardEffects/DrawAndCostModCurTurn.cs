@@ -161,7 +161,7 @@ namespace DeckBuildingGame
                 return;
             }
             isSelected = false;
-            var costDelta = int.Parse(Config.Data2);
+            var costDelta = string.IsNullOrEmpty(Config.Data2) ? 0 : int.Parse(Config.Data2);
             SetHands(costDelta < 0 ? -1 : 1);
             var targets = await GetHands();
             for (var i = targets.Count - 1; i >= 0; i--)
