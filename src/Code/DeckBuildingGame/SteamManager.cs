@@ -560,9 +560,9 @@ namespace DeckBuildingGame
             Debug.Log(steamId+"投降了");
             if (steamId != steamid)
             {
-                if (GameManager.Instance.PlayerInfos != null)
+                if (GameManager.Instance.PlayerInfos != null && idToCursorIndexMap.TryGetValue(steamId, out int cursorIndex))
                 {
-                    var info = GameManager.Instance.PlayerInfos[idToCursorIndexMap[steamId]];
+                    var info = GameManager.Instance.PlayerInfos[cursorIndex];
                     if (info != null)
                     {
 
@@ -572,7 +572,7 @@ namespace DeckBuildingGame
 
                     if (RunManager.Instance != null)
                     {
-                        RunManager.Instance.Map.HideCursor(idToCursorIndexMap[steamId]);
+                        RunManager.Instance.Map.HideCursor(cursorIndex);
                     }
 
                     if (GameManager.Instance.players.Count() <= 1)
