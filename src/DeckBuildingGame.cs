@@ -285,7 +285,7 @@ namespace DeckBuildingGame
 		public override async Task Use(Unit source, Unit target = null, bool conduct = false)
 		{
 			Battle.Instance.DrawLocked = true;
-			await base.Use(source, target, false);
+			await base.Use(source, target, conduct);
 			Battle.Instance.DrawLocked = false;
 		}
 

@@ -13,7 +13,7 @@ namespace DeckBuildingGame
 		public override async Task Use(Unit source, Unit target = null, bool conduct = false)
 		{
 			this.ancestorCnt = Battle.Instance.Hand.Count((Card c) => StringHelper.IsValidTag("先祖牌", c.Config.Tag)) + Battle.Instance.DrawPile.Count((CardInfo c) => StringHelper.IsValidTag("先祖牌", DataManager.Instance.Get<Card_>(c.Id, true).Tag)) + Battle.Instance.DiscardPile.Count((CardInfo c) => StringHelper.IsValidTag("先祖牌", DataManager.Instance.Get<Card_>(c.Id, true).Tag));
-			await base.Use(source, target, false);
+			await base.Use(source, target, conduct);
 		}
 
 		public override int AltDamage(int baseDamage, Unit target, int ammoOrder = 1)

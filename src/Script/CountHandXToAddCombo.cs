@@ -13,7 +13,7 @@ namespace DeckBuildingGame
 		public override async Task Use(Unit source, Unit target = null, bool conduct = false)
 		{
 			this.Combo = Config.Combo + Battle.Instance.Hand.Count((Card c) => c.Config.CardColor == "诅咒" || c.Config.CardColor == "状态");
-			await base.Use(source, target, false);
+			await base.Use(source, target, conduct);
 		}
 	}
 

@@ -12,7 +12,7 @@ namespace DeckBuildingGame
         {
             // 在使用前计算手牌数量（不算自身）
             _handCnt = Battle.Instance.Hand.Count(c => c != this);
-            await base.Use(source, target, false);
+            await base.Use(source, target, conduct);
         }
         
         public override int AltDamage(int baseDamage, Unit target, int ammoOrder = 1)
