@@ -17,9 +17,9 @@ namespace DeckBuildingGame
 		{
 			if (Battle.Instance.PlayerState == BattleState.End)
 			{
-				return ShowDamage(baseDamage, target, 1, false);
+				return ShowDamage(baseDamage, target, ammoOrder, false);
 			}
-			return base.AltDamage(baseDamage + Mathf.FloorToInt((float)Battle.Instance.Player.GetBuff(Config.Data).Stack * Utils.ParseFloat(Config.Data2)), target, 1);
+			return base.AltDamage(baseDamage + Mathf.FloorToInt((float)Battle.Instance.Player.GetBuff(Config.Data).Stack * Utils.ParseFloat(Config.Data2)), target, ammoOrder);
 		}
 	}
 

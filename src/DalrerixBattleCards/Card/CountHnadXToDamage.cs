@@ -13,9 +13,9 @@ namespace DeckBuildingGame
         {
             if (Battle.Instance.PlayerState == BattleState.End)
             {
-                return base.AltDamage(baseDamage, target, 1);
+                return base.AltDamage(baseDamage, target, ammoOrder);
             }
-            return base.AltDamage(baseDamage + Battle.Instance.Hand.Count, target, 1);
+            return base.AltDamage(baseDamage + Battle.Instance.Hand.Count, target, ammoOrder);
         }
     }
 }
