@@ -110,11 +110,11 @@ namespace DeckBuildingGame
             {
                 ControllerUpOrDownPressed();
 
-                var curSelectedRunRecord = itemsInfo[historyIndex];
+                var curSelectedRunRecord = itemsInfo.Count > 0 ? itemsInfo[historyIndex] : null;
                 foreach (var item in itemsInfo)
                     item.transform.Find("Glow").gameObject.SetActive(item == curSelectedRunRecord);
 
-                if (Gamepad.current.buttonSouth.wasPressedThisFrame)
+                if (curSelectedRunRecord != null && Gamepad.current.buttonSouth.wasPressedThisFrame)
                 {
                     var itemIndex = itemsInfo.IndexOf(curSelectedRunRecord);
                     SetUpRunMetricAndShow(History.RunRecords.Count - 1 - itemIndex - curRecIndex * itemsPerPage);
