@@ -14,7 +14,7 @@ namespace DeckBuildingGame
 
             foreach (var hitTarget in targetList)
             {
-                if (!hitTarget.Alive()) return;
+                if (!hitTarget.Alive()) continue;
 
                 await Hit(source, hitTarget);
 
