@@ -16,7 +16,10 @@ namespace DeckBuildingGame
                 Debug.Log("no target to shapeshift");
 
             if (source == Battle.Instance.Player)
+            {
                 Debug.Log("暂时不支持主角变身");
+                return;
+            }
             
             var enemySource = source as Enemy;
             enemySource.Id = Config.Data;
