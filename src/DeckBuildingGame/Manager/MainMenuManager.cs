@@ -217,6 +217,11 @@ namespace DeckBuildingGame
             自定义模式界面.SetActive(false);
             SwitchHeroPage(HeroBtns[0]);
             usedHeroBtn = 0;
+            for (var i = 0; i < GameManager.Instance.HeroNum; i++)
+            {
+                GameManager.Instance.canTower[i] = GameManager.Instance.AscensionSteps[i] >= 1 ? 2 : 0;
+            }
+            selectedState = SelectedState.HeroSelected;
             
             HeroPage.SetActive(true);
             foreach (var scaleBack in MainBgd.GetComponentsInChildren<Anim_ScaleBack>())
