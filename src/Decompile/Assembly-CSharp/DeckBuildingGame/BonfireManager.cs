@@ -55,7 +55,7 @@ public class BonfireManager : MonoBehaviour
             }
             if (GameManager.Instance.ControllerInputMode)
             {
-                if (!base.transform.Find("Root").gameObject.activeSelf)
+                if (!base.transform.Find("Root").gameObject.activeSelf || !IsShowed)
                 {
                     return;
                 }
@@ -119,7 +119,7 @@ public class BonfireManager : MonoBehaviour
         }
         if (GameManager.Instance.ControllerInputMode)
         {
-            if (!base.transform.Find("Root1").gameObject.activeSelf || !base.transform.Find("Root2").gameObject.activeSelf || !base.transform.Find("Root3").gameObject.activeSelf)
+            if (!base.transform.Find("Root1").gameObject.activeSelf || !base.transform.Find("Root2").gameObject.activeSelf || !base.transform.Find("Root3").gameObject.activeSelf || !IsShowed)
             {
                 return;
             }
