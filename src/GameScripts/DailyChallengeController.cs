@@ -180,6 +180,7 @@ namespace DeckBuildingGame
             List<Challange_> picked = new();
             for (int i = 0; i < 3; i++)
             {
+                if (list.Count == 0) break;
                 int index = randomSeed.Next(list.Count);
                 Debug.Log("抽了一个：" + list[index].id);
                 picked.Add(list[index]);
