@@ -114,7 +114,7 @@ namespace DeckBuildingGame
         
         private Vector3 GetItemPos(int num, int chapter, bool header)
         {
-            return new Vector3(num * SpacingItem + chapter * SpacingHeaderOffset + (header? 0f : SpacingHeaderOffset),0f, 0f);
+            return new Vector3(0f, -(num * SpacingItem + chapter * SpacingHeaderOffset + (header? 0f : SpacingHeaderOffset)), 0f);
         }
     }
     
