@@ -15,7 +15,7 @@ namespace DeckBuildingGame
         {
             if (Instance != null && Instance != this)
             {
-                var gamepadManager = GameObject.FindObjectOfType<GamepadManager>();  // 当跳转场景时由于Awake先执行了导致新生成的指针会指向新的gamepad，所以新增了存储和转移之前gamepadstate的地方
+                var gamepadManager = Instance;  // 当跳转场景时由于Awake先执行了导致新生成的指针会指向新的gamepad，所以新增了存储和转移之前gamepadstate的地方
                 if(gamepadManager != null)
                 {
                     gamepadManager.ReceiveGamepadIndices(gamepadRefs);
