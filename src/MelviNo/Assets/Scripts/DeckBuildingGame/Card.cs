@@ -3874,7 +3874,7 @@ namespace DeckBuildingGame
                     break;
                 }
                 case "空格":
-                    if (atLeast ? PotionManager.Instance.PotionBtns.Count <= PotionManager.Instance.PotionMax - amount : PotionManager.Instance.PotionBtns.Count >= PotionManager.Instance.PotionMax - amount)
+                    if (atLeast ? PotionManager.Instance.PotionBtns.Count > PotionManager.Instance.PotionMax - amount : PotionManager.Instance.PotionBtns.Count < PotionManager.Instance.PotionMax - amount)
                         return false;
                     break;
                 case "碎银":
