@@ -31,6 +31,7 @@ namespace DeckBuildingGame
         public bool Sold;
         public bool Stolen;
         public bool Solding;
+        private bool Leaving;
 
 
         private readonly int cardCnt = 6;
@@ -403,6 +404,7 @@ namespace DeckBuildingGame
                     }
                     if (Gamepad.current.buttonNorth.wasPressedThisFrame && !Solding)
                     {
+                        Solding = true;
                         PotionManager.Instance.Show();
                         await TaskHelper.Wait(this.transform.Find("Root").DOBlendableLocalMoveBy(new Vector3(20f, 0f, 0f), 0.45f).SetEase(Ease.InBack));
                         this.Shop.GetComponent<Shop>().ShopKeeper.transform.Find("Spine").GetComponent<SkeletonAnimation>().AnimationState.SetAnimation(0, "zhaoshou", false);
@@ -637,8 +639,9 @@ namespace DeckBuildingGame
                             }
 
                         }
-                        else if (raycastHit.collider.gameObject == this.SkipBtn && Input.GetKeyUp(KeyCode.Mouse0) && raycastHit.collider == GameManager.Instance.LastHit)
+                        else if (raycastHit.collider.gameObject == this.SkipBtn && !Leaving && Input.GetKeyUp(KeyCode.Mouse0) && raycastHit.collider == GameManager.Instance.LastHit)
                         {
+                            Leaving = true;
                             PotionManager.Instance.Show();
                             await TaskHelper.Wait(this.transform.Find("Root").DOBlendableLocalMoveBy(new Vector3(20f, 0f, 0f), 0.45f).SetEase(Ease.InBack));
                             this.Shop.GetComponent<Shop>().ShopKeeper.transform.Find("Spine").GetComponent<SkeletonAnimation>().AnimationState.SetAnimation(0, "zhaoshou", false);
@@ -803,7 +806,7 @@ namespace DeckBuildingGame
                     tr.parent.Find("MoneyIcon").Find("MoneyText").GetComponent<MoneyTextController>().SetMoney(Mathf.RoundToInt(this.CardPrice[i] * (1f + RunManager.Instance.ShopDiscount)));
             }
 
-            for (var i = 0; i < this.pilCnt; i++)
+            for (var i = 0; i < this.PillIcons.Count; i++)
             {
                 if (PillIcons[i].GetComponent<SpriteRenderer>().enabled == false)
                 {
@@ -813,7 +816,7 @@ namespace DeckBuildingGame
                 }
             }
 
-            for (var i = 0; i < this.potionCnt; i++)
+            for (var i = 0; i < this.PotionIcons.Count; i++)
             {
                 if (PotionIcons[i].GetComponent<SpriteRenderer>().enabled == false)
                 {
