@@ -158,6 +158,7 @@ namespace DeckBuildingGame
     public void OnEnable()
     {
         种子显示文本.text = "设定种子 ：";
+        种子 = "";
         进阶等级 = 0;
         进阶数文本.text = "0";
         进阶效果文本.text = "";
