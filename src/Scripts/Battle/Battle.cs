@@ -252,6 +252,9 @@ namespace DeckBuildingGame {
             while (summonCnt > 0 && CurCharm < CharmMax) {
                 summonCnt--;
                 int summonPos = await GetSummonPos();
+                if (summonName == "符尸") {
+                    summonPos = GetTripleSummonPos();
+                }
 
                 Debug.Log($"summon pos is: " + summonPos);
                 if (summonPos == -1) {
@@ -457,6 +460,16 @@ namespace DeckBuildingGame {
 
                 newSummon.ShowIntent();
             }
+        }
+
+        private int GetTripleSummonPos() {
+            for (int i = 0; i + 2 < CharmMax; i++) {
+                if (Enumerable.Range(i, 3).All(k => SummonPositions[k].Find("Placeholder").GetComponent<BoxCollider>().enabled)) {
+                    return i;
+                }
+            }
+            
+            return -1;
         }
 
         public async Task<int> GetSummonPos(bool isQuery = false) {
