@@ -327,6 +327,7 @@ namespace DeckBuildingGame
                         CardInfo newCardInfo = new CardInfo(card, false);
                         for (int i = 0; i < Mathf.RoundToInt(lalalaData); i++)
                         {
+                            newCardInfo = new CardInfo(card, false);
                             newCardInfo.No = RunManager.Instance.No++;
                             RunManager.Instance.Deck.Add(newCardInfo);
                             RunManager.Instance.CardAdded.Add(newCardInfo.Id);
