@@ -46,6 +46,8 @@ public class Unit
 
 	public GameObject ContinueEffect;
 
+	private static bool linkDamagePassing;
+
 	public virtual void Born(string id, int curHp = -1, bool isRevived = false)
 	{
 		Id = id;
@@ -334,8 +336,8 @@ public class Unit
 			Vector3 colliderSize = spine.GetComponent<BoxCollider>().size;
 			colliderSize.z = 0.01f;
 			spine.GetComponent<BoxCollider>().size = colliderSize;
+			_ = spine.GetComponent<BoxCollider>().bounds;
 		}
-		_ = spine.GetComponent<BoxCollider>().bounds;
 		if (unitPrefab.transform.Find("Spine").GetComponent<MeshRenderer>() != null)
 		{
 			Material[] sharedMaterials = unitPrefab.transform.Find("Spine").GetComponent<MeshRenderer>().sharedMaterials;
@@ -1162,7 +1164,7 @@ public class Unit
 			}
 			if (frostBuff != null && Battle.Instance.Enemies.Any((Enemy e) => e.GetBuff("连接") != null))
 			{
-				foreach (Enemy linked in Battle.Instance.Enemies)
+				foreach (Enemy linked in Battle.Instance.Enemies.ToList())
 				{
 					if (linked.GetBuff("连接") != null)
 					{
@@ -1272,14 +1274,22 @@ public class Unit
 				return;
 			}
 		}
-		if (GetBuff("连接") != null && Battle.Instance.Enemies.Any((Enemy e) => e != this && e.GetBuff("连接") != null))
+		if (!linkDamagePassing && GetBuff("连接") != null && Battle.Instance.Enemies.Any((Enemy e) => e != this && e.GetBuff("连接") != null))
 		{
-			foreach (Enemy linked in Battle.Instance.Enemies)
+			linkDamagePassing = true;
+			try
 			{
-				if (linked != this && linked.GetBuff("连接") != null)
+				foreach (Enemy linked in Battle.Instance.Enemies.ToList())
 				{
-					await linked.GetHarm(preArmorDamage);
+					if (linked != this && linked.GetBuff("连接") != null)
+					{
+						await linked.GetHarm(preArmorDamage);
+					}
 				}
+			}
+			finally
+			{
+				linkDamagePassing = false;
 			}
 		}
 		if (preArmorDamage > 0)
@@ -1855,7 +1865,8 @@ public class Unit
 		bool hasConfig = hasBattle && Battle.Instance.Config != null;
 		if (!RunManager.Instance.IsRunEnded)
 		{
-			RunManager.Instance.result = ((hasBattle && Battle.Instance.PlayerState == BattleState.End) ? RunResult.End : RunResult.Lose);
+			RunResult endResult = ((hasBattle && Battle.Instance.PlayerState == BattleState.End) ? RunResult.End : RunResult.Lose);
+			RunManager.Instance.result = endResult;
 			if (DisplayManager.Instance.IsShowed)
 			{
 				DisplayManager.Instance.Hide();
@@ -1882,7 +1893,7 @@ public class Unit
 			{
 				summaryPanel.GetComponent<SummaryController>().Show(isVictory: false, true, RunManager.Instance.StageCnt == 4 && isTopAscension, title);
 			}
-			RunManager.Instance.result = ((Battle.Instance.PlayerState == BattleState.End) ? RunResult.End : RunResult.Lose);
+			RunManager.Instance.result = endResult;
 			SaveHelper.AbandonRun();
 		}
 	}
