@@ -353,6 +353,32 @@ namespace Game.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
+        /// <summary>号令: each summon acts on its intent now; a dead one still listed (引魂香 leaves them until the turn's end) is passed over.
+        /// 蓄谋 with a 底牌 card alone in the draw pile shows nothing to pick and leaves the top bar unlocked.</summary>
+        [Fact]
+        public void OrderPassesOverADeadSummonAndPlotOverALoneBottomCard()
+        {
+            using (var h = EnterBattle("山贼", "巫女"))
+            {
+                var bandit = B.Enemies.Single();
+                Play(h, ToHand(h, "灵蛇")); h.Run(0.7f);
+                Play(h, ToHand(h, "分灵"), B.Summons[0]); h.Run(0.7f);
+                B.Summons[0].CurHp = 0;
+                Play(h, ToHand(h, "号令"));
+                Assert.Equal(20 - 3, bandit.CurHp);
+                Assert.Contains(B.DiscardPile, ci => ci.Id == "号令");
+            }
+            using (var h = EnterBattle("山贼", "道士"))
+            {
+                var plot = ToHand(h, "蓄谋");
+                B.DrawPile.Clear();
+                B.DrawPile.Add(new CardInfo("重整架势", Run.No++));
+                Play(h, plot);
+                Assert.False(Run.IsTopUILocked);
+                Assert.Empty(EngineLoop.Exceptions);
+            }
+        }
+
         /// <summary>Each hero's resource: 蓄怒 fills 怒气 and 怒斩 spends it (a hit per point); 倾泻 spends the 道士's shots (a hit per
         /// shot) and 装填 loads 石弹; 定神 restores 理智 and 狂龙乱舞 spends the 失控值 (a hit per point, 理智 back to full).
         /// (召唤物's charm: Summons.)</summary>

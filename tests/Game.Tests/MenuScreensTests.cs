@@ -126,5 +126,22 @@ namespace Game.Tests
             Assert.Equal(MainMenuManager.SelectedState.MenuSelected, Menu.selectedState);
             Assert.Empty(EngineLoop.Exceptions);
         }
+
+        /// <summary>By pad (GamepadCanUsed ticked) with no run on record: the empty list, and East goes back to the menu.</summary>
+        [Fact]
+        public void History_EmptyIsLeftByPad()
+        {
+            using var h = new GameHost();
+            h.RunUntil(MenuUp, 30, "the main page");
+            GameManager.Instance.GamepadCanUsed = true;
+            h.Click(Menu.ChallengeBtn); h.Run(0.5f);
+            h.Click(Go("ChallengeManager/CategoryMenu/HistoryBtn"));
+            var hp = HistoryPageManager.Instance;
+            h.RunUntil(() => hp.isShowingRun, 2, "the history page");
+            Pad("dpad/down"); h.Run(0.2f); // controller mode on
+            Pad("buttonEast"); h.Run(0.2f);
+            Assert.False(hp.isShowingRun);
+            Assert.Empty(EngineLoop.Exceptions);
+        }
     }
 }

@@ -91,6 +91,7 @@ namespace Game.Tests
         public void ARoadClickLoadsTheNodeOfThatRoadsType(string node)
         {
             using var h = ToMap(node);
+            Assert.All(Ev.Results, r => Assert.False(r.activeInHierarchy)); // all three options hidden with the event, 直接上路 being the third
             var road = Run.Map.Roads[0];
             Assert.Equal(node, Run.Map.LevelId[0, 0]);
             Assert.Equal(DataManager.GetTextForCurLangById(Run.Map.NameViaId(node)), road.transform.Find("Name").GetComponent<TextMeshPro>().text);

@@ -75,6 +75,21 @@ namespace Game.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
+        /// <summary>Three of the six shop pills owned: three on sale, and a buy still refreshes the prices (Cargo.RefreshPrice).</summary>
+        [Fact]
+        public void ABuyWithFewerThanFourPillsOnSaleEnds()
+        {
+            using var h = AtMap("Shop");
+            Run.SetCrystal(300);
+            foreach (var id in new[] { "回春丹", "小还丹", "洗髓丹" }) { var pill = new Item(); pill.Born(id); Run.Items.Add(pill); }
+            var cargo = OpenCargo(h);
+            Assert.Equal(3, cargo.ShopPills.Count);
+            int deck = Run.Deck.Count;
+            h.Click(cargo.ShopCards[0].CardView.gameObject);
+            h.RunUntil(() => Run.Deck.Count == deck + 1 && !cargo.Solding, 2, "the bought card");
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
         [Fact]
         public void ShopPricesComeFromTheRarityKeysAndABuyWithoutTheCrystalsIsRefused()
         {
@@ -132,6 +147,24 @@ namespace Game.Tests
             h.RunUntil(() => Run.Map.Roads.All(r => r.activeInHierarchy), 10, "the roads"); h.Run(0.3f);
             h.Click(Run.Map.Roads[0]); // faded out when left, its Root fades in again (Anim_FadeIn)
             h.RunUntil(() => bf.IsShowed && bf.transform.Find("Root").GetComponentsInChildren<TextMeshPro>().All(t => t.color.a > 0.99f), 20, "the second rest place shown");
+            Assert.Empty(EngineLoop.Exceptions);
+        }
+
+        /// <summary>By pad (GamepadCanUsed ticked): South rests once, a second South while the place fades out does nothing.</summary>
+        [Fact]
+        public void ASecondPadPressWhileTheRestPlaceFadesOutDoesNothing()
+        {
+            using var h = AtMap("Temple");
+            GameManager.Instance.GamepadCanUsed = true;
+            _ = Run.SetCurHp(30 - Run.Player.CurHp);
+            h.Click(Run.Map.Roads[0]);
+            var bf = BonfireManager.Instance;
+            h.RunUntil(() => bf.IsShowed, 20, "the rest place");
+            Pad("dpad/down"); // controller mode on
+            Pad("buttonSouth"); Pad("buttonSouth");
+            h.RunUntil(() => Run.Map.RoadPicking, 10, "the map");
+            h.Run(1f);
+            Assert.Equal((30 + 80 / 4, 1), (Run.Player.CurHp, Run.Map.CurrentFloor));
             Assert.Empty(EngineLoop.Exceptions);
         }
 
