@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 19: playing past chapter 1 (RoadMap.NextStage), the run's end after chapter 3 or the tower (chapter 4),
+    /// <summary>Playing past chapter 1 (RoadMap.NextStage), the run's end after chapter 3 or the tower (chapter 4),
     /// the ascension step the win opens, and an achievement earned in play on the achievements page.</summary>
     public class ChapterTests
     {

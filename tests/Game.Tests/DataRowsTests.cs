@@ -8,7 +8,7 @@ using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 18: the data rows every hero and card needs: another hero's 心法 offers (Hex_/Talent_), an upgrade of a
+    /// <summary>The data rows every hero and card needs: another hero's 心法 offers (Hex_/Talent_), an upgrade of a
     /// card other than 砍/挡 (its Card_ + row), a chapter 1 monster in the codex (Codex_).</summary>
     public class DataRowsTests
     {

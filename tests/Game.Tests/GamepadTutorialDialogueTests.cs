@@ -7,7 +7,7 @@ using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 13: the first-battle tutorial pages, the dialogue bubbles, and play with a gamepad.</summary>
+    /// <summary>The first-battle tutorial pages, the dialogue bubbles, and play with a gamepad.</summary>
     public class GamepadTutorialDialogueTests
     {
         static MainMenuManager Menu => MainMenuManager.Instance;

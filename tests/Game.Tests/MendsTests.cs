@@ -11,7 +11,7 @@ using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
-    /// <summary>Issues 16 and 24: mends seen in play (objects shown again after fading out, pad on the custom and settings screens,
+    /// <summary>Mends seen in play (objects shown again after fading out, pad on the custom and settings screens,
     /// the tutorial in the player's language, what a run start keeps and does, clicks on labels and icons, a potion before the
     /// first battle, the main page in the other languages, the DLC hero by pad).</summary>
     public class MendsTests

@@ -7,7 +7,7 @@ using static Game.Tests.GameHost;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 17: the pointer stays where the player put it, a cast finds what lies at its point, text fields take
+    /// <summary>The pointer stays where the player put it, a cast finds what lies at its point, text fields take
     /// typing, FixedUpdate runs: a card picked up then its target clicked, pad casts with the pointer over another item,
     /// the daily screen's time left (the typed seed: ModesTests' custom run).</summary>
     public class PointerTests
