@@ -1994,9 +1994,9 @@ namespace DeckBuildingGame
             var time = 0.3f;
             if (card != null)
             {
-                var magicvector=endPosition-startPosition;
-                var per=Vector3.Cross(magicvector.normalized,Vector3.forward);
-                Vector3 pos3 = startPosition * 0.68f + endPosition * 0.32f + magicvector.magnitude*0.15f * UnityEngine.Random.Range(-1f, 1f) * per;
+                var startToEnd=endPosition-startPosition;
+                var per=Vector3.Cross(startToEnd.normalized,Vector3.forward);
+                Vector3 pos3 = startPosition * 0.68f + endPosition * 0.32f + startToEnd.magnitude*0.15f * UnityEngine.Random.Range(-1f, 1f) * per;
                 GameObject newCard = card.Copy(startPosition);
                 var anim=ObjectPoolManager.Instance.GetObject("Effects", "卡牌拖尾");
                 anim.transform.position = startPosition;

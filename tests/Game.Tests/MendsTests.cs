@@ -125,8 +125,8 @@ namespace Game.Tests
             Assert.Empty(EngineLoop.Exceptions);
         }
 
-        /// <summary>With Steam in English (no language picked yet) the first battle loads Prefabs/EN侍卫教程 (the Spoiler_Src
-        /// Battle.TurnStart): its pages in English, then the turn goes on.</summary>
+        /// <summary>With Steam in English (no language picked yet) the first battle loads Prefabs/EN侍卫教程
+        /// (Battle.TurnStart): its pages in English, then the turn goes on.</summary>
         [Fact]
         public void AnEnglishFirstBattleShowsTheEnglishTutorialAndPlays()
         {
