@@ -401,7 +401,7 @@ namespace DeckBuildingGame
                 榜项列表.Clear();
             }
             // update
-            int count = Mathf.Min(scores.Length, 10);
+            int count = Mathf.Min(scores.Length, LeaderBoardManager.每页显示数量);
 
             for (int i = 0; i < count; ++i)
             {
