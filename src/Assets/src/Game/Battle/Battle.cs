@@ -359,7 +359,6 @@ namespace DeckBuildingGame
             canUseCard = false;
             if (Player.GetBuff("猎杀时刻") != null)
             {
-                canUseCard = true;
                 return;
             }
             if (!isTurnStart)
