@@ -35,7 +35,7 @@ namespace DeckBuildingGame
                 if (!string.IsNullOrEmpty(Config.Data) && card.BaseCost() != -1)
                 {
                     var costModifier = int.Parse(Config.Data);
-                    if (costModifier == 0) card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifierCurTurn;
+                    if (costModifier == 0) card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifier;
                     else card.CostModifierCurTurn += costModifier;
                 }
 

@@ -31,7 +31,7 @@ namespace DeckBuildingGame
                     var delta = int.Parse(Config.Data);
                     if (delta == 0)
                     {
-                        card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifierCurTurn;
+                        card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifier;
                     }
                     else
                     {

@@ -44,7 +44,7 @@ namespace DeckBuildingGame
                     var delta = int.Parse(Config.Data2);
                     if (delta == 0)
                     {
-                        card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifierCurTurn;
+                        card.CostModifierCurTurn = 0 - card.BaseCost() - card.CostModifier;
                     }
                     else
                     {
