@@ -195,7 +195,7 @@ namespace DeckBuildingGame
         {
             foreach (var enemy in Enemies)
             {
-                if (enemy != hydra)
+                if (enemy != hydra && enemy.Id.Contains("九头蛇"))
                 {
                     enemy.CurHp = hydra.CurHp;
                     enemy.MaxHp = hydra.MaxHp;
@@ -322,7 +322,7 @@ namespace DeckBuildingGame
                             var unitView = unitList.FirstOrDefault(u => u.Id == allDialogueList[idx + 1].Unit);
                             if (unitView != null && unitView.UnitView != null)
                             {
-                                await unitView.UnitView.ShowDialogue(allDialogueList[idx + 1].Text, allDialogueList[idx + 1]);
+                                await unitView.UnitView.ShowDialogue(DataManager.GetTextForCurLangById(allDialogueList[idx + 1].Text), allDialogueList[idx + 1]);
                             }
                             idx++;
                         }
@@ -349,13 +349,13 @@ namespace DeckBuildingGame
                 {
                     switch (config.Unit)
                     {
-                        case "通用主角":
+                        case "主角通用":
                             if (validUnitList.All(u => u!= Player))
                             {
                                 return false;
                             }
                             break;
-                        case "通用敌人":
+                        case "敌人通用":
                             if (!validUnitList.Any(u => Enemies != null && Enemies.Contains(u)))
                             {
                                 return false;
