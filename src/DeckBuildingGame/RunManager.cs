@@ -1124,12 +1124,12 @@ namespace DeckBuildingGame
             GameManager.Instance.唯快不破Countdown.text = (unitTime-Mathf.FloorToInt(timer)).ToString();
             if (timer>=unitTime)
             {
+                唯快不破计时=false;
                 if(Battle.Instance.Enemies!=null)foreach (var enemy in Battle.Instance.Enemies.Where(enemy=>enemy!=null&&!enemy.Id.Contains("九头蛇头")))
                 {
                     await enemy.AddBuff("神力", 20);
                 }
                 GameManager.Instance.唯快不破Countdown.gameObject.SetActive(false);
-                唯快不破计时=false;
                 if(Battle.Instance.Enemies!=null)foreach(var enemy in Battle.Instance.Enemies)enemy?.RefreshIntent();
             }
         }
