@@ -160,13 +160,14 @@ namespace DeckBuildingGame
                             RoguePillBtn.transform.position = RoguePillBtn.GetComponent<MoveController>().OldPosition;
                             BtnList.Remove(RoguePillBtn);
                         }
-                        else if (hit.collider.gameObject == DrawBtn && DrawCnt < int.Parse(GameManager.GetSystemData("领悟最大次数")))
+                        else if ((hit.collider.gameObject == DrawBtn || hit.collider.gameObject == CaveDrawBtn || hit.collider.gameObject == DockDrawBtn) && DrawCnt < int.Parse(GameManager.GetSystemData("领悟最大次数")))
                         {
                             if (RunManager.Instance.HasEffect("学富五车"))
                             {
                                 RunManager.Instance.ExtraDrawCnt = 2;
                                 RunManager.Instance.不能放弃选项 = true;
                             }
+                            if (hit.collider.gameObject == DockDrawBtn) DockDrawCnt = RunManager.Instance.NerfBonFire ? 2 : 3;
                             RunManager.Instance.InitCardRewards(hit.collider.gameObject == CaveDrawBtn);
                             DrawCnt++;
 
@@ -468,13 +469,14 @@ namespace DeckBuildingGame
                             RoguePillBtn.transform.position = RoguePillBtn.GetComponent<MoveController>().OldPosition;
                             BtnList.Remove(RoguePillBtn);
                         }
-                        else if (hit.collider.gameObject == DrawBtn && DrawCnt < int.Parse(GameManager.GetSystemData("领悟最大次数")))
+                        else if ((hit.collider.gameObject == DrawBtn || hit.collider.gameObject == CaveDrawBtn || hit.collider.gameObject == DockDrawBtn) && DrawCnt < int.Parse(GameManager.GetSystemData("领悟最大次数")))
                         {
                             if (RunManager.Instance.HasEffect("学富五车"))
                             {
                                 RunManager.Instance.ExtraDrawCnt = 2;
                                 RunManager.Instance.不能放弃选项 = true;
                             }
+                            if (hit.collider.gameObject == DockDrawBtn) DockDrawCnt = RunManager.Instance.NerfBonFire ? 2 : 3;
                             RunManager.Instance.InitCardRewards(hit.collider.gameObject == CaveDrawBtn);
                             DrawCnt++;
 
